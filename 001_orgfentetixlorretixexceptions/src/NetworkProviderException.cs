@@ -1,0 +1,56 @@
+using System;
+
+namespace org.fentetix.lorretix.exceptions
+{
+    /// <summary>
+    /// Reports a network provider failure as a code plus free text; the text never reaches Message.
+    /// </summary>
+    public class NetworkProviderException : Exception
+    {
+        public readonly string ErrorMessage;
+        public readonly NetworkProviderErrorCode Code;
+
+        /// <summary>
+        /// The code is the reason to branch on; otherMessage may add detail and is kept only in
+        /// ErrorMessage.
+        /// </summary>
+        public NetworkProviderException(NetworkProviderErrorCode code, string otherMessage)
+        {
+            ErrorMessage = otherMessage;
+            Code = code;
+        }
+    }
+
+    /**
+       * This enum is used to represent the errors that can be reported for a network provider.
+       */
+    public enum NetworkProviderErrorCode
+    {
+        /** Invalid configuration error.*/
+        InvalidConfiguration,
+
+        /** Invalid username error.*/
+        InvalidUsername,
+
+        /** Invalid password error.*/
+        InvalidPassword,
+
+        /** Connect request timeout error.*/
+        Timeout,
+
+        /** SDK is already connected error.*/
+        AlreadyConnected,
+
+        /** Core interface not started error.*/
+        CoreInterfaceNotStarted,
+
+        /** No active network interface.*/
+        NoActiveInterface,
+
+        /** Invalid credentials error.*/
+        InvalidCredentials,
+
+        /** Use this error code when no other specific error code matches.*/
+        Other
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace gov.compass.broker.client
+{
+    /// <summary>
+    /// This exception is thrown to signal that the required broker software is not installed.
+    /// </summary>
+    class CoMPASSNotInstalledException : ApplicationException
+    {
+        public CoMPASSNotInstalledException(){}
+    }
+}

@@ -1,0 +1,40 @@
+using System.Xml;
+using bedrock;
+using jabber.protocol;
+
+namespace org.fentetix.lorretix.cmm
+{
+    /// <summary>
+    /// Used as the payload argument passed into the subscribed delegates when a jabber archive message is received
+    /// 
+    /// Uses XmlElement to parse appart the archived XMPP messages that is returned in response to an IQ message
+    /// to get archived messages.
+    /// </summary>
+    public class JabberArchiveMessageEventArgs : System.EventArgs
+    {
+        private string myJabberVersion;
+        private XmlElement myIQMessageQueryXml;
+        
+        /// <summary>
+        /// Setup the object given the Xml message otherwise all passed to delegates will return blank
+        /// since no xml was available for parsing.
+        /// </summary>
+        /// <param name="iqMsgQueryXml"></param>
+        /// <param name="jabberVersion"></param>
+        public JabberArchiveMessageEventArgs(XmlElement iqMsgQueryXml, string jabberVersion)
+        {
+            myIQMessageQueryXml = iqMsgQueryXml;
+            myJabberVersion = jabberVersion;
+        }
+
+        /// <summary>
+        /// Returns the whole XML IQ query object is entirety.  The archived messages
+        ///  need to be parsed from the returned and delivered XML.
+        /// </summary>
+        public XmlElement IQMessageQueryXml
+        {
+            get { return myIQMessageQueryXml; }
+            set { myIQMessageQueryXml = value; }
+        }
+    }
+}

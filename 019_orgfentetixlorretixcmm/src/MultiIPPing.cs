@@ -1,0 +1,175 @@
+using System;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Threading;
+
+using log4net;
+using System.Reflection;
+
+namespace org.fentetix.lorretix.cmm
+{
+    /// <summary>
+    /// Objects of this type are opaque to a single thread.
+    /// </summary>
+    public class MultiIPPing
+    {
+        private delegate void PingServerDelegate(String hostName, int timeout,
+            int packetSize, int n);
+
+        private static readonly ILog myLog = LogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
+        private Object myFirstBackResponse;
+        private int myIPCount;
+        private Exception myFirstException;
+        /// <summary>
+        /// This event is reset on each call. It is set by the first successful reply, or once every
+        /// address has finished.
+        /// </summary>
+        ManualResetEvent foundOne = new ManualResetEvent(false);
+
+        private MultiIPPing()
+        {
+
+        }
+
+        public static MultiIPPing CreatePingObject()
+        {
+            return new MultiIPPing();
+        }
+
+        /// <param name="hostName">The DNS-type host to ping.  NOTE:  ICMP required.</param>
+        public int PingServer(String hostName, int timeout,
+            int packetSize, int n)
+        {
+            int retVal = -1;
+            try
+            {
+                myLog.Debug("Looking up IP addresses for " + hostName);
+                IPHostEntry hostEntry = Dns.GetHostEntry(hostName);
+                IPAddress[] ipAddresses = hostEntry.AddressList;
+
+                // The state must be reset before any worker starts, otherwise a late worker from
+                // an earlier call could signal this one. myFirstException is not cleared here.
+                foundOne.Reset();
+                myIPCount = ipAddresses.Length;
+                myFirstBackResponse = null;
+
+                foreach (IPAddress ipAddress in ipAddresses)
+                {
+                    myLog.Debug(" Found IP " + ipAddress.ToString() +
+                        " for " + hostName);
+                    myLog.Debug("Sending ping out to " + ipAddress.ToString());
+                    PingServerDelegate pingDelegate =
+                        new PingServerDelegate(PingServerAsync);
+
+                    pingDelegate.BeginInvoke(ipAddress.ToString(), timeout,
+                        32, 1, null, null);
+                }
+                // If DNS returns no addresses, nothing will ever set the event and this wait
+                // blocks forever.
+                foundOne.WaitOne();
+                if (myFirstBackResponse != null)
+                {
+                    myLog.Debug("First back response is: " +
+                        myFirstBackResponse.ToString());
+                }
+                else
+                {
+                    // When every address failed with no exception, myFirstException may be null.
+                    // Throwing null raises a NullReferenceException, which the catch logs, and -1
+                    // is returned.
+                    throw myFirstException;
+                }
+                // The worker stores a boxed long, so it has to be unboxed as long before narrowing
+                // to int.
+                retVal = (int)(long)myFirstBackResponse;
+            }
+            catch (Exception e)
+            {
+                myLog.Error(e.ToString());
+            }
+            return retVal;
+        }
+
+        private void PingServerAsync(String hostName, int timeout,
+            int packetSize, int numberOfPings)
+        {
+            myLog.Debug("Ping server workitem executing (hostname: " +
+                hostName + ")...");
+            long retVal = -1;
+            byte[] data = new byte[packetSize];
+
+            try
+            {
+
+                Ping p = new Ping();
+                // total starts at -1 to mean "no reply yet", which keeps 0 ms apart from no data.
+                long total = -1;
+
+                for (int i = 0; i < numberOfPings; i++)
+                {
+                    PingReply reply;
+
+                    reply = p.Send(hostName, timeout, data);
+
+                    if (reply.RoundtripTime >= 0)
+                    {
+                        if (total == -1)
+                        {
+                            total = reply.RoundtripTime;
+                        }
+                        else
+                        {
+                            total += reply.RoundtripTime;
+                        }
+                    }
+                    if (i < (numberOfPings - 1))
+                    {
+                        // Pause for timeout
+                        Thread.Sleep(timeout + 500);
+                    }
+                }
+                if (total >= 0)
+                {
+                    // This divides by every attempt, not only the ones that answered. Example: 3
+                    // pings with one 30 ms reply gives 10.
+                    retVal = total / numberOfPings;
+                }
+
+                // Only the first finished worker records its result. A worker that got no reply
+                // still stores -1 and wins if it is first.
+                lock (foundOne)
+                {
+                    if (myFirstBackResponse != null)
+                    {
+                        // A worker that returns here skips the decrement below. That is harmless,
+                        // because the event is already set.
+                        return;
+                    }
+                    myFirstBackResponse = retVal;
+                }
+                foundOne.Set();
+            }
+            catch (Exception e)
+            {
+                lock (foundOne)
+                {
+                    if (myFirstException == null)
+                    {
+                        myFirstException = e;
+                    }
+                }
+                myLog.Debug(e.ToString());
+            }
+            // The last worker to finish sets the event, so the caller is released even when every
+            // ping threw.
+            lock (foundOne)
+            {
+                myIPCount -= 1;
+                if (myIPCount == 0)
+                {
+                    foundOne.Set();
+                }
+            }
+        }
+    }
+}
