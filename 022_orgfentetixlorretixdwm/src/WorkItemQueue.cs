@@ -551,9 +551,7 @@ namespace org.fentetix.lorretix.dwm
 					break;
 
 				case WorkItemStatus.Executing:
-					// A status cannot equal both values, so this condition is never true and the
-					// count always goes up on entry.
-					if(prevStatus == WorkItemStatus.Executing &&
+					if(prevStatus == WorkItemStatus.Executing ||
 						prevStatus == WorkItemStatus.Retrying)
 						break;
 					else
@@ -561,7 +559,7 @@ namespace org.fentetix.lorretix.dwm
 					break;
 
 				case WorkItemStatus.Retrying:
-					if(prevStatus == WorkItemStatus.Executing &&
+					if(prevStatus == WorkItemStatus.Executing ||
 						prevStatus == WorkItemStatus.Retrying)
 						break;
 					else
