@@ -26,6 +26,10 @@ namespace org.fentetix.lorretix.bdtm.manifest
 					"<Modulus>vyuWYgcwVAl9lwpOgua+ND33Xw0DEY6mMhFABIqQIL6NtSweWAd3WG56ten0p89BESO2oCWTZPWyfLl+THbs1KNLx7HqdENAZyVcCcCcYWn49d7MmPXYkGLkK5cNw1HtC35zSuvMCYcbLq8js7HP1Hym7U1PZ0eQsRiK7UU380U=</Modulus>"+ 
 					"<Exponent>AQAB</Exponent>"+
 					"</RSAKeyValue>";
+				// The running program's .config may name the key its manifests are signed with.
+				string configuredKey = System.Configuration.ConfigurationManager.AppSettings["manifestPublicKey"];
+				if(configuredKey != null && configuredKey.Length > 0)
+					pubKey = configuredKey;
 				mySerializer.setRSAKeyFromXMLString(pubKey);
 				myKeyLoaded = true;
 			}
