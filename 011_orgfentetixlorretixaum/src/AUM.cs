@@ -1531,9 +1531,7 @@ namespace org.fentetix.lorretix.aum
       {
           foreach (FileEntry file in myInstalledManifest.UpdateList.Files)
           {
-              // Paths are used as returned by finalName. Unlike locateFile, they are not combined
-              // with the client application root here.
-              string filePath = file.finalName();
+              string filePath = Path.Combine(myPathManager.ClientApplicationRoot, file.finalName());
               string fileHash = file.finalHash();
               if (!File.Exists(filePath))
               {
@@ -1861,7 +1859,7 @@ namespace org.fentetix.lorretix.aum
                     // An installed file marked not to be overwritten counts as installed without
                     // any hash or size check. Its contents are treated as acceptable whatever they
                     // are.
-                    if (((fileHash == string.Empty) || file.Overwrite == false || checkHash(fileName, file.DestinationSize, file.LastModificationTime, fileHash, fullCSC)) == true)
+                    if (((fileHash == string.Empty) || file.Overwrite == false || checkHash(fileName, file.finalSize(), file.LastModificationTime, fileHash, fullCSC)) == true)
                     {
                         if (file.Overwrite)
                         {
@@ -2654,7 +2652,7 @@ namespace org.fentetix.lorretix.aum
 
           long freeSpace = 0, totalSize = 0, breakDown = 0;
 
-          FileUtilities.getFreeDiskSpace(myPathManager.UpdateDirectory, ref freeSpace, ref totalSize, ref breakDown);
+          FileUtilities.getFreeDiskSpace(myPathManager.UpdateDirectory, out freeSpace, out totalSize, out breakDown);
           // Space needed counts what is still outstanding in both queues. For example, 100 MB
           // queued with 40 MB transferred, plus a 30 MB file, needs more than 90 MB free.
           long queuedSizeForDrive = myUpdateDownloadMonitor.TotalBytes - myUpdateDownloadMonitor.TotalTransferredBytes + myStagingDownloadMonitor.TotalBytes - myStagingDownloadMonitor.TotalTransferredBytes;
@@ -2674,11 +2672,11 @@ namespace org.fentetix.lorretix.aum
           // Priority is taken from the file if set, otherwise from the section, and defaults to
           // normal.
           BG_JOB_PRIORITY priority = BG_JOB_PRIORITY.BG_JOB_PRIORITY_NORMAL;
-          if (file.DownloadPriority != BG_JOB_PRIORITY.BG_JOB_PRIORITY_NOT_SET)
+          if (file.DownloadPriority != BG_JOB_PRIORITY.BG_JOB_PRIOIRTY_UNSPECIFIED)
           {
              priority = file.DownloadPriority;
           }
-          else if (myTargetManifest.StagingList.DownloadPriority != BG_JOB_PRIORITY.BG_JOB_PRIORITY_NOT_SET)
+          else if (myTargetManifest.StagingList.DownloadPriority != BG_JOB_PRIORITY.BG_JOB_PRIOIRTY_UNSPECIFIED)
           {
              priority = myTargetManifest.StagingList.DownloadPriority;
           }
@@ -2732,7 +2730,7 @@ namespace org.fentetix.lorretix.aum
 
          long freeSpace = 0, totalSize = 0, breakDown = 0;
 
-         FileUtilities.getFreeDiskSpace(myPathManager.UpdateDirectory, ref freeSpace, ref totalSize, ref breakDown);
+         FileUtilities.getFreeDiskSpace(myPathManager.UpdateDirectory, out freeSpace, out totalSize, out breakDown);
          long queuedSizeForDrive = myUpdateDownloadMonitor.TotalBytes - myUpdateDownloadMonitor.TotalTransferredBytes + myStagingDownloadMonitor.TotalBytes - myStagingDownloadMonitor.TotalTransferredBytes;
 
          if (freeSpace <= sizeInQueue + queuedSizeForDrive) //Tell the user they are gonna be messed up...
@@ -2745,11 +2743,11 @@ namespace org.fentetix.lorretix.aum
          }
 
          BG_JOB_PRIORITY priority = BG_JOB_PRIORITY.BG_JOB_PRIORITY_NORMAL;
-         if (file.DownloadPriority != BG_JOB_PRIORITY.BG_JOB_PRIORITY_NOT_SET)
+         if (file.DownloadPriority != BG_JOB_PRIORITY.BG_JOB_PRIOIRTY_UNSPECIFIED)
          {
             priority = file.DownloadPriority;
          }
-         else if (myTargetManifest.UpdateList.DownloadPriority != BG_JOB_PRIORITY.BG_JOB_PRIORITY_NOT_SET)
+         else if (myTargetManifest.UpdateList.DownloadPriority != BG_JOB_PRIORITY.BG_JOB_PRIOIRTY_UNSPECIFIED)
          {
             priority = myTargetManifest.UpdateList.DownloadPriority;
          }

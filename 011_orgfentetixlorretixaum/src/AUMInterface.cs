@@ -34,6 +34,14 @@ namespace org.fentetix.lorretix.aum
     /// </summary>
     public delegate void DownloadProgressEventHandler(Manifest manifest, ActiveDownload download, BG_JOB_STATE state, DownloadPosition position);
     public delegate void DownloadErrorEventHandler(Manifest manifest, ActiveDownload download, DownloadException bitsEx);
+    public delegate void DownloadCompletedEventHandler(Manifest manifest, ActiveDownload download);
+    public delegate void DownloadCancelledEventHandler(Manifest manifest, ActiveDownload download);
+
+    public delegate void DeploymentStartedEventHandler(Manifest manifest, DeploymentCommand command);
+    public delegate void DeploymentProgressEventHandler(Manifest manifest, DeploymentCommand command, CommandProgress progress);
+    public delegate void DeploymentCompletedEventHandler(Manifest manifest, DeploymentCommand command);
+    public delegate void DeploymentCancelledEventHandler(Manifest manifest, DeploymentCommand command);
+    public delegate void DeploymentErrorEventHandler(Manifest manifest, DeploymentCommand command, DeploymentException exception);
 
     /// <summary>
     /// Interface exposed to GUIs
