@@ -10,6 +10,21 @@ using org.fentetix.lorretix.bdtm.manifest;
 
 namespace org.fentetix.lorretix.aum.dm
 {
+	/// <summary>The form of a DownloadMonitor's journal on disk.</summary>
+	[Serializable]
+	[XmlRoot("downloads")]
+	public class DownloadJournal
+	{
+		[XmlElement("download")]
+		public ActiveDownload[] Downloads = new ActiveDownload[0];
+		[XmlElement("completed")]
+		public Guid[] Completed = new Guid[0];
+		[XmlAttribute("totalBytes")]
+		public long TotalBytes;
+		[XmlAttribute("totalTransferredBytes")]
+		public long TotalTransferredBytes;
+	}
+
 	/// <summary>
 	/// A queue of downloads that the BDTM service runs for the update manager, in the order they
 	/// were queued, with the ones finished and not yet collected in CompletedDownloads. With a
@@ -19,21 +34,6 @@ namespace org.fentetix.lorretix.aum.dm
 	public class DownloadMonitor : ICollection
 	{
 		private static readonly ILog myLog = LogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
-
-		/// <summary>The journal's form on disk.</summary>
-		[Serializable]
-		[XmlRoot("downloads")]
-		public class Journal
-		{
-			[XmlElement("download")]
-			public ActiveDownload[] Downloads = new ActiveDownload[0];
-			[XmlElement("completed")]
-			public Guid[] Completed = new Guid[0];
-			[XmlAttribute("totalBytes")]
-			public long TotalBytes;
-			[XmlAttribute("totalTransferredBytes")]
-			public long TotalTransferredBytes;
-		}
 
 		private readonly string myJournalPath = null;
 		private readonly ArrayList myDownloads = new ArrayList();
@@ -52,9 +52,9 @@ namespace org.fentetix.lorretix.aum.dm
 				return;
 			try
 			{
-				Journal journal;
+				DownloadJournal journal;
 				using (FileStream stream = File.OpenRead(journalPath))
-					journal = (Journal)new XmlSerializer(typeof(Journal)).Deserialize(stream);
+					journal = (DownloadJournal)new XmlSerializer(typeof(DownloadJournal)).Deserialize(stream);
 				myDownloads.AddRange(journal.Downloads);
 				foreach (ActiveDownload download in journal.Downloads)
 					if (Array.IndexOf(journal.Completed, download.RequestID) >= 0)
@@ -72,7 +72,7 @@ namespace org.fentetix.lorretix.aum.dm
 		{
 			if (myJournalPath == null)
 				return;
-			Journal journal = new Journal();
+			DownloadJournal journal = new DownloadJournal();
 			journal.Downloads = (ActiveDownload[])myDownloads.ToArray(typeof(ActiveDownload));
 			Guid[] completed = new Guid[myCompletedDownloads.Count];
 			for (int i = 0; i < completed.Length; i++)
@@ -84,7 +84,7 @@ namespace org.fentetix.lorretix.aum.dm
 			{
 				Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(myJournalPath)));
 				using (FileStream stream = new FileStream(myJournalPath, FileMode.Create, FileAccess.Write))
-					new XmlSerializer(typeof(Journal)).Serialize(stream, journal);
+					new XmlSerializer(typeof(DownloadJournal)).Serialize(stream, journal);
 			}
 			catch (Exception e)
 			{
