@@ -306,10 +306,10 @@ namespace org.fentetix.lorretix.aum.diagnostics
 			if(Overwrite == true)
 			{
 				sb.Append(" ");
-				sb.Append(LastModificationTime.ToString());
+				sb.Append("Overwrite");
 			}
 			sb.Append(" ");
-			sb.Append(LastModificationTime.ToString());
+			sb.Append(getMatchesString());
 			return sb.ToString();
 		}
 		#endregion

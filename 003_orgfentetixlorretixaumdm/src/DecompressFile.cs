@@ -61,10 +61,10 @@ namespace org.fentetix.lorretix.aum.dm
 					if( entry.Destination == string.Empty )
 						throwDefaultException("Decompress command target " + entry.Name + " needs a destination attribute to be decompressed." , null);
 
-					string command = Path.Combine(System.Environment.SystemDirectory, "expand.exe");
+					string command = "/usr/bin/cabextract";
 
 					if( !File.Exists(command) )
-						throwDefaultException("Expand.exe not found at expected location ( " + command + " ).", null);
+						throwDefaultException("cabextract not found at expected location ( " + command + " ).", null);
 
 					// Seeding from the clock gives a different temporary name on each run.
 					Random r = new Random((int) System.DateTime.Now.Ticks);
@@ -77,16 +77,18 @@ namespace org.fentetix.lorretix.aum.dm
 
 					Process expand = new Process();
 					expand.StartInfo.FileName = command;
-					expand.StartInfo.Arguments = string.Format("\"{0}\" \"{1}\"" , archiveFile, myTempDestination);
+					expand.StartInfo.Arguments = string.Format("-q -d \"{1}\" \"{0}\"" , archiveFile, myTempDestination);
+					expand.StartInfo.UseShellExecute = false;
 					expand.Start();
 					expand.WaitForExit();
-					if( expand.ExitCode != 0 || !File.Exists(myTempDestination) )
+					string expandedFile = Path.Combine(myTempDestination, Path.GetFileName(entry.Destination));
+					if( expand.ExitCode != 0 || !File.Exists(expandedFile) )
 						throwDefaultException("Failed to decompress " + entry.Name, null);
 
 					// An empty expected hash skips the hash check.
 					if(entry.DestinationHash != string.Empty)
 					{
-						if(! FileHasher.compareHash(myTempDestination, entry.DestinationHash) )
+						if(! FileHasher.compareHash(expandedFile, entry.DestinationHash) )
 						{
 							throwDefaultException("Decompressed file " + entry.Destination + " failed hash check.", null);
 						}
@@ -101,13 +103,13 @@ namespace org.fentetix.lorretix.aum.dm
 
 					// File.Move fails if the target exists, which is why any existing destination
 					// file is deleted above.
-					File.Move(myTempDestination, finalDestination);
+					File.Move(expandedFile, finalDestination);
 				}
-
-				incStep();
-
-				notifyFinished();
 			}
+
+			incStep();
+
+			notifyFinished();
 
 
 

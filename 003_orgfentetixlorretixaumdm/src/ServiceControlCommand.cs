@@ -40,6 +40,13 @@ namespace org.fentetix.lorretix.aum.dm
 			myControllerCommand = command;
 		}
 
+		[System.Xml.Serialization.XmlAttribute("serviceName")]
+		public string ServiceName
+		{
+			get { return myServiceName; }
+			set { myServiceName = value; }
+		}
+
 		[System.Xml.Serialization.XmlElement("command")]
 		public ServiceControllerCommands ControllerCommand
 		{

@@ -25,7 +25,8 @@ namespace Backend.Tests.support
                 "org.fentetix.lorretix.bdtm.BITSInterop.dll", "org.fentetix.lorretix.bdtm.manifest.dll", "org.fentetix.lorretix.bdtm.utilities.dll" })
                 File.Copy(Path.Combine(bin, name), Path.Combine(Folder, name));
             File.Copy(Path.Combine(bin, "Backend.Tests.dll.config"), Path.Combine(Folder, "BDTMService.exe.config"));
-            myLock = Path.Combine(Folder, "service.lock");
+            // mono-service's own default lock file, where ServiceController finds the service.
+            myLock = Path.Combine(Path.GetTempPath(), "BDTMService.exe.lock");
             Start();
         }
 
