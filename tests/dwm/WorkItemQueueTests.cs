@@ -33,6 +33,14 @@ namespace Backend.Tests.dwm
             return result;
         }
 
+        /// <summary>Status changes reach the queue's count asynchronously; wait until the first item holds its slot.</summary>
+        static void WaitForOneRunning(WorkItemQueue queue)
+        {
+            var until = DateTime.Now.AddSeconds(10);
+            while (queue.ConcurrentWorkItemCount != 1 && DateTime.Now < until) Thread.Sleep(20);
+            Assert.Equal(1u, queue.ConcurrentWorkItemCount);
+        }
+
         [Fact]
         public void ItemCompletesWithItsResult()
         {
@@ -97,7 +105,7 @@ namespace Backend.Tests.dwm
             var blocker = new FuncItem(5, 0, () => { gate.WaitOne(); return null; });
             queue.MaxConcurrentWorkItemCount = 0;
             queue.AddWorkItem(blocker);
-            Thread.Sleep(300);
+            WaitForOneRunning(queue);
             var low = new FuncItem(2, 0, () => { lock (order) order.Add("low"); return null; });
             var high = new FuncItem(9, 0, () => { lock (order) order.Add("high"); return null; });
             var done = new CountdownEvent(2);
@@ -140,7 +148,7 @@ namespace Backend.Tests.dwm
             queue.MaxConcurrentWorkItemCount = 0;
             var gate = new ManualResetEvent(false);
             queue.AddWorkItem(new FuncItem(5, 0, () => { gate.WaitOne(); return null; }));
-            Thread.Sleep(300);
+            WaitForOneRunning(queue);
             var a = new FuncItem(5, 0, () => null);
             var b = new FuncItem(5, 0, () => null);
             var c = new FuncItem(5, 0, () => null);
