@@ -21,11 +21,11 @@ namespace org.fentetix.client.htmltortf
             AddColor("FOREGROUNDCOLOR",Color.FromArgb(0,0,0));
             AddColor("BLACK",Color.FromArgb(0,0,0));
             AddColor("BLUE",Color.FromArgb(0,0,255));
-            AddColor("GREEN",Color.FromArgb(0,255,0));
+            AddColor("GREEN",Color.FromArgb(0,128,0));
             AddColor("RED",Color.FromArgb(255,0,0));
             AddColor("WHITE",Color.FromArgb(255,255,255));
             AddColor("YELLOW",Color.FromArgb(255,255,0));
-            AddColor("PURPLE",Color.FromArgb(255,0,255));
+            AddColor("PURPLE",Color.FromArgb(128,0,128));
             AddColor("ORANGE",Color.FromArgb(255,128,0));
             AddColor("GREY",Color.FromArgb(128,128,128));
         }

@@ -128,11 +128,9 @@ namespace org.fentetix.client.htmltortf
                 XmlWriterSettings writerSettings = new XmlWriterSettings();
                 writerSettings.ConformanceLevel = ConformanceLevel.Auto;
                 
-                XmlWriter rtfWriter = new XmlTextWriter(sw);
-                
                 // The transform reads the tidied string again rather than xDoc, which served only
-                // to collect the tables.
-                myXslt.Transform(XmlReader.Create(new StringReader(xhtmlInput)),args,rtfWriter,myResolver);                
+                // to collect the tables. Its text output goes straight to the string, unescaped.
+                myXslt.Transform(XmlReader.Create(new StringReader(xhtmlInput)),args,sw);                
                 myLog.Debug("Xslt translation load took " + (DateTime.Now - startTime).TotalMilliseconds + " ms");
                 string result = sw.ToString();
                 return result;

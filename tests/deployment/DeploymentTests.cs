@@ -201,28 +201,19 @@ namespace Backend.Tests.deployment
         public void DumpListsBothManifestsAndExtraFiles()
         {
             // The launcher's folder, with the bootstrap's manifest, and the application's.
-            string launcher = Path.Combine(Path.GetTempPath(), "launcher-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(launcher);
-            string bin = AppDomain.CurrentDomain.BaseDirectory;
-            File.Copy(Path.Combine(bin, "DumpHost.exe"), Path.Combine(launcher, "DumpHost.exe"));
-            File.Copy(Path.Combine(bin, "Backend.Tests.dll.config"), Path.Combine(launcher, "DumpHost.exe.config"));
+            string launcher = ClientHostRun.NewFolder();
             var bootstrap = new Manifest();
-            bootstrap.UpdateList.Files.Add(Entry("DumpHost.exe", File.ReadAllBytes(Path.Combine(launcher, "DumpHost.exe"))));
+            bootstrap.UpdateList.Files.Add(Entry("ClientHost.exe", File.ReadAllBytes(Path.Combine(launcher, "ClientHost.exe"))));
             File.WriteAllBytes(Path.Combine(launcher, AUMConstants.INSTALLED_MANIFEST_FILENAME), Signing.SignObject(bootstrap));
             File.WriteAllBytes(At("stray.log"), new byte[10]);
 
-            var run = new ProcessStartInfo("mono", "DumpHost.exe " + myRoot + " " + At("aum.conf"))
-            { WorkingDirectory = launcher, UseShellExecute = false, RedirectStandardOutput = true };
-            run.EnvironmentVariables["MONO_PATH"] = bin;
-            var process = Process.Start(run);
-            string xml = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
+            string xml = ClientHostRun.Run(launcher, "dump " + myRoot + " " + At("aum.conf")).output;
             var dump = (DiagnosticDump)new XmlSerializer(typeof(DiagnosticDump)).Deserialize(new StringReader(xml));
 
             var boot = dump.InstalledBootstrapFileList.Cast<InstalledFileInfo>().ToDictionary(f => f.Name);
-            Assert.True(boot["DumpHost.exe"].InManifest);
-            Assert.True(boot["DumpHost.exe"].HashMatches);
-            Assert.False(boot["DumpHost.exe.config"].InManifest);
+            Assert.True(boot["ClientHost.exe"].InManifest);
+            Assert.True(boot["ClientHost.exe"].HashMatches);
+            Assert.False(boot["ClientHost.exe.config"].InManifest);
 
             var app = dump.InstalledFileList.Cast<InstalledFileInfo>().ToDictionary(f => f.Name);
             InstalledFileInfo appTxt = app["app.txt"], stray = app["stray.log"];

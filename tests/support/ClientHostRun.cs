@@ -1,0 +1,35 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Backend.Tests.support
+{
+    /// <summary>Runs the test client program (ClientHost) from a folder of its own, as a launcher is installed.</summary>
+    public static class ClientHostRun
+    {
+        public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+
+        /// <summary>A new launcher folder holding ClientHost.exe and its .config (with the tests' manifest key).</summary>
+        public static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "launcher-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(Bin, "ClientHost.exe"), Path.Combine(folder, "ClientHost.exe"));
+            File.Copy(Path.Combine(Bin, "Backend.Tests.dll.config"), Path.Combine(folder, "ClientHost.exe.config"));
+            return folder;
+        }
+
+        public static (int exitCode, string output) Run(string folder, string arguments, string input = "")
+        {
+            var start = new ProcessStartInfo("mono", "ClientHost.exe " + arguments)
+            { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
+            start.EnvironmentVariables["MONO_PATH"] = Bin;
+            var process = Process.Start(start);
+            process.StandardInput.Write(input);
+            process.StandardInput.Close();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output);
+        }
+    }
+}
