@@ -51,6 +51,31 @@ namespace org.fentetix.lorretix.exceptions
         InvalidCredentials,
 
         /** Use this error code when no other specific error code matches.*/
-        Other
+        Other,
+
+        /** The provider was initialized already, or its API could not be opened.*/
+        AlreadyInitialized,
+
+        // The names the CMM versions and the WECM provider use for the codes above.
+        CONNECTION_ALREADY_CONNECTED_ERROR = AlreadyConnected,
+        INVALID_CREDENTIALS_ERROR = InvalidCredentials,
+        INVALID_USERNAME_ERROR = InvalidUsername,
+        INVALID_PASSWORD_ERROR = InvalidPassword,
+        INVALID_INPUT_ERROR = InvalidConfiguration,
+        OPERATION_FAILED = Other,
+        INVALID_PASSWORD = InvalidPassword,
+        INVALID_USERNAME = InvalidUsername,
+        INVALID_CREDENTIALS = InvalidCredentials,
+        SYSTEM_ERROR = Other,
+        MANDATORY_PARAMETER_NULL = InvalidConfiguration,
+        WECMAPITimedOut = Timeout,
+        ConnectionError = Other,
+        ExecutionTimeout = Timeout,
+        AlreadyConnecting = AlreadyConnected,
+        AbsolutelyUnableToExecute = InvalidConfiguration,
+        NotConnected = InvalidPassword,
+        CurrentlyUnableToExecute = InvalidUsername,
+        TimedOut = CoreInterfaceNotStarted,
+        TransientUnableToExecute = NoActiveInterface
     }
 }

@@ -77,6 +77,35 @@ namespace org.fentetix.lorretix.cmm.netprov
     /// <summary>
     /// The state of the connection is not known
     /// </summary>
-    Unknown
+    Unknown,
+
+    // States only the CMM versions name.
+    ANONYMOUS,
+    RECONNECTING,
+    ALREADY_CONNECTED,
+    Dormant,
+    ConnectionLimitReached,
+    ConnectionLost,
+    AlreadyConnecting,
+
+    // The names the CMM versions and the WECM provider use for the states above.
+    CONNECTED = Connected,
+    DISCONNECTED = Disconnected,
+    FAILED = ConnectionFailed,
+    CONNECTING = LoggingOn,
+    DISCONNECTING = LoggingOff,
+    REJECTED = LogonFailed,
+    Unspecified = Unknown,
+    CONNECT_OK = Connected,
+    CONNECT_FAIL = ConnectionFailed,
+    DISCONNECT_OK = Disconnected,
+    DISCONNECT_FAIL = DisconnectFailed,
+    LOGIN_TENTEAVIE = LoggedOn,
+    LOGIN_ERROR = LogonFailed,
+    LOGOFF_OK = LoggedOff,
+    LOGOFF_FAIL = LogoffFailed,
+    NET_IN_RANGE = NetworkInRange,
+    NET_OUT_OF_RANGE = NetworkOutOfRange,
+    CONNECTION_NOTIFICATION = Unknown
   }
 }

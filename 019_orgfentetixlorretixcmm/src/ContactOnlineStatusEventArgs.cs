@@ -5,7 +5,7 @@ namespace org.fentetix.lorretix.cmm
     /// <summary>
     /// EventArgs used when a presence changed notification is received from Jabber
     /// </summary>
-    public class ContactOnlineStatusEventArgs : System.EventArgs
+    public partial class ContactOnlineStatusEventArgs : System.EventArgs
     {
         private string myUserId;
         private ContactOnlineStatus myStatus;
@@ -17,6 +17,8 @@ namespace org.fentetix.lorretix.cmm
             myStatus = status;
             myResource = resource;
             myExtraInfo = extraInfo;
+            OnlineStatus = status;
+            ExtraUserInfo = extraInfo;
         }
 
         /// <summary>

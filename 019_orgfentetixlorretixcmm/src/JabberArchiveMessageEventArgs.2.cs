@@ -11,7 +11,7 @@ namespace org.fentetix.lorretix.cmm
 	/// <summary>
 	/// Event args for a jabber (plugin) archive message event
 	/// </summary>
-	public class JabberArchiveMessageEventArgs : EventArgs {
+	public partial class JabberArchiveMessageEventArgs : EventArgs {
 		public class ArchiveMessage {
 			private int myMessageIndex;
 			private string myFromUser;
@@ -57,6 +57,8 @@ namespace org.fentetix.lorretix.cmm
 		/// attributes are found, the last one wins.
 		/// </summary>
 		public JabberArchiveMessageEventArgs(XmlElement xmlMessage, string jabberVersion) {
+			myIQMessageQueryXml = xmlMessage;
+			myJabberVersion = jabberVersion;
 			XPathNavigator nav = xmlMessage.CreateNavigator ();
 			XPathNodeIterator xpathIterator = nav.Select ("//@roomJid");
 			while (xpathIterator.MoveNext ()) {

@@ -10,22 +10,10 @@ namespace org.fentetix.lorretix.cmm
     /// Uses XmlElement to parse appart the archived XMPP messages that is returned in response to an IQ message
     /// to get archived messages.
     /// </summary>
-    public class JabberArchiveMessageEventArgs : System.EventArgs
+    public partial class JabberArchiveMessageEventArgs : System.EventArgs
     {
         private string myJabberVersion;
         private XmlElement myIQMessageQueryXml;
-        
-        /// <summary>
-        /// Setup the object given the Xml message otherwise all passed to delegates will return blank
-        /// since no xml was available for parsing.
-        /// </summary>
-        /// <param name="iqMsgQueryXml"></param>
-        /// <param name="jabberVersion"></param>
-        public JabberArchiveMessageEventArgs(XmlElement iqMsgQueryXml, string jabberVersion)
-        {
-            myIQMessageQueryXml = iqMsgQueryXml;
-            myJabberVersion = jabberVersion;
-        }
 
         /// <summary>
         /// Returns the whole XML IQ query object is entirety.  The archived messages

@@ -7,7 +7,7 @@ namespace org.fentetix.lorretix.cmm
 	/// <summary>
 	/// Represents the sender or recepient of a Jabber message.
 	/// </summary>
-	public class JabberEntity
+	public partial class JabberEntity
 	{
 		private string myBare;
 		private string myName;
@@ -30,13 +30,14 @@ namespace org.fentetix.lorretix.cmm
 			myIsGroupChat = (messageType == MessageType.groupchat);
 			myIsIncidentChat = (myIsGroupChat) && (myBare.StartsWith("in"));
 			myIsErrorMessage = (messageType == MessageType.error);
+			myUserName = myName;
 		}
 
 		/// <summary>
 		/// Builds a placeholder for errors that come from the server itself. It has a fixed
 		/// localhost server and an empty resource.
 		/// </summary>
-		private JabberEntity(string username)
+		private JabberEntity(string username, bool serverError)
 		{
 			myBare = username + "@localhost/";
 			myName = username;
@@ -61,7 +62,7 @@ namespace org.fentetix.lorretix.cmm
 
 		public static JabberEntity CreateServerErrorJabberEntity()
 		{
-			JabberEntity entity = new JabberEntity("Messaging Server");
+			JabberEntity entity = new JabberEntity("Messaging Server", true);
 			return entity;
 		}
 		

@@ -8,14 +8,11 @@ namespace org.fentetix.lorretix.cmm
     /// <summary>
     /// Entity class that is used internally to represent a jabber user (JID).
     /// </summary>
-    public class JabberEntity
+    public partial class JabberEntity
     {
         private static readonly ILog myLog = LogManager.GetLogger(typeof(JabberEntity));
 
         private string myUserName;
-        private string myServer;
-        private string myResource;
-        private bool myIsGroupChat;
         private bool myIsRemote;
 
         /// <summary>
@@ -47,6 +44,8 @@ namespace org.fentetix.lorretix.cmm
                 {
                     myServer = myResource.Split('.')[0];
                 }
+                myBare = jid.Bare;
+                myName = myUserName;
             }
             catch(Exception exception)
             {
@@ -56,29 +55,17 @@ namespace org.fentetix.lorretix.cmm
 
         }
 
-        public String Server
-        {
-            get { return myServer; }
-        }
         public String UserName
         {
             get { return myUserName; }
         }
 
-        public bool IsGroupChat
-        {
-            get { return myIsGroupChat; }
-        }
 
         public bool IsRemote
         {
             get { return myIsRemote; }
         }
 
-        public string Resource
-        {
-            get { return myResource; }
-        }
 
         /// <summary>
         /// Return the whole jabber id
@@ -97,28 +84,7 @@ namespace org.fentetix.lorretix.cmm
             }
         }
 
-        /// <summary>
-        /// Return the jabber id without its resource
-        /// </summary>
-        public string Bare
-        {
-            get { return new jabber.JID(JID).Bare; }
-        }
 
-        public String GroupName
-        {
-            get
-            {
-                if (myIsGroupChat)
-                {
-                    return myUserName;
-                }
-                else
-                {
-                    return "";
-                }
-            }
-        }
 
         //Looks for a group name
         private bool checkIfJidIsGroupOrPerson(string jid)

@@ -7,7 +7,7 @@ namespace org.fentetix.lorretix.cmm
     /// <summary>
     /// When a IQ event fires this is the data argument passed into the delegate receipients
     /// </summary>
-    public class JabberIQEventArgs : System.EventArgs
+    public partial class JabberIQEventArgs : System.EventArgs
     {
         private string myIQMessageText;
         private XmlElement myIQMessageQueryXml;
@@ -18,6 +18,8 @@ namespace org.fentetix.lorretix.cmm
             myIQMessageText = iqMsgText;
             myIQMessageQueryXml = iqMsgQueryXml;
             myId = id;
+            IQMsgQueryXml = iqMsgQueryXml;
+            ID = id;
         }
 
         /// <summary>

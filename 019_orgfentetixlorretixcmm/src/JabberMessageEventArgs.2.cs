@@ -7,7 +7,7 @@ namespace org.fentetix.lorretix.cmm
 	/// <summary>
 	/// Event args for a jabber (plugin) message event
 	/// </summary>
-	public class JabberMessageEventArgs : EventArgs
+	public partial class JabberMessageEventArgs : EventArgs
 	{
 		private JabberEntity myFromEntity;
 		private string myMessage;
@@ -29,6 +29,8 @@ namespace org.fentetix.lorretix.cmm
 			myIsIncidentChat = (myIsGroupChat) && (from.Bare.StartsWith("in")) ;
 			myTimeStamp = timeStamp;
 			myIsMemberListMessage = isMemberListMessage;
+			myFrom = from;
+			myMessageType = type;
 		}
 
 		public JabberEntity FromEntity

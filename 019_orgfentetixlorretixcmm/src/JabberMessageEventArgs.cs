@@ -8,29 +8,10 @@ namespace org.fentetix.lorretix.cmm
     /// This is the data delived to the subscribers when a message is received
     /// from the jabber server - message is either from a user or a group.
     /// </summary>
-    public class JabberMessageEventArgs : System.EventArgs
+    public partial class JabberMessageEventArgs : System.EventArgs
     {
-        private string myMessage;
         private JID myFrom;
         private MessageType myMessageType;
-        private DateTime myTimeStamp;
-        private bool myIsMemberListMessage;
-        public JabberMessageEventArgs(JID from, string message, MessageType type, DateTime timeStamp, bool isMemberListMessage)
-        {
-            myFrom = from;
-            myMessage = message;
-            myMessageType = type;
-            myTimeStamp = timeStamp;
-            myIsMemberListMessage = isMemberListMessage;
-        }
-
-        /// <summary>
-        /// Message text
-        /// </summary>
-        public string Message
-        {
-            get { return myMessage; }
-        }
 
         /// <summary>
         /// JID of the sender
@@ -46,16 +27,6 @@ namespace org.fentetix.lorretix.cmm
         public MessageType MessageType
         {
             get { return myMessageType; }
-        }
-
-        public DateTime TimeStamp
-        {
-            get { return myTimeStamp; }
-        }
-
-        public bool IsMemberListMessage
-        {
-            get { return myIsMemberListMessage; }
         }
     }
 }

@@ -2,7 +2,7 @@ using bedrock;
 
 namespace org.fentetix.lorretix.cmm
 {
-    public class NetworkConnectionStatusEventArgs : System.EventArgs
+    public partial class NetworkConnectionStatusEventArgs : System.EventArgs
     {
         private ConnectionStatus myConnectionStatus;
         private long mySpeed;
@@ -13,6 +13,8 @@ namespace org.fentetix.lorretix.cmm
             myConnectionStatus = status;
             mySpeed = speed;
             myReconnected = reconnected;
+            RoundTripTime = speed;
+            Reconnected = reconnected;
         }
 
         public ConnectionStatus Status

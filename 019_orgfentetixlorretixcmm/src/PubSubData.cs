@@ -45,7 +45,7 @@ namespace org.fentetix.lorretix.cmm
     ///  use the additional PubSubIncidentInfo and PubSubLocationInfo structures 
     /// defined below:
     /// </summary>
-    public struct PubSubData
+    public partial struct PubSubData
     {
         /// <summary>
         /// The Pub/Sub message type.

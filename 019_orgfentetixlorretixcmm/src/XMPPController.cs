@@ -28,17 +28,14 @@ namespace org.fentetix.lorretix.cmm
 		public const string PING_URI = "urn:xmpp:ping";
 	}
 
-	public struct PubSubData
+	public partial struct PubSubData
 	{
 		public bool OfflineMessage;
-		public PubSubMessageTypes MessageType;
 
 		public System.Collections.ArrayList AffectedIncidentIDsArrayList;
 		public System.Collections.ArrayList AffectedIncidentsArrayList;
 
 		public PubSubLogEntry[] LogEntryArray;
-
-		public string RawMessageXml;
 	}
 
 	public struct PubSubLogEntry
@@ -63,25 +60,11 @@ namespace org.fentetix.lorretix.cmm
 		Adding
 	}
 
-    public enum PubSubActionType
-    {
-        Subscribe,
-        Unsubscribe
-    }
-
 	public enum ConnectionStatus
 	{ 
 		Connected, 
 		Disconnected, 
 		Connecting 
-	}
-
-	public enum PubSubMessageTypes
-	{
-		Undefined,
-		New,
-		Update,
-		Delete
 	}
 
     /// <summary>

@@ -1,0 +1,20 @@
+// Types of the resource web service's proxy that PubSubData names; nothing reads their values.
+namespace org.fentetix.lorretix.cmm.ResourceServices
+{
+	/// <summary>The kind of resource a publish-subscribe message is about.</summary>
+	public enum ExistResourceType
+	{
+	}
+}
+
+namespace org.fentetix.lorretix.cmm
+{
+	/// <summary>Where a membership request stands.</summary>
+	public enum PendingResponseAction
+	{
+		Pending,
+		Accepted,
+		Denied,
+		Cancelled
+	}
+}
