@@ -5,7 +5,7 @@ namespace gov.compass.broker.client
     /// <summary>
     /// This exception is thrown to signal that the required broker software is not installed.
     /// </summary>
-    class CoMPASSNotInstalledException : ApplicationException
+    public class CoMPASSNotInstalledException : ApplicationException
     {
         public CoMPASSNotInstalledException(){}
     }

@@ -2,7 +2,13 @@
 // (Application.StartupPath, the entry assembly): the diagnostic dump and HTML to RTF.
 //   ClientHost dump ROOT CONFIG   the diagnostic dump of the application in ROOT, as XML
 //   ClientHost rtf                the RTF of the HTML read from standard input
+//   ClientHost broker-connect     connects to the broker the registry names; prints the outcome
+//   ClientHost broker-listen NODES COUNT
+//                                 subscribes to the comma-separated NODES, prints "ready", then
+//                                 each node message (node, type, Base64 XML) or error, COUNT in all
 using System;
+using System.Threading;
+using gov.compass.broker.client;
 using System.Xml.Serialization;
 using org.fentetix.client.htmltortf;
 using org.fentetix.lorretix.aum;
@@ -18,6 +24,8 @@ class ClientHost
             new XmlSerializer(typeof(DiagnosticDump)).Serialize(Console.Out, dump);
             return 0;
         }
+        if (args[0].StartsWith("broker"))
+            return broker(args);
         try
         {
             string rtf = HtmlToRtf.convertToRTF(Console.In.ReadToEnd());
@@ -29,5 +37,52 @@ class ClientHost
             Console.Write(e.Message);
             return 1;
         }
+    }
+
+    static int broker(string[] args)
+    {
+        var broker = BrokerConnectionManager.GetInstance();
+        try
+        {
+            broker.Connect(args[0] == "broker-connect" ? "probe" : "listener", "secret");
+        }
+        catch (CoMPASSNotInstalledException)
+        {
+            Console.WriteLine("not installed");
+            return 1;
+        }
+        if (args[0] == "broker-connect")
+        {
+            Console.WriteLine("connected");
+            return 0;
+        }
+        int left = int.Parse(args[2]);
+        var done = new ManualResetEvent(false);
+        bool ready = false;
+        broker.MessageReceived += (node, type, message) =>
+        {
+            if (node == "broker" && type == "ManagerInfo") ready = true;
+            if (node == "broker") return;
+            Console.WriteLine("message\t" + node + "\t" + type + "\t" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(message)));
+            if (Interlocked.Decrement(ref left) == 0) done.Set();
+        };
+        broker.ErrorReceived += error =>
+        {
+            Console.WriteLine("error\t" + error.Replace('\n', ' '));
+            if (Interlocked.Decrement(ref left) == 0) done.Set();
+        };
+        // The manager's answer shows the login is through.
+        for (int i = 0; i < 100 && !ready; i++)
+        {
+            try { broker.RequestManagerInfo(); } catch (Exception) { }
+            Thread.Sleep(100);
+        }
+        foreach (string node in args[1].Split(','))
+            broker.SubscribeToNode(node);
+        Thread.Sleep(500);
+        Console.WriteLine("ready");
+        bool all = done.WaitOne(20000);
+        broker.Close();
+        return all ? 0 : 2;
     }
 }

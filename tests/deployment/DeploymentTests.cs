@@ -173,7 +173,7 @@ namespace Backend.Tests.deployment
                 try { if (BDTMRemotingInterface.getInterface().isAlive()) return; } catch (Exception) { }
                 System.Threading.Thread.Sleep(200);
             }
-            Assert.True(false, "the service did not come back");
+            Assert.Fail("the service did not come back");
         }
 
         [Fact]

@@ -19,12 +19,20 @@ namespace Backend.Tests.support
             return folder;
         }
 
-        public static (int exitCode, string output) Run(string folder, string arguments, string input = "")
+        /// <summary>Starts it with standard input and output redirected; environment adds variables.</summary>
+        public static Process Start(string folder, string arguments, params (string name, string value)[] environment)
         {
             var start = new ProcessStartInfo("mono", "ClientHost.exe " + arguments)
             { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
             start.EnvironmentVariables["MONO_PATH"] = Bin;
-            var process = Process.Start(start);
+            foreach (var (name, value) in environment)
+                start.EnvironmentVariables[name] = value;
+            return Process.Start(start);
+        }
+
+        public static (int exitCode, string output) Run(string folder, string arguments, string input = "", params (string name, string value)[] environment)
+        {
+            var process = Start(folder, arguments, environment);
             process.StandardInput.Write(input);
             process.StandardInput.Close();
             string output = process.StandardOutput.ReadToEnd();
