@@ -1464,13 +1464,19 @@ namespace org.fentetix.lorretix.cmm
         {
             myJabberLoginTimer.Stop();
 
+            bool timedOut = false;
             lock (this)
             {
                 if (myJabberConnectionStatus == ConnectionStatus.Connecting)
                 {
                     myLog.Debug("Jabber LOGIN TIMEOUT ...");
                     myJabberConnectionStatus = ConnectionStatus.Disconnected;
+                    timedOut = true;
                 }
+            }
+            if (timedOut)
+            {
+                FireJabberConnectionStatusChangedEvent(ConnectionStatus.Disconnected, "Login timed out");
             }
         }
         #endregion
@@ -1495,7 +1501,7 @@ namespace org.fentetix.lorretix.cmm
                         }
                         this.OnConnProviderConnectionStatusChanged(myConnProviderConnectionStatus, "AlreadyConnected");
                         break;
-                    case NetworkProviderErrorCode.INVALID_PASSWORD:
+                    case NetworkProviderErrorCode.INVALID_CREDENTIALS:
                         myConnectionProvider.NetworkProviderInterface.Shutdown();
                         myConnectionProvider.NetworkProviderInterface = null;
                         myConnectionProvider.Initialized = false;
@@ -1505,7 +1511,7 @@ namespace org.fentetix.lorretix.cmm
                         myConnectionProvider.NetworkProviderInterface = null;
                         myConnectionProvider.Initialized = false;
                         throw new InvalidUsernameException("Connection Provider Error: Invalid Username.");
-                    case NetworkProviderErrorCode.INVALID_CREDENTIALS:
+                    case NetworkProviderErrorCode.INVALID_PASSWORD:
                         throw new InvalidPasswordException("Connection Provider Error: Invalid Password.");
                     case NetworkProviderErrorCode.SYSTEM_ERROR:
                         throw;
@@ -1549,6 +1555,7 @@ namespace org.fentetix.lorretix.cmm
                 System.Threading.Thread.Sleep(60);
             }
             myJabberConnectionStatus = ConnectionStatus.Disconnected;
+            FireJabberConnectionStatusChangedEvent(myJabberConnectionStatus, "Disconnected");
             if (bPreserveSettings == false)
             {
                 myResourceName = "";
@@ -1877,8 +1884,10 @@ namespace org.fentetix.lorretix.cmm
             identity.AppendChild(caps);
             XmlElement caps1 = doc.CreateElement("feature");
             caps1.SetAttribute("var", "http://www.xmpp.org/extensions/xep-0184.html#ns");
-            caps1.SetAttribute("var", "http://jabber.org/protocol/disco#info");
             identity.AppendChild(caps1);
+            XmlElement caps2 = doc.CreateElement("feature");
+            caps2.SetAttribute("var", "http://jabber.org/protocol/disco#info");
+            identity.AppendChild(caps2);
             iq.AddChild(identity);
             myXMPPController.JabberClient.Write(iq);
         }
@@ -1899,13 +1908,14 @@ namespace org.fentetix.lorretix.cmm
         /// </param>
         public void JabberSendPresence(ContactOnlineStatus onlineStatus, string status, string show, int priority)
         {
-            PresenceType pt = PresenceType.error;
+            PresenceType pt = PresenceType.available;
             switch (onlineStatus)
             {
                 case ContactOnlineStatus.Online:
                     pt = PresenceType.available;
                     break;
                 case ContactOnlineStatus.Offline:
+                    pt = PresenceType.unavailable;
                     break;
                 case ContactOnlineStatus.Away:
                     break;
@@ -2051,7 +2061,7 @@ namespace org.fentetix.lorretix.cmm
                 {
                     myLog.Error(exception.Message, exception);
                 }
-                if (to.User == Username)
+                if (to.User == Username.ToLower())
                 {
                     if (msg.Type == MessageType.error)
                     {
@@ -2545,7 +2555,8 @@ namespace org.fentetix.lorretix.cmm
             try
             {
                 myLog.Debug("%%%%%%%%%%OnAuthError: " + iq.ToString());
-                string expectedpubsub = "<failure xmlns=\"urn:ietf:params:xml:ns:xmpp-sasl\"><not-authorized /></failure>";
+                // The server may add a text element after not-authorized.
+                string expectedpubsub = "<failure xmlns=\"urn:ietf:params:xml:ns:xmpp-sasl\"><not-authorized />";
 
                 if (iq.ToString().Contains(expectedpubsub))
                 {

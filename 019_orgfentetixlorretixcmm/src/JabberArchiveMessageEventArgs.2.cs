@@ -110,10 +110,8 @@ namespace org.fentetix.lorretix.cmm
 					}
 					
 					myLog.Debug ("Archive Message Timestamp: " + sentDate);
-					// sentDate is milliseconds since the epoch. The current machine offset is
-					// added here, and ToLocalTime then applies the offset again.
-					DateTime sentDateUTC = CMMController.EpochTimeInMSToDateTime (sentDate) +
-						TimeZone.CurrentTimeZone.GetUtcOffset (DateTime.Now);
+					// sentDate is milliseconds since the epoch, in UTC; ToLocalTime applies the offset.
+					DateTime sentDateUTC = CMMController.EpochTimeInMSToDateTime (sentDate);
 					myLog.Debug ("UTC Archive Message Timestamp: " + sentDateUTC.ToShortDateString () + 
 						" " + sentDateUTC.ToShortTimeString ()); 
 					DateTime sentDateInLocalTime = TimeZone.CurrentTimeZone.ToLocalTime (sentDateUTC);

@@ -82,6 +82,7 @@ namespace org.fentetix.lorretix.cmm
                             // Add throws if another thread cached the same key first. The catch
                             // below then logs that as a DNS failure.
                             myIPCache.Add(hostName.ToUpper(), fastestIP);
+                            retVal = fastestTime;
                         }
                         else
                         {

@@ -7,6 +7,17 @@ namespace jabber.protocol
 {
 	public delegate void ProtocolHandler(object sender, XmlElement rp);
 
+	/// <summary>Any other element read from a stream; like the stanzas, its ToString() is its XML.</summary>
+	public class Element : XmlElement
+	{
+		public Element(string prefix, string localName, string namespaceURI, XmlDocument doc) : base(prefix, localName, namespaceURI, doc) {}
+
+		public override string ToString()
+		{
+			return OuterXml;
+		}
+	}
+
 	/// <summary>The element stream of a connection, handed to OnStreamInit.</summary>
 	public class ElementStream
 	{
@@ -39,7 +50,7 @@ namespace jabber.protocol
 					if (localName == "item") return new iq.PubSubItem(prefix, localName, namespaceURI, this);
 					break;
 			}
-			return base.CreateElement(prefix, localName, namespaceURI);
+			return new Element(prefix, localName, namespaceURI, this);
 		}
 	}
 }

@@ -23,8 +23,16 @@ modules_disabled = { "s2s"; "tls" }
 
 VirtualHost "localhost"
 
+-- The AVL receiver's account avl@avl.localhost: location presence goes there.
+VirtualHost "avl.localhost"
+
 Component "conference.localhost" "muc"
+	muc_room_locking = false
 
 Component "pubsub.localhost" "pubsub"
 	autocreate_on_subscribe = true
 	autocreate_on_publish = true
+
+-- The room archive component; stubs/RoomArchive connects as it.
+Component "jpc.fentetix"
+	component_secret = "archive-secret"

@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts prosody with stubs/prosody/prosody.cfg.lua in the background and makes the accounts the
-# tests log in with (user / password): alice/tok-alice, bob/tok-bob, admin/tok-admin.
+# tests log in with (user / password): alice/tok-alice, bob/tok-bob, admin/tok-admin, and the
+# AVL receiver avl@avl.localhost/tok-avl.
 set -eu
 here="$(cd "$(dirname "$0")" && pwd)"
 mkdir -p /tmp/backend-prosody/data
@@ -10,6 +11,7 @@ fi
 for user in alice bob admin; do
   prosodyctl --config "$here/prosody.cfg.lua" register "$user" localhost "tok-$user" >/dev/null
 done
+prosodyctl --config "$here/prosody.cfg.lua" register avl avl.localhost tok-avl >/dev/null
 prosody --config "$here/prosody.cfg.lua" -D
 for i in $(seq 50); do
   (exec 3<>/dev/tcp/127.0.0.1/5222) 2>/dev/null && exit 0

@@ -18,7 +18,7 @@ namespace Backend.Tests.support
         public CmmSession(string user, string resource = "test")
         {
             Cmm.Username = user;
-            Cmm.SecurityToken = "tok-" + user;
+            Cmm.SecurityToken = "tok-" + user.ToLower();
             Cmm.ResourceName = resource;
             Cmm.JabberServerIp = "127.0.0.1";
             Cmm.JabberServerName = "localhost";
