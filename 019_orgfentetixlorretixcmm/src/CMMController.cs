@@ -155,6 +155,20 @@ namespace org.fentetix.lorretix.cmm
             myNetworkProviders[0] = new NetworkProvider();
             myNetworkProviders[0].AssemblyFileName = "org.fentetix.lorretix.cmm.netprov.v2vpn.dll";
             myNetworkProviders[0].Name = "FIPSecure";
+            // The configuration file may name the providers instead: "name|dll" entries, comma separated.
+            string configuredProviders = ConfigurationManager.AppSettings["connectionProviders"];
+            if (configuredProviders != null && configuredProviders.Trim() != "")
+            {
+                string[] entries = configuredProviders.Split(',');
+                myNetworkProviders = new NetworkProvider[entries.Length];
+                for (int i = 0; i < entries.Length; i++)
+                {
+                    NetworkProviderConfig entry = new NetworkProviderConfig(entries[i].Trim());
+                    myNetworkProviders[i] = new NetworkProvider();
+                    myNetworkProviders[i].Name = entry.ConfigName;
+                    myNetworkProviders[i].AssemblyFileName = entry.ProviderDLL;
+                }
+            }
 
             myJabberLoginTimer = new System.Timers.Timer();
             myJabberLoginTimer.Interval = 20000; // 20 seconds waiting for login before give up
@@ -794,6 +808,10 @@ namespace org.fentetix.lorretix.cmm
                         //Found Connection Provider's DLL! Terminate loop
                         break;
                     }
+                }
+                if (DLLIndex == myNetworkProviders.Length)
+                {
+                    throw new NetworkProviderException(NetworkProviderErrorCode.InvalidConfiguration, "No connection provider loads " + connectionName.ProviderDLL);
                 }
 
                 LoadConnectionProviderInterface(myNetworkProviders[DLLIndex]);

@@ -123,6 +123,13 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
                 }
 
             }
+            catch (System.Reflection.TargetInvocationException e) when (e.InnerException is NetworkProviderException)
+            {
+                // Mono's Control.Invoke hands on the call's exception wrapped; .NET's does not.
+                NetworkProviderException inner = (NetworkProviderException)e.InnerException;
+                myLog.Error("Logon error NE " + inner.Code + " " + inner.ErrorMessage, inner);
+                throw inner;
+            }
             catch (NetworkProviderException e)
             {
                 myLog.Error("Logon error NE " + e.Code + " " + e.ErrorMessage, e);

@@ -159,7 +159,8 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
             LOGGING_ON,     // ROVER is logging on to a SUAG.
             LOGGED_ON,      // ROVER is logged on to a SUAG.
             LOGGING_OFF,    // ROVER is logging off of a SUAG.
-            UNKNOWN         // Unknown state.
+            UNKNOWN,        // Unknown state.
+            CONNECTED_OFF_NETWORK   // Interfaces open, but not logged on to the network.
         };
 
         [StructLayout(LayoutKind.Sequential, Pack = 4)]

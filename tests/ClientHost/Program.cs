@@ -6,7 +6,12 @@
 //   ClientHost broker-listen NODES COUNT
 //                                 subscribes to the comma-separated NODES, prints "ready", then
 //                                 each node message (node, type, Base64 XML) or error, COUNT in all
+//   ClientHost cmm-wecm PASSWORD  the CMM as user alice through its configured connection provider
+//                                 (the WECM plug-in beside this program): prints the provider list,
+//                                 each status event and the outcome of logon, logoff and shutdown
 using System;
+using org.fentetix.lorretix.cmm;
+using org.fentetix.lorretix.exceptions;
 using System.Threading;
 using gov.compass.broker.client;
 using System.Xml.Serialization;
@@ -26,6 +31,8 @@ class ClientHost
         }
         if (args[0].StartsWith("broker"))
             return broker(args);
+        if (args[0] == "cmm-wecm")
+            return wecm(args[1]);
         try
         {
             string rtf = HtmlToRtf.convertToRTF(Console.In.ReadToEnd());
@@ -84,5 +91,38 @@ class ClientHost
         bool all = done.WaitOne(20000);
         broker.Close();
         return all ? 0 : 2;
+    }
+
+    static int wecm(string password)
+    {
+        var cmm = new CMMController
+        {
+            Username = "alice", Password = password, SecurityToken = "tok-alice", ResourceName = "radio",
+            JabberServerIp = "127.0.0.1", JabberServerName = "localhost", JabberPort = 5222, IsUserAuthenticated = true
+        };
+        var jabberConnected = new ManualResetEvent(false);
+        cmm.ConnectionProviderConnectionStatusChanged += (s, e) => Console.WriteLine("provider " + e.Status);
+        cmm.OnJabberConnectionStatusChanged += (s, e) =>
+        {
+            Console.WriteLine("jabber " + e.Status);
+            if (e.Status == ConnectionStatus.Connected) jabberConnected.Set();
+        };
+        cmm.GetConnectionProviderList();
+        foreach (var config in cmm.ConnectionProviderList)
+            Console.WriteLine("config " + config.ConfigName + " " + config.ProviderDLL);
+        try
+        {
+            Console.WriteLine("logon " + cmm.EnsureConnectionProviderConnection(cmm.ConnectionProviderList[0]));
+            jabberConnected.WaitOne(15000);
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine("logon " + e.GetType().Name);
+        }
+        Console.WriteLine("logoff " + cmm.LogoffConnectionProvider());
+        cmm.LogoffJabber();
+        cmm.ShutdownConnectionProvider();
+        Console.WriteLine("shutdown " + (cmm.ConnectionProvider == null));
+        return 0;
     }
 }
