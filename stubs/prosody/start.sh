@@ -8,6 +8,10 @@ mkdir -p /tmp/backend-prosody/data
 if [ -f /tmp/backend-prosody/prosody.pid ] && kill -0 "$(cat /tmp/backend-prosody/prosody.pid)" 2>/dev/null; then
   exit 0
 fi
+# A prosody that the package started with its own settings would hold the port.
+if [ -f /run/prosody/prosody.pid ] && kill -0 "$(cat /run/prosody/prosody.pid)" 2>/dev/null; then
+  kill "$(cat /run/prosody/prosody.pid)"; sleep 1
+fi
 for user in alice bob admin; do
   prosodyctl --config "$here/prosody.cfg.lua" register "$user" localhost "tok-$user" >/dev/null
 done
