@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Threading;
 using System.Xml;
 using Backend.Tests.support;
@@ -35,6 +36,13 @@ namespace Backend.Tests.aum
         public void OnDeploymentCompleted(Manifest m, DeploymentCommand c) { Add("deployed " + c.GetType().Name); }
         public void OnDeploymentCancelled(Manifest m, DeploymentCommand c) { }
         public void OnDeploymentError(Manifest m, DeploymentCommand c, DeploymentException e) { Add("deployment error " + c.GetType().Name); }
+    }
+
+    /// <summary>A client program's update window: it hears every event and answers questions.</summary>
+    class GuiForm : UpdateListener, IAUMGUIInterface
+    {
+        public System.Windows.Forms.DialogResult GetUserResponse(string question) { return System.Windows.Forms.DialogResult.OK; }
+        public System.Windows.Forms.DialogResult GetUserResponse(string question, string caption) { return System.Windows.Forms.DialogResult.OK; }
     }
 
     [Collection("BDTM service")]
@@ -124,6 +132,73 @@ namespace Backend.Tests.aum
 
             File.WriteAllBytes(Installed("lib/lib.bin"), OldApp);
             Assert.False(aum.verifyInstallation());
+        }
+
+        [Fact]
+        public void ForcedUpdateThroughTheGuiFormReinstallsTheServersVersion()
+        {
+            // The server holds the installed version; a forced update installs it all the same.
+            var manifest = UpdateSite.Manifest(V1, NONE, NONE, new InstallFiles(DeploymentPriority.CancelOnError));
+            manifest.UpdateList.Files.Add(mySite.Publish("1.0.0.0", "app.txt", OldApp));
+            mySite.Configure(mySite.Put("m.xml", manifest));
+            File.WriteAllBytes(Installed("app.txt"), NewApp);
+            var form = new GuiForm();
+            var aum = Start();
+            aum.registerGUIForm(form);
+            Assert.Equal(AUMUpdateStatus.NoUpdate, aum.checkForUpdateWithStatus());
+            aum.forceUpdate();
+            Assert.Contains("status UpdateMandatory", form.Events);
+            Assert.Equal(V1, form.Finished);
+            Assert.Equal(OldApp, File.ReadAllBytes(Installed("app.txt")));
+        }
+
+        [Fact]
+        public void ARestartedUpdateManagerKeepsTheDownloadsTheServiceStillHas()
+        {
+            // An optional update whose files cannot be fetched yet stays queued in the background.
+            var manifest = UpdateSite.Manifest(V2, V1, NONE, new InstallFiles(DeploymentPriority.CancelOnError));
+            foreach (string name in new[] { "a.bin", "b.bin" })
+                manifest.UpdateList.Files.Add(new FileEntry(name, Signing.Hash(new byte[] { 1 }), 1, string.Empty, string.Empty, -1, false, true));
+            manifest.UpdateList.FileBaseLocation = "http://127.0.0.1:1/";
+            mySite.Server.Put("m.xml", Signing.SignObject(manifest));
+            mySite.Configure(mySite.Server.Url("m.xml"));
+            var first = Start();
+            first.update();
+            Assert.Equal(2, first.UpdateDownloadQueueMonitor.Count);
+            Guid gone = first.UpdateDownloadQueueMonitor.Head.RequestID;
+            first.Dispose();
+            BDTMRemotingInterface.getInterface().cancel(gone);
+
+            var second = Start();
+            Assert.True(Until(() => second.UpdateDownloadQueueMonitor.Count == 1));
+            Assert.Null(second.UpdateDownloadQueueMonitor.getDownload(gone));
+            second.resetBDTM();
+        }
+
+        static bool Until(Func<bool> condition)
+        {
+            var until = DateTime.Now.AddSeconds(15);
+            while (!condition()) { if (DateTime.Now > until) return false; Thread.Sleep(100); }
+            return true;
+        }
+
+        [Fact]
+        public void MaintenancePageAndServiceReset()
+        {
+            var config = new org.fentetix.lorretix.aum.utilities.AUMConfiguration(mySite.ConfigFile);
+            mySite.Server.Put("up.html", new byte[] { 1 });
+            config.SelectedConfiguration.MaintenancePage = mySite.Server.Url("up.html");
+            config.save();
+            Start().checkForMaintenancePage();
+            config.SelectedConfiguration.MaintenancePage = mySite.Server.Url("down.html");
+            config.save();
+            Assert.ThrowsAny<WebException>(() => Start().checkForMaintenancePage());
+
+            var bdtm = BDTMRemotingInterface.getInterface();
+            Guid job = bdtm.request("http://127.0.0.1:1/x.bin", Signing.Hash(new byte[1]), SimplifiedManifest.BG_JOB_PRIORITY.BG_JOB_PRIORITY_LOW);
+            Assert.True(bdtm.exists(job));
+            Start().resetBDTM();
+            Assert.False(bdtm.exists(job));
         }
 
         [Fact]
