@@ -175,7 +175,7 @@ namespace org.fentetix.client.gui.controls.incident{
         /// Any failure here is only logged, so the combo may be partly styled but the form still
         /// loads.
         /// </summary>
-        private static void SetC1CboLook(C1.Win.C1List.C1Combo cbo) {
+        public static void SetC1CboLook(C1.Win.C1List.C1Combo cbo) {
             try {
                 cbo.Text = "";
                 cbo.CaptionVisible = false;

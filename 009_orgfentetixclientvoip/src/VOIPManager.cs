@@ -20,7 +20,8 @@ namespace org.fentetix.client.voip
 		private static readonly ILog myLog = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 		#endregion
 
-		const string ASTERISK_SERVER_ADDRESS = "10.102.99.105";
+		// The PBX address comes from the appSettings entry voipServerAddress where one is given.
+		static readonly string ASTERISK_SERVER_ADDRESS = System.Configuration.ConfigurationManager.AppSettings["voipServerAddress"] ?? "10.102.99.105";
 		const int DEFAULT_NUMBER_OF_LINES = 5;
 
 		public delegate void NewIncomingCallDelegate();
@@ -71,7 +72,9 @@ namespace org.fentetix.client.voip
 
 		public void InitializeVOIP()
 		{
-			// Handlers are added on every call, so calling this twice delivers each event twice.
+			// Removed first, so that a reset does not deliver each event twice.
+			VOIPWrapper.OnCallState -= new CallStateEventHandler(VOIPWrapper_OnCallState);
+			VOIPWrapper.OnText -= new TextEventHandler(VOIPWrapper_OnText);
 			VOIPWrapper.OnCallState += new CallStateEventHandler(VOIPWrapper_OnCallState);
 			VOIPWrapper.OnText += new TextEventHandler(VOIPWrapper_OnText);
 

@@ -10,6 +10,7 @@ using org.fentetix.client.voip.controls;
 using org.fentetix.voip;
 using org.fentetix.client.common;
 using org.fentetix.client.gui;
+using org.fentetix.client.gui.controls.incident;
 using org.fentetix.lorretix.cmm;
 using org.fentetix.lorretix;
 using log4net;

@@ -7,7 +7,7 @@ public enum IAX_AudioFormats
 {
     G723_1 = 1,
     GSM = 2,
-    ULAW = 4,
+    IAX_FORMAT_ULAW = 4,
     ALAW = 8,
     G726 = 0x10,
     ADPCM = 0x20,

@@ -12,5 +12,9 @@ public enum IAX_CallState
     CallStateComplete = 0x10,
     CallStateSelected = 0x20,
     CallStateBusy = 0x40,
-    CallStateTransfer = 0x80
+    CallStateTransfer = 0x80,
+    /// <summary>The line is free: the name the VoIP pane uses for CallStateFree.</summary>
+    IAX_STATE_AVAILABLE = CallStateFree,
+    /// <summary>The call is being hung up.</summary>
+    IAX_STATE_HANG_UP = 0x100
 }

@@ -89,6 +89,35 @@ public class VOIPWrapper
         }
     }
 
+    /// <summary>
+    /// Starts the engine with the given number of lines and codec, hands its events to OnText and
+    /// OnCallState, and registers the user with the server.
+    /// </summary>
+    public unsafe static void Initialize(string username, string secret, string serverAddress, int numberOfLines, IAX_AudioFormats preferredCodec)
+    {
+        Module1.TextCallback = Fire_Text;
+        Module1.StateCallback = raise_OnCallState;
+        Module1.Initialize(numberOfLines);
+        Module1.SetCodec((int)preferredCodec);
+        Module1.Register(username, secret, serverAddress);
+    }
+
+    public static void SetCallerID(string callerNumber, string callerName)
+    {
+        Module1.SetCallerId(callerNumber, callerName);
+    }
+
+    /// <summary>Dials user:secret@host[:port]/exten[@context] on the first free line.</summary>
+    public static void Call(string dialString)
+    {
+        Module1.Call(dialString);
+    }
+
+    public static void BlindTransfer(int callNo, string number)
+    {
+        Module1.BlindTransfer(callNo, number);
+    }
+
     [return: MarshalAs(UnmanagedType.U1)]
     public static bool IsInitialized()
     {

@@ -51,6 +51,9 @@ namespace C1.Win.C1List
 				myBinding = true;
 				try
 				{
+					// The combo binds its rows itself, also before it is placed on a form.
+					if (BindingContext == null)
+						BindingContext = new BindingContext();
 					base.DataSource = value;
 					SelectedIndex = -1;
 				}

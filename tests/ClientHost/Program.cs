@@ -9,7 +9,10 @@
 //   ClientHost cmm-wecm PASSWORD  the CMM as user alice through its configured connection provider
 //                                 (the WECM plug-in beside this program): prints the provider list,
 //                                 each status event and the outcome of logon, logoff and shutdown
+//   ClientHost voip-show PNG      shows the VoIP pane for user alice with a call out and a call
+//                                 ringing in, and saves a picture of it to PNG
 using System;
+using System.Windows.Forms;
 using org.fentetix.lorretix.cmm;
 using org.fentetix.lorretix.exceptions;
 using System.Threading;
@@ -33,6 +36,8 @@ class ClientHost
             return broker(args);
         if (args[0] == "cmm-wecm")
             return wecm(args[1]);
+        if (args[0] == "voip-show")
+            return voipShow(args[1]);
         try
         {
             string rtf = HtmlToRtf.convertToRTF(Console.In.ReadToEnd());
@@ -124,5 +129,32 @@ class ClientHost
         cmm.ShutdownConnectionProvider();
         Console.WriteLine("shutdown " + (cmm.ConnectionProvider == null));
         return 0;
+    }
+
+    static int voipShow(string picture)
+    {
+        org.fentetix.lorretix.LORRETIXManager.GetInstance().CMM.Username = "alice";
+        var pane = new org.fentetix.client.voip.frmVOIP(false, true, false, false);
+        pane.StartPosition = FormStartPosition.Manual;
+        pane.Location = new System.Drawing.Point(0, 0);
+        pane.Show();
+        pump(3000);
+        org.fentetix.client.voip.VOIPManager.GetInstance().CallUser("bob");
+        Module1.RingIn("carol");
+        pump(1500);
+        using (var image = new System.Drawing.Bitmap(pane.Width, pane.Height))
+        {
+            using (var g = System.Drawing.Graphics.FromImage(image))
+                g.CopyFromScreen(pane.Location, System.Drawing.Point.Empty, pane.Size);
+            image.Save(picture);
+        }
+        Console.WriteLine("saved " + picture);
+        return 0;
+    }
+
+    static void pump(int ms)
+    {
+        var until = DateTime.Now.AddMilliseconds(ms);
+        while (DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(20); }
     }
 }

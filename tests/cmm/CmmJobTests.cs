@@ -145,10 +145,12 @@ namespace Backend.Tests.cmm
         public void SubscriptionPresenceAndChat()
         {
             using (var alice = new CmmSession("alice").LogIn())
-            using (var bob = new CmmSession("Bob", "desk").LogIn())
             {
+                // Listening before bob logs in, so that his first presence is seen too.
                 var seen = new List<string>();
                 alice.Cmm.ContactOnlineStatusChanged += (s, e) => { lock (seen) seen.Add(e.UserId + " " + e.Status); };
+                using (var bob = new CmmSession("Bob", "desk").LogIn())
+                {
                 alice.Cmm.JabberSubscribe("bob@localhost");
                 Assert.True(Until(() => { lock (seen) return seen.Contains("bob Online"); }));
                 Assert.Equal(ContactOnlineStatus.Online, alice.Cmm.JabberCheckContactPresenceInPresenceManager("bob@localhost", false));
@@ -170,6 +172,7 @@ namespace Backend.Tests.cmm
 
                 bob.Cmm.JabberSendPresence(ContactOnlineStatus.Offline, null, null, 0);
                 Assert.True(Until(() => { lock (seen) return seen.LastOrDefault() == "bob Offline"; }));
+                }
             }
         }
 

@@ -14,9 +14,9 @@ namespace Backend.Tests.support
         public readonly int Port;
         public int Requests;
 
-        public HttpFileServer()
+        public HttpFileServer(int port = 0)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
+            var probe = new TcpListener(IPAddress.Loopback, port);
             probe.Start();
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
