@@ -2536,7 +2536,7 @@ namespace org.fentetix.lorretix.cmm
 
             try
             {
-                assemblyNetProv = Assembly.LoadFrom(System.Windows.Forms.Application.StartupPath + "\\" + assemblyFileName);
+                assemblyNetProv = Assembly.LoadFrom(System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, assemblyFileName));
                 types = assemblyNetProv.GetTypes();
 
                 //STARTING POINT

@@ -1624,6 +1624,7 @@ namespace org.fentetix.lorretix.cmm
                     myConnectionProvider.NetworkProviderInterface.Shutdown();
                     myConnectionProvider.NetworkProviderInterface = null;
                     myConnectionProvider.Initialized = false;
+                    myConnProviderConnectionStatus = ConnectionStatus.Disconnected;
                 }
                 else
                 {
@@ -2143,7 +2144,7 @@ namespace org.fentetix.lorretix.cmm
             INetworkConnectionProvider provider;
             try
             {
-                providerAssembly = System.Reflection.Assembly.LoadFrom(Application.StartupPath + "\\" + assemblyFileName);
+                providerAssembly = System.Reflection.Assembly.LoadFrom(Path.Combine(Application.StartupPath, assemblyFileName));
                 assemblyTypes = providerAssembly.GetTypes();
                 foreach (Type assemblyType in assemblyTypes)
                 {
@@ -2505,12 +2506,14 @@ namespace org.fentetix.lorretix.cmm
 
             switch (e.Status)
             {
-                case NetworkConnectionState.Connected:
+                case NetworkConnectionState.LoggedOn:
                     lock (this)
                     {
                         myConnProviderConnectionStatus = ConnectionStatus.Connected;
                     }
                     goto default;
+                case NetworkConnectionState.LogonFailed:
+                case NetworkConnectionState.LoggedOff:
                 case NetworkConnectionState.Disconnected:
                     lock (this)
                     {

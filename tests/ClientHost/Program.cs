@@ -6,9 +6,11 @@
 //   ClientHost broker-listen NODES COUNT
 //                                 subscribes to the comma-separated NODES, prints "ready", then
 //                                 each node message (node, type, Base64 XML) or error, COUNT in all
-//   ClientHost cmm-wecm PASSWORD  the CMM as user alice through its configured connection provider
-//                                 (the WECM plug-in beside this program): prints the provider list,
-//                                 each status event and the outcome of logon, logoff and shutdown
+//   ClientHost cmm-wecm USER PASSWORD [--no-logoff]
+//                                 the CMM as USER through its configured connection provider (the
+//                                 WECM plug-in beside this program): prints the provider list, each
+//                                 status event, the outcome of logon, logoff (unless --no-logoff)
+//                                 and shutdown, and the provider's state after each
 //   ClientHost voip-show PNG      shows the VoIP pane for user alice with a call out and a call
 //                                 ringing in, and saves a picture of it to PNG
 using System;
@@ -35,7 +37,7 @@ class ClientHost
         if (args[0].StartsWith("broker"))
             return broker(args);
         if (args[0] == "cmm-wecm")
-            return wecm(args[1]);
+            return wecm(args[1], args[2], args.Length < 4);
         if (args[0] == "voip-show")
             return voipShow(args[1]);
         try
@@ -98,11 +100,11 @@ class ClientHost
         return all ? 0 : 2;
     }
 
-    static int wecm(string password)
+    static int wecm(string user, string password, bool logoff)
     {
         var cmm = new CMMController
         {
-            Username = "alice", Password = password, SecurityToken = "tok-alice", ResourceName = "radio",
+            Username = user, Password = password, SecurityToken = "tok-alice", ResourceName = "radio",
             JabberServerIp = "127.0.0.1", JabberServerName = "localhost", JabberPort = 5222, IsUserAuthenticated = true
         };
         var jabberConnected = new ManualResetEvent(false);
@@ -123,11 +125,18 @@ class ClientHost
         catch (Exception e)
         {
             Console.WriteLine("logon " + e.GetType().Name);
+            jabberConnected.WaitOne(3000); // an XMPP login, if one was started, would show here
         }
-        Console.WriteLine("logoff " + cmm.LogoffConnectionProvider());
+        Console.WriteLine("state after logon " + cmm.IsConnectionProviderConnected);
+        if (logoff)
+        {
+            Console.WriteLine("logoff " + cmm.LogoffConnectionProvider());
+            Console.WriteLine("state after logoff " + cmm.IsConnectionProviderConnected);
+        }
         cmm.LogoffJabber();
         cmm.ShutdownConnectionProvider();
         Console.WriteLine("shutdown " + (cmm.ConnectionProvider == null));
+        Console.WriteLine("state after shutdown " + cmm.IsConnectionProviderConnected);
         return 0;
     }
 
