@@ -1662,12 +1662,14 @@ namespace org.fentetix.lorretix.cmm
                 p.To = new JID(roomJid + "/" + Username);
                 p.To.Resource = Username;
                 p.ID = "JoinChat";
+                XmlElement muc = p.OwnerDocument.CreateElement("x", "http://jabber.org/protocol/muc");
                 if (historySeconds != -1)
                 {
-                    XmlElement history = p.OwnerDocument.CreateElement("x", "http://jabber.org/protocol/muc");
-                    history.InnerXml = "<history seconds='" + historySeconds + "'/>";
-                    p.AddChild(history);
+                    XmlElement history = p.OwnerDocument.CreateElement("history", "http://jabber.org/protocol/muc");
+                    history.SetAttribute("seconds", historySeconds.ToString());
+                    muc.AppendChild(history);
                 }
+                p.AddChild(muc);
 
                 if (myJabberConnectionStatus == ConnectionStatus.Connected)
                 {
@@ -1897,14 +1899,14 @@ namespace org.fentetix.lorretix.cmm
             iq.From = from;
             iq.ID = id;
             XmlElement identity = doc.CreateElement("query", "http://jabber.org/protocol/disco#info");
-            XmlElement caps = doc.CreateElement("identity");
+            XmlElement caps = doc.CreateElement("identity", "http://jabber.org/protocol/disco#info");
             caps.SetAttribute("category", "client");
             caps.SetAttribute("type", "pc");
             identity.AppendChild(caps);
-            XmlElement caps1 = doc.CreateElement("feature");
+            XmlElement caps1 = doc.CreateElement("feature", "http://jabber.org/protocol/disco#info");
             caps1.SetAttribute("var", "http://www.xmpp.org/extensions/xep-0184.html#ns");
             identity.AppendChild(caps1);
-            XmlElement caps2 = doc.CreateElement("feature");
+            XmlElement caps2 = doc.CreateElement("feature", "http://jabber.org/protocol/disco#info");
             caps2.SetAttribute("var", "http://jabber.org/protocol/disco#info");
             identity.AppendChild(caps2);
             iq.AddChild(identity);

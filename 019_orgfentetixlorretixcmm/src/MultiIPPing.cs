@@ -111,7 +111,7 @@ namespace org.fentetix.lorretix.cmm
 
                     reply = p.Send(hostName, timeout, data);
 
-                    if (reply.RoundtripTime >= 0)
+                    if (reply.Status == IPStatus.Success)
                     {
                         if (total == -1)
                         {

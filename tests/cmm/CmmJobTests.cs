@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Xml;
 using Backend.Tests.support;
@@ -111,6 +112,7 @@ namespace Backend.Tests.cmm
                 File.WriteAllText(hosts, saved);
             }
             Assert.True(MultiIPPing.CreatePingObject().PingServer("127.0.0.1", 1000, 32, 1) >= 0);
+            Assert.Equal(-1, MultiIPPing.CreatePingObject().PingServer("0.0.0.2", 1000, 32, 1));
 
             var route = new PingManager("127.0.0.1");
             Assert.True(Until(() => route.Path.Count > 0 && route.Path[route.Path.Count - 1].IpAddress.ToString() == "127.0.0.1", 15000));
@@ -177,26 +179,45 @@ namespace Backend.Tests.cmm
         }
 
         [Fact]
-        public void RoomsAndTheirArchive()
+        public void RoomsTheirHistoryAndTheirArchive()
         {
             string room = "room" + Guid.NewGuid().ToString("N").Substring(0, 6) + "@conference.localhost";
             using (var alice = new CmmSession("alice").LogIn())
             using (var bob = new CmmSession("bob").LogIn())
+            using (var admin = new CmmSession("admin").LogIn())
             {
+                var written = new List<string>();
+                // What bob's client writes (the CMM keeps its client to itself).
+                var client = (JabberClient)typeof(XMPPController).GetProperty("JabberClient", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bob.Cmm.XMPPController);
+                client.OnWriteText += (s, text) => { lock (written) written.Add(text); };
                 var messages = new List<JabberMessageEventArgs>();
                 bob.Cmm.OnJabberMessage += (s, e) => { lock (messages) messages.Add(e); };
-                // Joins carry the MUC element (history); prosody refuses a plain presence join.
-                bob.Cmm.JabberJoinRoom(room, 0);
+                Func<string, int> count = text => { lock (messages) return messages.Count(m => m.IsGroupChat && m.Message == text); };
+                bob.Cmm.JabberJoinRoom(room);
                 Thread.Sleep(500);
                 alice.Cmm.JabberJoinRoom(room, 0);
                 Thread.Sleep(1000);
                 var entity = JabberEntity.CreateJabberEntityFromBareJID(room, true);
                 alice.Cmm.JabberSendMessage(entity, "first");
                 alice.Cmm.JabberSendMessage(entity, "second");
-                Assert.True(Until(() => { lock (messages) return messages.Count(m => m.IsGroupChat && m.Message == "second") == 1; }),
-                    string.Join(" / ", messages.Select(m => m.Message + " " + m.IsGroupChat)));
+                Assert.True(Until(() => count("second") == 1), string.Join(" / ", messages.Select(m => m.Message + " " + m.IsGroupChat)));
                 Assert.Equal("alice", messages.First(m => m.Message == "first").FromUser);
                 bob.Cmm.JabberLeaveRoom(room);
+                Thread.Sleep(500);
+                lock (written) Assert.DoesNotContain(written, text => text.Contains("subscribe") && text.Contains(room));
+
+                // Joining again after leaving, with an hour of history, brings the earlier messages again.
+                bob.Cmm.JabberJoinRoom(room, 3600);
+                Assert.True(Until(() => count("first") == 2 && count("second") == 2));
+                // With none, only what is said after the join arrives (prosody counts whole seconds).
+                Thread.Sleep(2000);
+                var adminMessages = new List<string>();
+                admin.Cmm.OnJabberMessage += (s, e) => { lock (adminMessages) adminMessages.Add(e.Message); };
+                admin.Cmm.JabberJoinRoom(room, 0);
+                Thread.Sleep(1000);
+                alice.Cmm.JabberSendMessage(entity, "third");
+                Assert.True(Until(() => { lock (adminMessages) return adminMessages.Contains("third"); }));
+                lock (adminMessages) Assert.Equal(new[] { "third" }, adminMessages);
 
                 var archive = Process.Start(new ProcessStartInfo("mono", Path.Combine(ClientHostRun.Bin, "RoomArchive.exe")) { UseShellExecute = false, RedirectStandardOutput = true });
                 try
@@ -207,7 +228,7 @@ namespace Backend.Tests.cmm
                     alice.Cmm.JabberGetArchiveMessages(0, room);
                     Assert.True(Until(() => got != null));
                     var texts = got.Messages.Cast<JabberArchiveMessageEventArgs.ArchiveMessage>().ToList();
-                    Assert.Equal(new[] { "first", "second" }, texts.Select(m => m.Message));
+                    Assert.Equal(new[] { "first", "second", "third" }, texts.Select(m => m.Message));
                     Assert.Equal("alice", texts[0].FromUser);
                     Assert.InRange(texts[0].TimeStamp, DateTime.Now.AddMinutes(-2), DateTime.Now.AddMinutes(1));
                 }
@@ -254,7 +275,10 @@ namespace Backend.Tests.cmm
                 admin.Write("<iq type='get' to='alice@localhost/test' id='d1'><query xmlns='http://jabber.org/protocol/disco#info'/></iq>");
                 Assert.True(Until(() => { lock (received) return received.Any(e => e.GetAttribute("id") == "d1"); }));
                 XmlElement disco = received.First(e => e.GetAttribute("id") == "d1");
-                var features = disco.GetElementsByTagName("feature").Cast<XmlElement>().Select(f => f.GetAttribute("var")).ToList();
+                const string discoInfo = "http://jabber.org/protocol/disco#info";
+                var identity = (XmlElement)disco.GetElementsByTagName("identity", discoInfo)[0];
+                Assert.Equal("client", identity.GetAttribute("category"));
+                var features = disco.GetElementsByTagName("feature", discoInfo).Cast<XmlElement>().Select(f => f.GetAttribute("var")).ToList();
                 Assert.Contains("http://www.xmpp.org/extensions/xep-0184.html#ns", features);
                 Assert.Contains("http://jabber.org/protocol/disco#info", features);
                 admin.Close();
