@@ -52,10 +52,16 @@ namespace org.fentetix.lorretix.aum.dm
 
 		WebResponse resp = NoEventMultiIPUtil.getMultiIPInstance().MultiIPGetResponse(URL);
 		System.IO.Stream istream = resp.GetResponseStream();
-		loadKey();
-		av = (ApplicationVersion) mySerializer.SignedDeSerializeObj(istream, typeof(ApplicationVersion));
-		istream.Close();
-		resp.Close();
+		try
+		{
+			loadKey();
+			av = (ApplicationVersion) mySerializer.SignedDeSerializeObj(istream, typeof(ApplicationVersion));
+		}
+		finally
+		{
+			istream.Close();
+			resp.Close();
+		}
 
 		return av;
 
@@ -128,10 +134,16 @@ namespace org.fentetix.lorretix.aum.dm
 
 		WebResponse resp = NoEventMultiIPUtil.getMultiIPInstance().MultiIPGetResponse(URL);
 		System.IO.Stream istream = resp.GetResponseStream();
-		loadKey();
-		m = (Manifest) mySerializer.SignedDeSerializeObj(istream, typeof(Manifest));
-		istream.Close();
-		resp.Close();
+		try
+		{
+			loadKey();
+			m = (Manifest) mySerializer.SignedDeSerializeObj(istream, typeof(Manifest));
+		}
+		finally
+		{
+			istream.Close();
+			resp.Close();
+		}
 
 		return m;
 	}
@@ -253,10 +265,16 @@ namespace org.fentetix.lorretix.aum.dm
 
 		WebResponse resp = NoEventMultiIPUtil.getMultiIPInstance().MultiIPGetResponse(URL);
 		System.IO.Stream istream = resp.GetResponseStream();
-		loadKey();
-		mm = (MetaManifest) mySerializer.SignedDeSerializeObj(istream, typeof(MetaManifest));
-		istream.Close();
-		resp.Close();
+		try
+		{
+			loadKey();
+			mm = (MetaManifest) mySerializer.SignedDeSerializeObj(istream, typeof(MetaManifest));
+		}
+		finally
+		{
+			istream.Close();
+			resp.Close();
+		}
 
 		return mm;
 	}

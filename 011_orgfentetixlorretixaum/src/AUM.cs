@@ -627,13 +627,8 @@ namespace org.fentetix.lorretix.aum
         {
             if (myGuiForm != null)
             {
-                // myGuiForm is cleared before unregisterGUIForm is called, so that method's null
-                // check skips it. As a result the old form's event handlers are not actually
-                // removed here.
-                IAUMGUIInterface oldForm = myGuiForm;
-                myGuiForm = null;
-                myDeploymentManager.ClearGuiForm();
-                unregisterGUIForm(oldForm);
+                // Removes the old form's event handlers and clears myGuiForm.
+                unregisterGUIForm(myGuiForm);
             }
             
             myGuiForm = form;

@@ -142,14 +142,18 @@ namespace Backend.Tests.aum
             manifest.UpdateList.Files.Add(mySite.Publish("1.0.0.0", "app.txt", OldApp));
             mySite.Configure(mySite.Put("m.xml", manifest));
             File.WriteAllBytes(Installed("app.txt"), NewApp);
+            // A second form replaces the first: only the second hears the update.
+            var first = new GuiForm();
             var form = new GuiForm();
             var aum = Start();
+            aum.registerGUIForm(first);
             aum.registerGUIForm(form);
             Assert.Equal(AUMUpdateStatus.NoUpdate, aum.checkForUpdateWithStatus());
             aum.forceUpdate();
             Assert.Contains("status UpdateMandatory", form.Events);
             Assert.Equal(V1, form.Finished);
             Assert.Equal(OldApp, File.ReadAllBytes(Installed("app.txt")));
+            Assert.Empty(first.Events);
         }
 
         [Fact]
@@ -201,18 +205,39 @@ namespace Backend.Tests.aum
             Assert.False(bdtm.exists(job));
         }
 
-        [Fact]
-        public void BadSignatureAndUnreachableServerAreReported()
+        static byte[] Tampered(byte[] signed)
         {
-            string url = mySite.Put("m.xml", Update(NONE));
             var doc = new XmlDocument { PreserveWhitespace = true };
-            doc.Load(url);
-            doc.SelectSingleNode("//version/@major").Value = "9";
+            doc.Load(new MemoryStream(signed));
+            doc.SelectSingleNode("(//@major)[1]").Value = "9";
             var tampered = new MemoryStream();
             doc.Save(tampered);
-            mySite.Server.Put("m.xml", tampered.ToArray());
-            mySite.Configure(url);
+            return tampered.ToArray();
+        }
+
+        [Fact]
+        public void RefusedDocumentsAndAnUnreachableServerAreReported()
+        {
+            var update = Update(NONE);
+            string manifestUrl = mySite.Put("m.xml", update);
+            var meta = new MetaManifest { CurrentVersion = V2 };
+            meta.LinkList.Add(new ManifestLink(manifestUrl, V2.ToString(), "all"));
+            mySite.Server.Put("bad-m.xml", Tampered(Signing.SignObject(update)));
+            mySite.Server.Put("bad-v.xml", Tampered(Signing.SignObject(V2)));
+            mySite.Server.Put("bad-mm.xml", Tampered(Signing.SignObject(meta)));
+            // A refused version file is passed over; a refused manifest or meta-manifest ends the check.
+            mySite.Configure(mySite.Server.Url("bad-m.xml"), mySite.Server.Url("bad-v.xml"));
             Assert.Throws<BadManifestSignatureException>(() => Start().checkForUpdates());
+            mySite.Configure("", "", mySite.Server.Url("bad-mm.xml"));
+            Assert.Throws<BadManifestSignatureException>(() => Start().checkForUpdates());
+
+            // The refusals hold no connection: the mended site answers at once.
+            mySite.Server.Put("v.xml", Signing.SignObject(V2));
+            mySite.Server.Put("mm.xml", Signing.SignObject(meta));
+            mySite.Configure("", mySite.Server.Url("v.xml"), mySite.Server.Url("mm.xml"));
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal(AUMUpdateStatus.UpdateMandatory, Start().checkForUpdates());
+            Assert.InRange(watch.Elapsed.TotalSeconds, 0, 10);
 
             mySite.Configure("http://127.0.0.1:1/m.xml");
             Assert.Throws<WebResourceUnavailableException>(() => Start().checkForUpdates());
