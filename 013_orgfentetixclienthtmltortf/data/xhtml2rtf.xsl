@@ -44,9 +44,17 @@
     </xsl:if>
   </xsl:template>
 
-  <xsl:template match="xhtml:p | xhtml:div">
+  <xsl:template match="xhtml:p | xhtml:div | xhtml:li | xhtml:tr">
     <xsl:apply-templates/>
     <xsl:text>\par&#10;</xsl:text>
+  </xsl:template>
+
+  <!-- Cells of a row are separated by tabs. -->
+  <xsl:template match="xhtml:td | xhtml:th">
+    <xsl:if test="preceding-sibling::xhtml:td or preceding-sibling::xhtml:th">
+      <xsl:text>\tab </xsl:text>
+    </xsl:if>
+    <xsl:apply-templates/>
   </xsl:template>
 
   <xsl:template match="xhtml:br">

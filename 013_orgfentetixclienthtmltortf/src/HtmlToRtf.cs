@@ -132,7 +132,8 @@ namespace org.fentetix.client.htmltortf
                 // to collect the tables. Its text output goes straight to the string, unescaped.
                 myXslt.Transform(XmlReader.Create(new StringReader(xhtmlInput)),args,sw);                
                 myLog.Debug("Xslt translation load took " + (DateTime.Now - startTime).TotalMilliseconds + " ms");
-                string result = sw.ToString();
+                // RTF under \ansi takes characters above 127 only as Unicode escapes (\uN?, N signed 16-bit).
+                string result = System.Text.RegularExpressions.Regex.Replace(sw.ToString(), "[^\\x00-\\x7F]", m => "\\u" + (short)m.Value[0] + "?");
                 return result;
 
             }

@@ -1,7 +1,7 @@
 // A client program for the tests of code that reads the folder of the program it runs in
 // (Application.StartupPath, the entry assembly): the diagnostic dump and HTML to RTF.
 //   ClientHost dump ROOT CONFIG   the diagnostic dump of the application in ROOT, as XML
-//   ClientHost rtf                the RTF of the HTML read from standard input
+//   ClientHost rtf                the RTF of the HTML read from standard input (UTF-8)
 //   ClientHost broker-connect     connects to the broker the registry names; prints the outcome
 //   ClientHost broker-listen NODES COUNT
 //                                 subscribes to the comma-separated NODES, prints "ready", then
@@ -42,7 +42,7 @@ class ClientHost
             return voipShow(args[1]);
         try
         {
-            string rtf = HtmlToRtf.convertToRTF(Console.In.ReadToEnd());
+            string rtf = HtmlToRtf.convertToRTF(new System.IO.StreamReader(Console.OpenStandardInput(), System.Text.Encoding.UTF8).ReadToEnd());
             Console.Write(rtf == null ? "(null)" : rtf);
             return 0;
         }

@@ -73,6 +73,16 @@ namespace Backend.Tests.htmltortf
         }
 
         [Fact]
+        public void NonAsciiTextListItemsAndTableCellsComeThrough()
+        {
+            string rtf = Convert("<p>caf\u00e9 na\u00efve \u20ac5 \u65e5\u672c</p><ul><li>apples</li><li>pears</li></ul>" +
+                "<table><tr><th>A1</th><th>B1</th></tr><tr><td>A2</td><td>B2</td></tr></table>");
+            Assert.DoesNotContain(rtf, c => c > 127);
+            using (var box = Load(rtf))
+                Assert.Equal("caf\u00e9 na\u00efve \u20ac5 \u65e5\u672c\napples\npears\nA1\tB1\nA2\tB2", box.Text.TrimEnd('\n'));
+        }
+
+        [Fact]
         public void MissingStylesheetThrows()
         {
             Assert.Equal("myXslt not initialized.", Convert("<p>x</p>", false));

@@ -33,7 +33,8 @@ namespace Backend.Tests.support
         public static (int exitCode, string output) Run(string folder, string arguments, string input = "", params (string name, string value)[] environment)
         {
             var process = Start(folder, arguments, environment);
-            process.StandardInput.Write(input);
+            byte[] utf8 = System.Text.Encoding.UTF8.GetBytes(input);
+            process.StandardInput.BaseStream.Write(utf8, 0, utf8.Length);
             process.StandardInput.Close();
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
