@@ -155,16 +155,18 @@ namespace org.fentetix.client.gui.controls.incident{
             if (IncidentSelected != null) {
                 IncidentEventArgs selectedIncident = new IncidentEventArgs(selectedIncidentId, selectedIncidentText);
 
-                // A control target is called through Invoke on its UI thread, which waits until
+                // Each control target is called through Invoke on its UI thread, which waits until
                 // the handler returns; a disposed control is skipped because Invoke on it throws.
-                if (IncidentSelected.Target is Control) {
-                    Control targetControl = IncidentSelected.Target as Control;
-                    if (!targetControl.IsDisposed) {
-                        targetControl.Invoke(IncidentSelected, new object[] { this, selectedIncident });
+                foreach (IncidentSelectedEventHandler handler in IncidentSelected.GetInvocationList()) {
+                    if (handler.Target is Control) {
+                        Control targetControl = handler.Target as Control;
+                        if (!targetControl.IsDisposed) {
+                            targetControl.Invoke(handler, new object[] { this, selectedIncident });
+                        }
+                    } else {
+                        // Other subscribers are called directly on the current thread.
+                        handler(this, selectedIncident);
                     }
-                } else {
-                    // Other subscribers are called directly on the current thread.
-                    IncidentSelected(this, selectedIncident);
                 }
             }
         }

@@ -233,7 +233,7 @@ namespace org.fentetix.client.gui.controls.incident{
         /// </summary>
         private void c1cboIncidents_SelectedValueChanged(object sender, System.EventArgs e) {
             string incidentId = ((Object)c1cboIncidents.SelectedValue).ToString();
-            string incidentText = c1cboIncidents.SelectedText;
+            string incidentText = c1cboIncidents.Text;
 
             c1cboIncidents.CloseCombo();
 

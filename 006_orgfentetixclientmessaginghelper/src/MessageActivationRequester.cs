@@ -78,17 +78,18 @@ namespace org.fentetix.client.messaginghelper
         /// </summary>
         public static void RequestActivation(IncidentRoomExtendedProfile incidentRoomProfile)
         {
-            if (mIncidentRoomActivationRequested != null)
+            IncidentRoomActivationRequestedDelegate listeners = mIncidentRoomActivationRequested;
+            if (listeners != null)
             {
                 // Invoke blocks until every listener has run on the form's thread, so a listener
                 // exception surfaces here.
                 if (myForm.InvokeRequired)
                 {
-                    myForm.Invoke(mIncidentRoomActivationRequested, new object[] { incidentRoomProfile });
+                    myForm.Invoke(listeners, new object[] { incidentRoomProfile });
                 }
                 else
                 {
-                    mIncidentRoomActivationRequested(incidentRoomProfile);
+                    listeners(incidentRoomProfile);
                 }
             }
         }

@@ -48,7 +48,8 @@ namespace org.fentetix.client.voip
 
 		#region Private Member Variables
 		private string myFullName = null;
-		private string mySecret = "secret";
+		// The PBX password comes from the appSettings entry voipSecret.
+		private string mySecret = System.Configuration.ConfigurationManager.AppSettings["voipSecret"];
 
 		private IAX_AudioFormats myPreferredCodec = IAX_AudioFormats.IAX_FORMAT_ULAW;
 

@@ -58,7 +58,7 @@ namespace org.fentetix.client.voip
             
             Load += new EventHandler(frmVOIP_Load);
             // The manager is a shared instance, so this subscription keeps it referring to this
-            // form.
+            // form until the form is disposed.
             VOIPManager.GetInstance().VOIPOnText += new VOIPManager.VOIPOnTextDelegate(frmVOIP_VOIPOnText);
         }
 
@@ -143,6 +143,7 @@ namespace org.fentetix.client.voip
                 {
                     components.Dispose();
                 }
+                VOIPManager.GetInstance().VOIPOnText -= new VOIPManager.VOIPOnTextDelegate(frmVOIP_VOIPOnText);
             }
             base.Dispose(disposing);
         }
@@ -918,6 +919,7 @@ namespace org.fentetix.client.voip
                             VOIPManager.GetInstance().BlindTransfer(transferLine.LineNo, inputNumberDialog.TransferNumber);
                         }
                     }
+                    inputNumberDialog.Dispose();
                 }
             }
             catch (Exception thrown)

@@ -116,17 +116,18 @@ namespace org.fentetix.client.messaginghelper
         /// </summary>
         public static void RequestActivation(IncidentRoomExtendedProfile incidentRoomProfile)
         {
-            if (myIncidentActivationRequested != null)
+            IncidentRoomActivationRequestedDelegate listeners = myIncidentActivationRequested;
+            if (listeners != null)
             {
                 if (myForm.InvokeRequired)
                 {
                     // Invoke blocks until the listeners finish on the UI thread, and the return
                     // stops them running a second time on this thread.
-                    myForm.Invoke(myIncidentActivationRequested, new object[] { incidentRoomProfile });
+                    myForm.Invoke(listeners, new object[] { incidentRoomProfile });
                     return;
                 }
 
-                myIncidentActivationRequested(incidentRoomProfile);
+                listeners(incidentRoomProfile);
             }
         }
 

@@ -1,7 +1,7 @@
 // Stand-in for ComponentOne's C1List combo (a commercial control): a WinForms ComboBox with the
 // members that the incident picker and the VoIP pane set. Binding a data source selects no row
-// and raises no SelectedValueChanged; SelectedText is the chosen row's text. The look-and-feel
-// members are kept as plain values.
+// and raises no SelectedValueChanged; Text is the chosen row's text. The look-and-feel members are
+// kept as plain values.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -68,12 +68,6 @@ namespace C1.Win.C1List
 		{
 			if (!myBinding)
 				base.OnSelectedValueChanged(e);
-		}
-
-		/// <summary>The display text of the chosen row; empty when none is chosen.</summary>
-		public new string SelectedText
-		{
-			get { return SelectedIndex < 0 ? string.Empty : GetItemText(SelectedItem); }
 		}
 
 		public void ClearItems()
