@@ -116,15 +116,15 @@ namespace org.fentetix.lorretix.aum.dm
 		}
 
 		/// <summary>
-		/// Removes only the temporary expanded file. A file already moved into place is not
-		/// touched.
+		/// Removes only the temporary folder the file was expanded into. A file already moved
+		/// into place is not touched.
 		/// </summary>
 		public override void undo()
 		{
 			base.undo ();
 
-			if( myTempDestination != null && File.Exists(myTempDestination) )
-				File.Delete(myTempDestination);
+			if( myTempDestination != null && Directory.Exists(myTempDestination) )
+				Directory.Delete(myTempDestination, true);
 
 			myTempDestination = null;
 

@@ -177,10 +177,10 @@ namespace org.fentetix.lorretix.aum.dm
 						}
 						case DeploymentPriority.CancelOnError :
 						{
-							// undo all the previously completed commands
+							// undo and cleanup all the previously completed commands
 							foreach(DeploymentCommand cmd in this.myCompletedCommands)
 							{
-								cmd.undo();
+								undoAndCleanup(cmd);
 							}
 							// convert exception
 							throw new FatalDeploymentException(ex.Message, ex);

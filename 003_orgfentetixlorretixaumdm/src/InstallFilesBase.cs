@@ -192,7 +192,7 @@ namespace org.fentetix.lorretix.aum.dm
                                     }
                                     myLog.Debug(" done.");
 
-                                    FileInfo ttt = new FileInfo(Path.Combine(this.myDestinationDirectory, ze.FileName));
+                                    FileInfo ttt = new FileInfo(ze.FileName == Path.GetFileName(fileDestinationName) ? Path.Combine(this.myDestinationDirectory, fileDestinationName) : Path.Combine(this.myDestinationDirectory, ze.FileName));
                                     if ((ttt.Attributes & FileAttributes.ReadOnly) != 0)
                                     {
                                         myLog.Debug("Removing readonly status from " + ze.FileName);

@@ -130,11 +130,11 @@ namespace org.fentetix.lorretix.aum.dm
 						}
 					}
 				}
-				catch(DeploymentException dEx)
+				catch(DeploymentException)
 				{
 					// Rethrow deployment exceptions unchanged so the space error raised above is
 					// not wrapped again as a generic backup failure.
-					throw dEx;
+					throw;
 				}
 				catch(Exception ex)
 				{
@@ -264,9 +264,9 @@ namespace org.fentetix.lorretix.aum.dm
 						}
 					}
 				}
-				catch(DeploymentException dEx)
+				catch(DeploymentException)
 				{
-					throw dEx;
+					throw;
 				}
 				catch(Exception ex)
 				{

@@ -67,12 +67,12 @@ namespace org.fentetix.lorretix.aum.dm
 					bar.Minimum = 0;
 					bar.Maximum = bar.Width;
 					bar.Value = 0;
-					while(bytesRead < total)
+					int count;
+					while((count = stream.Read(buffer, 0, chunkSize)) != 0)
 					{
-						int count = stream.Read(buffer, 0, chunkSize);
 						data.Write(buffer, 0, count);
 						bytesRead += count;
-						bar.Value = (int)(bytesRead * interval);
+						bar.Value = (int)Math.Min(bar.Maximum, Math.Max(0, bytesRead * interval));
 					}
 					bar.Value = bar.Maximum;
 					data.Seek(0, SeekOrigin.Begin);
@@ -150,7 +150,7 @@ namespace org.fentetix.lorretix.aum.dm
 						count = stream.Read(buffer, 0, chunkSize);
 						data.Write(buffer, 0, count);
 						bytesRead += count;
-						bar.Value = (int)(bytesRead * interval);
+						bar.Value = (int)Math.Min(bar.Maximum, Math.Max(0, bytesRead * interval));
 					}
 					while(count != 0);
 					// update done
@@ -227,7 +227,7 @@ namespace org.fentetix.lorretix.aum.dm
 						count = stream.Read(buffer, 0, chunkSize);
 						data.Write(buffer, 0, count);
 						bytesRead += count;
-						bar.Value = (int)(bytesRead * interval);
+						bar.Value = (int)Math.Min(bar.Maximum, Math.Max(0, bytesRead * interval));
 					}
 					while(count != 0);
 					// update done

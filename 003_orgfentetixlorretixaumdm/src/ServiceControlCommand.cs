@@ -140,8 +140,9 @@ namespace org.fentetix.lorretix.aum.dm
 				}
 				else
 				{
-					// A service that is pausing is waited on until paused, then stopped directly.
-					if( sc.Status == ServiceControllerStatus.PausePending )
+					// A service that is pausing or paused is waited on until paused, then stopped
+					// directly.
+					if( sc.Status == ServiceControllerStatus.PausePending || sc.Status == ServiceControllerStatus.Paused )
 					{
 						notify("Waiting for service to finish pausing...");
 						sc.WaitForStatus(ServiceControllerStatus.Paused, TIME_TO_WAIT_ON_SERVICE_COMMANDS);

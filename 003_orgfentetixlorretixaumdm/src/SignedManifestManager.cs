@@ -97,13 +97,14 @@ namespace org.fentetix.lorretix.aum.dm
 		bar.Maximum = bar.Width;
 		bar.Value = 0;
 
-		// The loop ends once the byte count reaches the advertised content length.
-		while(totalBytes < remaining)
+		// The loop ends once the server has sent everything; the advertised content length
+		// only scales the bar, and the value stays within it.
+		int read;
+		while((read = istream.Read(data,0,chunkSize)) != 0)
 		{
-			int read = istream.Read(data,0,chunkSize);
 			ms.Write(data,0,read);
 			totalBytes += read;
-			bar.Value = (int)(totalBytes * pixelsPerChunk);
+			bar.Value = (int)Math.Min(bar.Maximum, Math.Max(0, totalBytes * pixelsPerChunk));
 		}
 
 		// Forces the bar to full in case rounding left it one pixel short.
@@ -237,7 +238,7 @@ namespace org.fentetix.lorretix.aum.dm
 			read = istream.Read(data,0,chunkSize);
 			ms.Write(data,0,read);
 			totalBytes += read;
-			bar.Value = (int)(totalBytes * pixelsPerChunk);
+			bar.Value = (int)Math.Min(bar.Maximum, Math.Max(0, totalBytes * pixelsPerChunk));
 
 		} while(read != 0);
 
@@ -312,7 +313,7 @@ namespace org.fentetix.lorretix.aum.dm
 			read = istream.Read(data,0,chunkSize);
 			ms.Write(data,0,read);
 			totalBytes += read;
-			bar.Value = (int)(totalBytes * pixelsPerChunk);
+			bar.Value = (int)Math.Min(bar.Maximum, Math.Max(0, totalBytes * pixelsPerChunk));
 
 
 		} while(read!= 0);

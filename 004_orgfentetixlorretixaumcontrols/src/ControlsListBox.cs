@@ -95,6 +95,7 @@ namespace org.fentetix.lorretix.aum.controls
 				return; //not found so do nothing
 
 			this.myControlList.Remove(control);
+			control.ControlSelected -= new SelectableControl.ControlSelectedEventHandler(this.newControl_ControlSelected);
 			// Keeps mySelectedIndex pointing at the same control after the list shrinks; removing
 			// the selected one clears selection.
 			if (this.mySelectedIndex == selectedControlIndex) 
@@ -125,11 +126,12 @@ namespace org.fentetix.lorretix.aum.controls
 
 		public void Clear()
 		{
-			// Only panel children that are in the list are removed; event subscriptions on them
-			// stay attached.
+			// Only panel children that are in the list are removed, and their selection events
+			// are detached.
 			foreach(SelectableControl control in this.myControlList)
 			{
 				this.mypnlContents.Controls.Remove(control);
+				control.ControlSelected -= new SelectableControl.ControlSelectedEventHandler(this.newControl_ControlSelected);
 			}
 
 			this.myControlList.Clear();

@@ -117,6 +117,7 @@ namespace org.fentetix.lorretix.aum.controls
 				return; //not found so do nothing
 
 			this.myControlList.Remove(control);
+			control.ControlSelected -= new SelectableControl.ControlSelectedEventHandler(this.newControl_ControlSelected);
 			if (this.mySelectedIndex == selectedControlIndex) 
 			{
 				this.mySelectedIndex = -1;
@@ -149,6 +150,7 @@ namespace org.fentetix.lorretix.aum.controls
 			foreach(SelectableControl control in this.myControlList)
 			{
 				this.mypnlContents.Controls.Remove(control);
+				control.ControlSelected -= new SelectableControl.ControlSelectedEventHandler(this.newControl_ControlSelected);
 			}
 
 			this.myControlList.Clear();

@@ -194,6 +194,8 @@ namespace org.fentetix.lorretix.bdtm.manifest
 		public object Clone()
 		{
 			FileEntry newEntry = new FileEntry(Name, Hash, Size, Destination, DestinationHash, DestinationSize, IsTemporary, Overwrite, DownloadPriority);
+			newEntry.CreationTime = CreationTime;
+			newEntry.LastModificationTime = LastModificationTime;
 			return newEntry;
 		}
 		#endregion

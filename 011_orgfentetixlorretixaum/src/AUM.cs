@@ -2325,8 +2325,8 @@ namespace org.fentetix.lorretix.aum
             else
             {
                 // The listener is attached before the notify port is set. On a port failure the
-                // callback is disconnected but stays attached to the download, so
-                // setupNotification will not try this download again.
+                // callback is disconnected and detached from the download, so a later
+                // setupNotification tries this download again.
                 download.setListener(callback);
                 myLog.Debug("Setting notify on request " + requestID);
                 try
@@ -2335,6 +2335,7 @@ namespace org.fentetix.lorretix.aum
                     {
                         myLog.Debug("Failed to set notify port for BDTM request " + requestID);
                         callback.disconnect();
+                        download.setListener(null);
                         return false;
                     }
                 }
@@ -2344,6 +2345,7 @@ namespace org.fentetix.lorretix.aum
                     {
                         callback.disconnect();
                     }
+                    download.setListener(null);
                     myLog.Error("Failed to reattach download job for request " + requestID);
                     myLog.Debug(e);
                     return false;

@@ -244,6 +244,25 @@ namespace Backend.Tests.aum
         }
 
         [Fact]
+        public void ProgressReadsTakeResponsesWithoutALength()
+        {
+            var meta = new MetaManifest { CurrentVersion = V2 };
+            mySite.Server.Put("v.xml", Signing.SignObject(V2));
+            mySite.Server.Put("m.xml", Signing.SignObject(UpdateSite.Manifest(V2, NONE, NONE)));
+            mySite.Server.Put("mm.xml", Signing.SignObject(meta));
+            mySite.Server.Chunked = true;
+            using (var bar = new System.Windows.Forms.ProgressBar { Width = 100 })
+            {
+                Assert.Equal(V2, SignedManifestManager.retrieveCurrentVersion(mySite.Server.Url("v.xml"), bar, 64));
+                Assert.Equal(V2, SignedManifestManager.retrieveManifest(mySite.Server.Url("m.xml"), bar, 64).Version);
+                Assert.Equal(V2, SignedManifestManager.retrieveMetaManifest(mySite.Server.Url("mm.xml"), bar, 64).CurrentVersion);
+                Assert.Equal(V2, ManifestManager.retrieveCurrentVersion(mySite.Server.Url("v.xml"), bar, 64));
+                Assert.Equal(V2, ManifestManager.retrieveManifest(mySite.Server.Url("m.xml"), bar, 64).Version);
+                Assert.Equal(V2, ManifestManager.retrieveMetaManifest(mySite.Server.Url("mm.xml"), bar, 64).CurrentVersion);
+            }
+        }
+
+        [Fact]
         public void CancelStopsAMandatoryUpdate()
         {
             var manifest = UpdateSite.Manifest(V2, V2, NONE, new InstallFiles(DeploymentPriority.CancelOnError));

@@ -42,6 +42,8 @@ namespace Backend.Tests.controls
                 Assert.Equal(30, c.Top);
                 Assert.Same(a, box.SelectedControl);
                 Assert.Null(seen);
+                b.ClickIt();
+                Assert.Same(a, box.SelectedControl);
                 box.Clear();
                 Assert.Equal(0, box.Count);
                 Assert.Equal(-1, box.SelectedIndex);

@@ -156,6 +156,14 @@ namespace Backend.Tests.deployment
             Assert.Throws<FatalDeploymentException>(() => Deploy(manifest, new Recipient(), ("app.txt", NewApp), ("new.txt", NewApp)));
             Assert.Equal(OldApp, File.ReadAllBytes(At("app.txt")));
             Assert.False(File.Exists(At("new.txt")));
+
+            // A command failing with an ordinary exception undoes and cleans up the same way.
+            manifest = With(new InstallFiles(DeploymentPriority.CancelOnError),
+                new ServiceControlCommand("NoSuchService", ServiceControllerCommands.Start, DeploymentPriority.CancelOnError));
+            manifest.UpdateList.Files.Add(Entry("app.txt", NewApp));
+            Assert.Throws<FatalDeploymentException>(() => Deploy(manifest, new Recipient(), ("app.txt", NewApp)));
+            Assert.Equal(OldApp, File.ReadAllBytes(At("app.txt")));
+            Assert.Equal(new[] { myPaths.UpdateDirectory }, Directory.GetDirectories(myPaths.UpdaterRoot));
         }
 
         [Fact]

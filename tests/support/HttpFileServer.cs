@@ -13,6 +13,8 @@ namespace Backend.Tests.support
         readonly Dictionary<string, byte[]> myFiles = new Dictionary<string, byte[]>();
         public readonly int Port;
         public int Requests;
+        /// <summary>Answers without a content length, in chunks.</summary>
+        public bool Chunked;
 
         public HttpFileServer(int port = 0)
         {
@@ -44,7 +46,10 @@ namespace Backend.Tests.support
                         context.Response.StatusCode = 404;
                     else
                     {
-                        context.Response.ContentLength64 = data.Length;
+                        if (Chunked)
+                            context.Response.SendChunked = true;
+                        else
+                            context.Response.ContentLength64 = data.Length;
                         if (context.Request.HttpMethod != "HEAD")
                             context.Response.OutputStream.Write(data, 0, data.Length);
                     }
