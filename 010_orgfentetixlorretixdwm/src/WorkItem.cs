@@ -400,9 +400,9 @@ namespace org.fentetix.lorretix.dwm
                                 continue;
                             }
                         }
-						myLog.Debug("Invoking:" + handler.Target.GetType());
+						myLog.Debug("Invoking:" + handler.Method.DeclaringType);
                         handler.BeginInvoke(this, eArg, null, null);
-						myLog.Debug("DInvoking:" + handler.Target.GetType());
+						myLog.Debug("DInvoking:" + handler.Method.DeclaringType);
                     }
                     catch (Exception ex)
                     {
@@ -533,8 +533,8 @@ namespace org.fentetix.lorretix.dwm
             {
                 er += webEx.Message;
                 myLog.Error(er, webEx);
-                // Network errors are only logged: the job is neither retried nor marked Error, and
-                // it then ends as Complete.
+                // Network errors go through the retry path, like provider failures.
+                RetryWorkItem(webEx, er);
                 return null;
             }
             catch (InvalidPasswordException invPEx)
@@ -620,15 +620,15 @@ namespace org.fentetix.lorretix.dwm
 
                 if (myRetryInfinitely)
                 {
-                    if (myStatus != WorkItemStatus.Executing && myStatus != WorkItemStatus.RetryPending)
+                    if (myStatus != WorkItemStatus.Pending && myStatus != WorkItemStatus.RetryPending && myStatus != WorkItemStatus.Error)
                     {
                         try
                         {
                             myLog.Debug(GetType() + " INFINITE WorkItem Complete.");
                             myLog.Debug("Ending workitem: Before stat e" + GetHashCode());
                             // An endless job never settles on Complete: each run that did not end
-                            // in Executing or RetryPending reports success and then goes back to
-                            // RetryPending.
+                            // in Pending, RetryPending or Error reports success and then goes back
+                            // to RetryPending.
                             FireStatusChangedEvent(result, 0, prevStatus, WorkItemStatus.RetryPending, null, "");
                             myLog.Debug("Ending workitem: before com e" + GetHashCode());
                             FireWorkItemCompleteEvent(result, 0, prevStatus, WorkItemStatus.RetryPending, null, "");

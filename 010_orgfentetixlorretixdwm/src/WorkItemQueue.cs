@@ -164,9 +164,8 @@ namespace org.fentetix.lorretix.dwm
 
             myLog.Debug("AddWorkItem: After wrapping");
 
-            // Uses > rather than >=, so with a limit of 100 the 101st item is still accepted and
-            // the throw only comes when 101 or more are queued.
-            if (_workItemList.Count > myMaxQueueCount)
+            // With a limit of 100 the 101st item is refused.
+            if (_workItemList.Count >= myMaxQueueCount)
             {
                 FireQueueOverflowEvent();
                 myLog.Error("Queue overflow!!! Can't have more then " + myMaxQueueCount + " items.");
@@ -187,6 +186,9 @@ namespace org.fentetix.lorretix.dwm
                 //add work item...
                 if (workItem.Status == WorkItemStatus.Pending)
                 {
+                    //Attach event, before the execution loop can start the item
+                    workItem.OnWorkItemStatusChanged += new WorkItem.WorkItemStatusEventHandler(workItem_OnWorkItemStatusChanged);
+
                     lock (myWorkItemQueue.SyncRoot)
                     {
                         myWorkItemQueue.Add(workItem);
@@ -194,9 +196,6 @@ namespace org.fentetix.lorretix.dwm
                         // WorkItemPriorityComparer order.
                         myWorkItemQueue.Sort(new WorkItemPriorityComparer());
                     }
-
-                    //Attach event
-                    workItem.OnWorkItemStatusChanged += new WorkItem.WorkItemStatusEventHandler(workItem_OnWorkItemStatusChanged);
 
                     //Wakeup queue
                     myAutoResetEvent.Set();
@@ -281,7 +280,7 @@ namespace org.fentetix.lorretix.dwm
 										myLog.Debug("Mail Loop: About to attempt start");
 
 										//Make sure we are not executing more items then allowed
-										if (myMaxConcurrentWorkItemCount >= myConcurrentWorkItemCount)
+										if (myMaxConcurrentWorkItemCount > myConcurrentWorkItemCount)
 										{
 											myLog.Debug("Main loop: Starting " + workItem.GetType().Name);
 											workItem.StartWorkItemExecution();
@@ -515,11 +514,9 @@ namespace org.fentetix.lorretix.dwm
                     }
 
                     break;
-                // Suspended and Pending leave the count unchanged, even when coming from
-                // Executing.
+                // Suspended and Pending, like RetryPending, free the slot of an executing item.
                 case WorkItemStatus.Suspended:
-
-                    break;
+                case WorkItemStatus.Pending:
                 case WorkItemStatus.RetryPending:
 
                     if (prevStatus == WorkItemStatus.Executing ||
@@ -527,9 +524,6 @@ namespace org.fentetix.lorretix.dwm
                     {
                         DecrementActiveItmCount();
                     }
-
-                    break;
-                case WorkItemStatus.Pending:
 
                     break;
                 case WorkItemStatus.Executing:

@@ -467,13 +467,12 @@ using log4net;
                             }
                         }
                         
-                        // evt.Target is null for a static handler, so this line throws; the catch
-                        // below logs it and the handler is not called.
-                        myLog.Debug( "Invoking:" + evt.Target.GetType().ToString() );
+                        // The handler's declaring type is logged, since a static handler has no target.
+                        myLog.Debug( "Invoking:" + evt.Method.DeclaringType.ToString() );
 
                         evt.BeginInvoke( this, eventParam, null, null );
 
-                        myLog.Debug( "DInvoking:" + evt.Target.GetType().ToString() );
+                        myLog.Debug( "DInvoking:" + evt.Method.DeclaringType.ToString() );
 
                     }
                     catch( Exception e ) {
@@ -624,7 +623,7 @@ using log4net;
             try 
             {
                 // Errors caught below never reach EndInvoke, because each catch returns null
-                // instead of throwing.
+                // instead of throwing; each one retries the item or reports its error.
                 result = ExecWorkItem();
                 return result;
             }
@@ -633,6 +632,7 @@ using log4net;
                 errDescr += webEx.Message;
                 myLog.Error( errDescr, webEx );
 
+                this.RetryWorkItem( webEx, errDescr );
                 return null;
             }
             catch( org.fentetix.lorretix.exceptions.InvalidPasswordException ex ) 
@@ -721,9 +721,10 @@ using log4net;
                 WorkItemStatus prevStatus = myStatus;
                 if( myRetryInfinitely ) {
                     // Pending or RetryPending here means RetryWorkItem already handled a failure
-                    // during the run, so no completion is fired.
+                    // during the run, and Error that ReportError did, so no completion is fired.
                     if( ( myStatus != WorkItemStatus.Pending ) && 
-                        ( myStatus != WorkItemStatus.RetryPending ) ) 
+                        ( myStatus != WorkItemStatus.RetryPending ) &&
+                        ( myStatus != WorkItemStatus.Error ) )
                     {
                         try {
                             myLog.Debug( this.GetType().ToString() + " INFINITE WorkItem Complete." );

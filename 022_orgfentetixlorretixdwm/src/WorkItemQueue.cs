@@ -189,8 +189,8 @@ namespace org.fentetix.lorretix.dwm
 
 			myLog.Debug("AddWorkItem: After wrapping");
 
-			// Count > max lets the list reach max + 1 items before adding is refused.
-			if(myLocalWorkItemQueue.Count > myMaxQueueCount)
+			// Adding is refused once the list holds max items.
+			if(myLocalWorkItemQueue.Count >= myMaxQueueCount)
 			{
 				FireQueueOverflowEvent();
 				myLog.Error("Queue overflow!!! Can't have more then "+
@@ -214,6 +214,10 @@ namespace org.fentetix.lorretix.dwm
 			//if its pending, add to queue
 			if(workItem.Status == WorkItemStatus.Pending)
 			{
+				// The status handler keeps ConcurrentWorkItemCount in step; it is attached before
+				// the worker loop can start the item, and the loop detaches it when it removes the
+				// item.
+				workItem.OnWorkItemStatusChanged += new WorkItem.WorkItemStatusEventHandler(workItem_OnWorkItemStatusChanged);
 				// Sorting under the same lock keeps the worker loop from reading the list halfway
 				// through a re-sort.
 				lock(myWorkItemQueue.SyncRoot)
@@ -222,9 +226,6 @@ namespace org.fentetix.lorretix.dwm
 					// sort the items in the queue according to their priority
 					myWorkItemQueue.Sort(new WorkItemPriorityComparer());
 				}
-				// The status handler keeps ConcurrentWorkItemCount in step; the worker loop
-				// detaches it when it removes the item.
-				workItem.OnWorkItemStatusChanged += new WorkItem.WorkItemStatusEventHandler(workItem_OnWorkItemStatusChanged);
 
 				myAutoResetEvent.Set();
 			}
@@ -325,7 +326,7 @@ namespace org.fentetix.lorretix.dwm
 							myLog.Debug("Mail Loop: About to attempt start");
 							
 							// start only if our queue hasn't exceeded the max concurrent item count
-							if(myMaxConcurrentWorkItemCount >= myConcurrentWorkItemCount)
+							if(myMaxConcurrentWorkItemCount > myConcurrentWorkItemCount)
 							{
 								myLog.Debug("Main loop: Starting "+workItem.GetType().Name);
 							
@@ -544,6 +545,8 @@ namespace org.fentetix.lorretix.dwm
 						DecrementActiveItmCount();
 					break;
 
+				case WorkItemStatus.Suspended:
+				case WorkItemStatus.Pending:
 				case WorkItemStatus.RetryPending:
 					if(prevStatus == WorkItemStatus.Executing ||
 						prevStatus == WorkItemStatus.Retrying)

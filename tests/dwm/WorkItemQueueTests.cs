@@ -41,13 +41,19 @@ namespace Backend.Tests.dwm
             Assert.Equal(1u, queue.ConcurrentWorkItemCount);
         }
 
+        static readonly ManualResetEvent StaticHandlerCalled = new ManualResetEvent(false);
+        static void StaticCompleteHandler(object sender, WorkItemEventArgs e) { StaticHandlerCalled.Set(); }
+
         [Fact]
         public void ItemCompletesWithItsResult()
         {
             var queue = new WorkItemQueue();
-            var e = RunToEnd(queue, new FuncItem(5, 0, () => "done"));
+            var item = new FuncItem(5, 0, () => "done");
+            item.OnWorkItemComplete += StaticCompleteHandler;
+            var e = RunToEnd(queue, item);
             Assert.Equal("done", e.Result);
             Assert.Equal(WorkItemStatus.Complete, e.CurrentStatus);
+            Assert.True(StaticHandlerCalled.WaitOne(5000));
         }
 
         [Fact]
@@ -59,6 +65,11 @@ namespace Backend.Tests.dwm
                 var e = RunToEnd(queue, new FuncItem(5, 0, () => i) { ReportsExecuting = true }, 5000);
                 Assert.Equal(WorkItemStatus.Complete, e.CurrentStatus);
             }
+            // An item put back to Pending during its run gives back its slot, then runs again.
+            FuncItem again = null;
+            int runs = 0;
+            again = new FuncItem(5, 0, () => { if (++runs == 1) again.ChangeStatus(WorkItemStatus.Pending); return runs; });
+            Assert.Equal(2, RunToEnd(queue, again).Result);
             Thread.Sleep(300);
             Assert.Equal(0u, queue.ConcurrentWorkItemCount);
         }
@@ -72,6 +83,11 @@ namespace Backend.Tests.dwm
             Assert.Equal(WorkItemStatus.Error, e.CurrentStatus);
             Assert.Equal(3, runs);
             Assert.Equal("boom", e.ErrorDescr);
+
+            // A network error is retried and then fails too, it does not complete.
+            var web = RunToEnd(queue, new FuncItem(5, 1, () => { throw new System.Net.WebException("down"); }));
+            Assert.Equal(WorkItemStatus.Error, web.CurrentStatus);
+            Assert.IsType<System.Net.WebException>(web.Exception);
         }
 
         [Fact]
@@ -103,7 +119,7 @@ namespace Backend.Tests.dwm
             var order = new List<string>();
             var gate = new ManualResetEvent(false);
             var blocker = new FuncItem(5, 0, () => { gate.WaitOne(); return null; });
-            queue.MaxConcurrentWorkItemCount = 0;
+            queue.MaxConcurrentWorkItemCount = 1;
             queue.AddWorkItem(blocker);
             WaitForOneRunning(queue);
             var low = new FuncItem(2, 0, () => { lock (order) order.Add("low"); return null; });
@@ -135,7 +151,6 @@ namespace Backend.Tests.dwm
             bool overflow = false;
             queue.OnQueueOverflow += (s, e) => overflow = true;
             queue.MaxQueueCount = 1;
-            queue.AddWorkItem(new FuncItem(5, 0, () => null));
             Assert.Throws<WorkItemException>(() => queue.AddWorkItem(new FuncItem(5, 0, () => null)));
             Assert.True(overflow);
             gate.Set();
@@ -145,7 +160,7 @@ namespace Backend.Tests.dwm
         public void CancelOneAndCancelAll()
         {
             var queue = new WorkItemQueue();
-            queue.MaxConcurrentWorkItemCount = 0;
+            queue.MaxConcurrentWorkItemCount = 1;
             var gate = new ManualResetEvent(false);
             queue.AddWorkItem(new FuncItem(5, 0, () => { gate.WaitOne(); return null; }));
             WaitForOneRunning(queue);
