@@ -1202,6 +1202,7 @@ namespace org.fentetix.lorretix.cmm
                 LoadConnectionProviderInterface(myNetworkProviders[n]);
 
                 myConnectionProvider = myNetworkProviders[n];
+                myConnectionProvider.NetworkProviderInterface.ConnectionStatusChanged -= new ConnectionStatusEventHandler(myConnectionProvider_ConnectionStatusChanged);
                 myConnectionProvider.NetworkProviderInterface.ConnectionStatusChanged += new ConnectionStatusEventHandler(myConnectionProvider_ConnectionStatusChanged);
 
                 LoginConnectionProvider(connectionName.ConfigName);
@@ -1548,7 +1549,7 @@ namespace org.fentetix.lorretix.cmm
 
             try
             {
-                Location loc = new Location(Convert.ToDouble(longitude), Convert.ToDouble(latitude), 0);
+                Location loc = new Location(Convert.ToDouble(longitude, System.Globalization.CultureInfo.InvariantCulture), Convert.ToDouble(latitude, System.Globalization.CultureInfo.InvariantCulture), 0);
                 loc.Id = userId;
 
                 LocationUpdateEventArgs arg = new LocationUpdateEventArgs(loc);
@@ -1985,6 +1986,7 @@ namespace org.fentetix.lorretix.cmm
             }
 
             myJabberConnectionStatus = ConnectionStatus.Disconnected;
+            FireJabberConnectionStatusChangedEvent(myJabberConnectionStatus, "Disconnected");
 
             if (!bPreserveSettings)
             {
@@ -2323,10 +2325,11 @@ namespace org.fentetix.lorretix.cmm
 
         public void JabberSendPresence(ContactOnlineStatus onlineStatus, string status, string show, int priority)
         {
-            PresenceType pt = PresenceType.error;
+            PresenceType pt = PresenceType.available;
             switch (onlineStatus)
             {
                 case ContactOnlineStatus.Offline:
+                    pt = PresenceType.unavailable;
                     break;
                 case ContactOnlineStatus.Online:
                     pt = PresenceType.available;
@@ -2358,7 +2361,7 @@ namespace org.fentetix.lorretix.cmm
                 switch (xmlns)
                 {
                     case "jabber:iq:auth":
-                        if (iq.ID == "logon" || iq.ID == "login")
+                        if ((iq.ID == "logon" || iq.ID == "login") && iq.Type == IQType.result)
                         {
                             myXMPPController.JabberClient.IsAuthenticated = true;
                             myJabberServerName = iq.To.Server;

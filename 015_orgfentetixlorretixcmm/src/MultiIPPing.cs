@@ -26,7 +26,7 @@ namespace org.fentetix.lorretix.cmm
 		
 		/// <summary>
 		/// Signalled by the first worker that gets a reply, or by the last worker to finish when
-		/// none replied. myIPCount counts the workers still running.
+		/// none replied. myIPCount counts the workers still running. Each call has its own event.
 		/// </summary>
 		private ManualResetEvent foundOne = new ManualResetEvent (false);
 		private object myFirstBackResponse = null;
@@ -42,12 +42,12 @@ namespace org.fentetix.lorretix.cmm
 			return new MultiIPPing();
 		}
 
-		private delegate void PingServerDelegate(string hostName, int timeout, int packetSize, int n);
+		private delegate void PingServerDelegate(string hostName, int timeout, int packetSize, int n, ManualResetEvent call);
 		
 		/// <summary>
-		/// Pings every resolved address at once and returns the RTT of the first one that finishes,
-		/// not the fastest. The packetSize and n arguments are ignored, since each address gets one
-		/// 32-byte ping. Returns -1 on DNS failure or when no worker reports.
+		/// Pings every resolved address at once and returns the RTT of the first one that answers,
+		/// not the fastest. Each address gets n pings of packetSize bytes. Returns -1 on DNS failure
+		/// or when no address answers.
 		/// </summary>
 		public int PingServer (string hostName, int timeout, int packetSize, int n)
 		{
@@ -58,7 +58,8 @@ namespace org.fentetix.lorretix.cmm
 				myLog.Debug ("Looking up IP addresses for "+ hostName);
 				IPHostEntry hostEntry = Dns.GetHostEntry (hostName);
 				IPAddress [] addrs = hostEntry.AddressList;
-				foundOne.Reset ();
+				ManualResetEvent call = new ManualResetEvent (addrs.Length == 0);
+				foundOne = call;
 				this.myIPCount = addrs.Length;
 				myFirstBackResponse = null;
 				
@@ -68,11 +69,11 @@ namespace org.fentetix.lorretix.cmm
 					myLog.Debug ("Sending ping out to " + addr.ToString ());
 				
 					PingServerDelegate del = this.PingServerAsync;
-					object obj = del.BeginInvoke (addr.ToString (), timeout, 32 /*default size*/, 1, null, null);
+					object obj = del.BeginInvoke (addr.ToString (), timeout, packetSize, n, call, null, null);
 				}
 				
-				// If DNS returns no addresses, no worker starts and nothing signals the event.
-				foundOne.WaitOne ();
+				// If DNS returns no addresses, no worker starts and the event starts signalled.
+				call.WaitOne ();
 				if (myFirstBackResponse != null)
 				{
 					myLog.Debug("First back response is: " + myFirstBackResponse.ToString ());
@@ -95,7 +96,7 @@ namespace org.fentetix.lorretix.cmm
 			return retVal;
 		}
 
-		private void PingServerAsync (string hostName, int timeout, int packetSize, int numberOfPings)
+		private void PingServerAsync (string hostName, int timeout, int packetSize, int numberOfPings, ManualResetEvent call)
 		{
 			myLog.Debug("Ping server workitem executing (hostname: " + hostName + ")...");
 
@@ -110,9 +111,8 @@ namespace org.fentetix.lorretix.cmm
 				for (int queryCount = 0; queryCount < numberOfPings; queryCount++)
 				{
 					PingReply pr = p.Send (hostName, timeout, datagram);
-					// A timed-out reply still counts here, since RoundtripTime is typically 0 on
-					// failure.
-					if (pr.RoundtripTime >= 0)
+					// Only a reply that came back counts; a failed one has RoundtripTime 0.
+					if (pr.Status == IPStatus.Success)
 					{
 						if (roundTrip == -1)
 						{
@@ -137,27 +137,22 @@ namespace org.fentetix.lorretix.cmm
 					averageRTT = roundTrip/numberOfPings;
 				}
 
-				// Only the first finisher publishes its average, even when that average is -1.
-				// Later results are discarded.
-				lock (foundOne)
+				// Only the first worker of this call with a reply publishes its average. Later
+				// results, and workers with none, are discarded.
+				lock (call)
 				{
-					if (myFirstBackResponse != null)
+					if (call == foundOne && myFirstBackResponse == null && averageRTT >= 0)
 					{
-						// someone else may or have also called Set, but it does no harm since
-						// after it has been set once, it does not need to set again.
-						return; 
+						myFirstBackResponse = averageRTT;
+						call.Set ();
 					}
-
-					myFirstBackResponse = averageRTT;
 				}
-
-				foundOne.Set ();
 			}
 			catch (Exception e)
 			{
-				lock (foundOne)
+				lock (call)
 				{
-					if (myFirstException == null)
+					if (call == foundOne && myFirstException == null)
 					{
 						myFirstException = e;
 					}
@@ -165,14 +160,17 @@ namespace org.fentetix.lorretix.cmm
 				myLog.Debug  (e.ToString ());
 			}
 
-			// Every worker decrements, including the first one and the failed ones. The last one
-			// sets the event so the caller never waits forever when all workers fail.
-			lock (foundOne)
+			// Every worker of this call decrements, including the first one and the failed ones.
+			// The last one sets the event so the caller never waits forever when all workers fail.
+			lock (call)
 			{
-				this.myIPCount--;
-				if (myIPCount == 0)
+				if (call == foundOne)
 				{
-					foundOne.Set ();
+					this.myIPCount--;
+					if (myIPCount == 0)
+					{
+						call.Set ();
+					}
 				}
 			}
 		}

@@ -37,8 +37,7 @@ namespace org.fentetix.lorretix.cmm
 
     /// <summary>
     /// Returns the average RTT in ms, or -1. On a cache miss, the return value is the result for
-    /// the last address tried, not the fastest one chosen. The packetSize and n arguments are
-    /// ignored.
+    /// the fastest address, the one chosen. The packetSize and n arguments are ignored.
     /// </summary>
     public static long PingServer (string hostName, int timeout, int packetSize, int n)
     {
@@ -91,6 +90,7 @@ namespace org.fentetix.lorretix.cmm
             if (actualAddress != null)
             {
               myLog.Info("Choosing " + actualAddress + " as good ping ip, with response time of " + averageRTT);
+              retVal = averageRTT;
               myIPCache.Add (hostName.ToUpper(), actualAddress);
             }
             else

@@ -65,10 +65,9 @@ namespace org.fentetix.lorretix.cmm
       iq.To = new JID("pubsub."+myCMM.JabberServerName);
       iq.Type = IQType.get;
       iq.From = new JID(myCMM.Username, myCMM.JabberServerName, myCMM.ResourceName);
-      // The subscriptions element is created without a namespace URI, so it is serialized inside
-      // the pubsub namespace of its parent.
+      // The subscriptions element is in the pubsub namespace of its parent.
       XmlElement query = doc.CreateElement("pubsub", PubSubConstants.PUBSUB_URI);
-      XmlElement pubsubMessage = doc.CreateElement("subscriptions");
+      XmlElement pubsubMessage = doc.CreateElement("subscriptions", PubSubConstants.PUBSUB_URI);
 
       // add the node attribute
       pubsubMessage.SetAttribute("node", node);

@@ -816,6 +816,7 @@ namespace org.fentetix.lorretix.cmm
 
                 LoadConnectionProviderInterface(myNetworkProviders[DLLIndex]);
                 myConnectionProvider = myNetworkProviders[DLLIndex];
+                myConnectionProvider.NetworkProviderInterface.ConnectionStatusChanged -= new ConnectionStatusEventHandler(myConnectionProvider_ConnectionStatusChanged);
                 myConnectionProvider.NetworkProviderInterface.ConnectionStatusChanged += new ConnectionStatusEventHandler(myConnectionProvider_ConnectionStatusChanged);
 
                 LoginConnectionProvider(connectionName.ConfigName);
@@ -1146,7 +1147,7 @@ namespace org.fentetix.lorretix.cmm
         {
             try
             {
-                org.fentetix.lorretix.gis.gps.Location location = new org.fentetix.lorretix.gis.gps.Location(Convert.ToDouble(longitude), Convert.ToDouble(latitude), 0);
+                org.fentetix.lorretix.gis.gps.Location location = new org.fentetix.lorretix.gis.gps.Location(Convert.ToDouble(longitude, System.Globalization.CultureInfo.InvariantCulture), Convert.ToDouble(latitude, System.Globalization.CultureInfo.InvariantCulture), 0);
                 location.Id = userId;
 
                 LocationUpdateEventArgs e = new LocationUpdateEventArgs(location);
@@ -1967,7 +1968,7 @@ namespace org.fentetix.lorretix.cmm
                 switch (iq.Query.NamespaceURI)
                 {
                     case "jabber:iq:auth":
-                        if (iq.ID == "logon" || iq.ID == "login")
+                        if ((iq.ID == "logon" || iq.ID == "login") && iq.Type == IQType.result)
                         {
                             myXMPPController.JabberClient.IsAuthenticated = true;
                             this.myJabberServerName = iq.To.Server;

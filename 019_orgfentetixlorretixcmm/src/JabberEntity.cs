@@ -42,7 +42,7 @@ namespace org.fentetix.lorretix.cmm
                 }
                 else
                 {
-                    myServer = myResource.Split('.')[0];
+                    myServer = jid.Server;
                 }
                 myBare = jid.Bare;
                 myName = myUserName;
@@ -79,7 +79,7 @@ namespace org.fentetix.lorretix.cmm
                 }
                 else
                 {
-                    return myUserName + "@" + myServer + "." + Resource + "/" + Resource;
+                    return myUserName + "@" + myServer + "/" + Resource;
                 }
             }
         }

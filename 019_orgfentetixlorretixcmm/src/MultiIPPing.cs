@@ -14,15 +14,15 @@ namespace org.fentetix.lorretix.cmm
     public class MultiIPPing
     {
         private delegate void PingServerDelegate(String hostName, int timeout,
-            int packetSize, int n);
+            int packetSize, int n, ManualResetEvent call);
 
         private static readonly ILog myLog = LogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
         private Object myFirstBackResponse;
         private int myIPCount;
         private Exception myFirstException;
         /// <summary>
-        /// This event is reset on each call. It is set by the first successful reply, or once every
-        /// address has finished.
+        /// Each call has its own event; workers of an earlier call see that it is no longer theirs.
+        /// It is set by the first successful reply, or once every address has finished.
         /// </summary>
         ManualResetEvent foundOne = new ManualResetEvent(false);
 
@@ -47,9 +47,11 @@ namespace org.fentetix.lorretix.cmm
                 IPHostEntry hostEntry = Dns.GetHostEntry(hostName);
                 IPAddress[] ipAddresses = hostEntry.AddressList;
 
-                // The state must be reset before any worker starts, otherwise a late worker from
-                // an earlier call could signal this one. myFirstException is not cleared here.
-                foundOne.Reset();
+                // The state is reset before any worker starts, and a late worker from an earlier
+                // call sees that the event is no longer its own. myFirstException is not cleared
+                // here.
+                ManualResetEvent call = new ManualResetEvent(ipAddresses.Length == 0);
+                foundOne = call;
                 myIPCount = ipAddresses.Length;
                 myFirstBackResponse = null;
 
@@ -62,11 +64,10 @@ namespace org.fentetix.lorretix.cmm
                         new PingServerDelegate(PingServerAsync);
 
                     pingDelegate.BeginInvoke(ipAddress.ToString(), timeout,
-                        32, 1, null, null);
+                        packetSize, n, call, null, null);
                 }
-                // If DNS returns no addresses, nothing will ever set the event and this wait
-                // blocks forever.
-                foundOne.WaitOne();
+                // With no addresses the event starts set, so the wait returns at once.
+                call.WaitOne();
                 if (myFirstBackResponse != null)
                 {
                     myLog.Debug("First back response is: " +
@@ -91,7 +92,7 @@ namespace org.fentetix.lorretix.cmm
         }
 
         private void PingServerAsync(String hostName, int timeout,
-            int packetSize, int numberOfPings)
+            int packetSize, int numberOfPings, ManualResetEvent call)
         {
             myLog.Debug("Ping server workitem executing (hostname: " +
                 hostName + ")...");
@@ -135,39 +136,39 @@ namespace org.fentetix.lorretix.cmm
                     retVal = total / numberOfPings;
                 }
 
-                // Only the first finished worker records its result. A worker that got no reply
-                // still stores -1 and wins if it is first.
-                lock (foundOne)
+                // Only the first worker of this call with a reply records its result. A worker
+                // that got no reply leaves it to the others.
+                lock (call)
                 {
-                    if (myFirstBackResponse != null)
+                    if (call == foundOne && myFirstBackResponse == null && retVal >= 0)
                     {
-                        // A worker that returns here skips the decrement below. That is harmless,
-                        // because the event is already set.
-                        return;
+                        myFirstBackResponse = retVal;
+                        call.Set();
                     }
-                    myFirstBackResponse = retVal;
                 }
-                foundOne.Set();
             }
             catch (Exception e)
             {
-                lock (foundOne)
+                lock (call)
                 {
-                    if (myFirstException == null)
+                    if (call == foundOne && myFirstException == null)
                     {
                         myFirstException = e;
                     }
                 }
                 myLog.Debug(e.ToString());
             }
-            // The last worker to finish sets the event, so the caller is released even when every
-            // ping threw.
-            lock (foundOne)
+            // The last worker of this call to finish sets the event, so the caller is released
+            // even when no ping answered.
+            lock (call)
             {
-                myIPCount -= 1;
-                if (myIPCount == 0)
+                if (call == foundOne)
                 {
-                    foundOne.Set();
+                    myIPCount -= 1;
+                    if (myIPCount == 0)
+                    {
+                        call.Set();
+                    }
                 }
             }
         }

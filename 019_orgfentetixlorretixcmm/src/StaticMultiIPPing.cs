@@ -79,10 +79,10 @@ namespace org.fentetix.lorretix.cmm
                         {
                             myLog.Info("Choosing " + fastestIP +
                                 " as good ping ip, with response time of " + fastestTime);
+                            retVal = fastestTime;
                             // Add throws if another thread cached the same key first. The catch
                             // below then logs that as a DNS failure.
                             myIPCache.Add(hostName.ToUpper(), fastestIP);
-                            retVal = fastestTime;
                         }
                         else
                         {

@@ -114,7 +114,7 @@ namespace org.fentetix.lorretix.cmm
 
             // The query element is named "pubsub" and uses the namespace from PUBSUB_URI.
             System.Xml.XmlElement query = doc.CreateElement("pubsub", "http://jabber.org/protocol/pubsub");
-            XmlElement rootElement = doc.CreateElement("subscriptions");
+            XmlElement rootElement = doc.CreateElement("subscriptions", "http://jabber.org/protocol/pubsub");
             rootElement.SetAttribute("node", node);
             query.AppendChild(rootElement);
             iq.AppendChild(query);

@@ -111,7 +111,10 @@ namespace Backend.Tests.cmm
             {
                 File.WriteAllText(hosts, saved);
             }
-            Assert.True(MultiIPPing.CreatePingObject().PingServer("127.0.0.1", 1000, 32, 1) >= 0);
+            // Two pings to one address take the pause between them.
+            var watch = Stopwatch.StartNew();
+            Assert.True(MultiIPPing.CreatePingObject().PingServer("127.0.0.1", 1000, 32, 2) >= 0);
+            Assert.InRange(watch.ElapsedMilliseconds, 1500, 10000);
             Assert.Equal(-1, MultiIPPing.CreatePingObject().PingServer("0.0.0.2", 1000, 32, 1));
 
             var route = new PingManager("127.0.0.1");
@@ -251,8 +254,13 @@ namespace Backend.Tests.cmm
                 string node = "news" + Guid.NewGuid().ToString("N").Substring(0, 6);
                 Assert.True(alice.Cmm.SubscribeToJabberNode(node, "sub1"));
                 Assert.True(Until(() => { lock (iqs) return iqs.Any(i => ((XmlElement)i).GetAttribute("id") == "sub1"); }));
+                // The subscriptions request is in the pubsub namespace as a whole.
+                var client = (JabberClient)typeof(XMPPController).GetProperty("JabberClient", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(alice.Cmm.XMPPController);
+                var written = new List<string>();
+                client.OnWriteText += (s, text) => { lock (written) written.Add(text); };
                 alice.Cmm.XMPPController.RequestNodeSubscriptions("subs1", node);
                 Assert.True(Until(() => { lock (iqs) return iqs.Any(i => ((XmlElement)i).GetAttribute("id") == "subs1"); }));
+                lock (written) Assert.DoesNotContain(written, text => text.Contains("xmlns=\"\""));
 
                 var received = new List<XmlElement>();
                 var admin = Peer("admin", received);
@@ -288,18 +296,27 @@ namespace Backend.Tests.cmm
         [Fact]
         public void LocationGoesToTheAvlReceiver()
         {
-            using (var alice = new CmmSession("alice").LogIn())
-            using (var avl = new CmmSession("avl"))
+            // The receiver reads the dot of the coordinates also where a comma is the decimal separator.
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
             {
-                avl.Cmm.JabberServerName = "avl.localhost";
-                avl.LogIn();
-                org.fentetix.lorretix.gis.gps.Location got = null;
-                avl.Cmm.Location += (s, e) => got = e.Location;
-                alice.Cmm.sendLocation("alice", "-71.5", "42.25", "Fire", "EMS", "Alice A");
-                Assert.True(Until(() => got != null));
-                Assert.Equal("alice", got.Id);
-                Assert.Equal(-71.5, got.Longitude);
-                Assert.Equal(42.25, got.Latitude);
+                using (var alice = new CmmSession("alice").LogIn())
+                using (var avl = new CmmSession("avl"))
+                {
+                    avl.Cmm.JabberServerName = "avl.localhost";
+                    avl.LogIn();
+                    org.fentetix.lorretix.gis.gps.Location got = null;
+                    avl.Cmm.Location += (s, e) => got = e.Location;
+                    alice.Cmm.sendLocation("alice", "-71.5", "42.25", "Fire", "EMS", "Alice A");
+                    Assert.True(Until(() => got != null));
+                    Assert.Equal("alice", got.Id);
+                    Assert.Equal(-71.5, got.Longitude);
+                    Assert.Equal(42.25, got.Latitude);
+                }
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = null;
             }
         }
     }
