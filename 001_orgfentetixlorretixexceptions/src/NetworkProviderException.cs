@@ -53,7 +53,7 @@ namespace org.fentetix.lorretix.exceptions
         /** Use this error code when no other specific error code matches.*/
         Other,
 
-        /** The provider was initialized already, or its API could not be opened.*/
+        /** The provider was initialized already.*/
         AlreadyInitialized,
 
         // The names the CMM versions and the WECM provider use for the codes above.

@@ -295,8 +295,8 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
 
 
         /// <summary>
-        /// Opens the interface and logs on. A NetworkProviderException is logged and followed by a
-        /// Logoff instead of reaching the caller. That Logoff can itself throw, for example on a
+        /// Opens the interface and logs on. A NetworkProviderException is logged, followed by a
+        /// Logoff, and then reaches the caller. That Logoff can itself throw, for example on a
         /// timeout.
         /// </summary>
         public void Logon_new(string connectionName, string userName, string password, string extraParams)
@@ -309,6 +309,7 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
             {
                 myLog.Error(ex.Code+ex.ErrorMessage, ex);
                 Logoff();
+                throw;
             }
             finally{
                 
@@ -578,7 +579,8 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
 
         /// <summary>
         /// Queries the connection state and brings the service back to a logged-off, freshly opened
-        /// state. A return of 7 (the code notes it as ERR_NOT_STARTED) closes and reopens the API.
+        /// state. A return of 7 (the code notes it as ERR_NOT_STARTED) closes and reopens the API
+        /// once.
         /// CONNECTED_OFF_NETWORK and LOGGING_OFF close all interfaces. LOGGED_ON and LOGGING_ON
         /// force a logoff, wait for the shutdown message, then reopen the API. Any other state
         /// returns with nothing changed.
@@ -596,10 +598,10 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
                     {
                         myLog.Debug("Core not started.  Closing API and initializing");
                         WECMAPI.eCloseApi();
-                        // Initialize calls Reset again. Each reopen therefore runs another Reset,
-                        // and this recursion only ends once the state query stops returning 7 or
-                        // the state calls for no reopen.
-                        Initialize();
+                        // The API is opened again here, not through Initialize, whose Reset would
+                        // query the state again and could reopen without end.
+                        int refValue = 0;
+                        myIsAPIOpened = (WECMAPI.eOpenApi(Handle, ref refValue) == 0);
                         return;
                     }
                 }
@@ -680,8 +682,7 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
 
         /// <summary>
         /// Sends eLogoff and waits for the logoff reply on myLogonEvent. Errors from the call or
-        /// the reply only build an exception, which is never thrown; a timeout does throw. With
-        /// force, every exception is swallowed. Interfaces are closed afterwards only when
+        /// the reply, and a timeout, throw. With force, every exception is swallowed. Interfaces are closed afterwards only when
         /// myUseDefaultApi is false.
         /// </summary>
         public void Logoff(bool force)
@@ -696,7 +697,7 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
                 myLog.Debug("eLogoff returned:" + result.ToString());
                 if (result != 0)
                 {
-                    GetNetworkProviderException(result);
+                    throw GetNetworkProviderException(result);
                 }
                 bool waitResult = FriendlyWait(myWECMTimeout, myLogonEvent);
                 if (!waitResult)
@@ -705,7 +706,7 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
                 }
                 if (myLogonMessage.rc != WECMAPI.eRC.eOK)
                 {
-                    GetNetworkProviderException((int) myLogonMessage.rc);
+                    throw GetNetworkProviderException((int) myLogonMessage.rc);
                 }
             }
             catch

@@ -60,9 +60,13 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
 
             myLog.Debug("Starting main thread");
 
-            // A Thread can be started only once, so a second Initialize after a failed one throws
-            // ThreadStateException here; the myInitialized check above only covers a successful
-            // first call.
+            // A Thread can be started only once, so a second Initialize after a failed one starts
+            // a new one.
+            if (wecmThread.ThreadState != System.Threading.ThreadState.Unstarted)
+            {
+                wecmThread = new Thread(new ThreadStart(run));
+                wecmThread.IsBackground = true;
+            }
             wecmThread.Start();
 
             continueEvent.Reset();
@@ -86,7 +90,7 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
             else
             {
                 myInitialized = false;
-                throw new NetworkProviderException(NetworkProviderErrorCode.AlreadyInitialized, "Can not initialize WECM");
+                throw new NetworkProviderException(NetworkProviderErrorCode.CoreInterfaceNotStarted, "Can not initialize WECM");
             }
 
             myLog.Debug("Finished initilization");
@@ -137,9 +141,9 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
             }
             catch (Exception e)
             {
-                // Non-provider exceptions are logged and swallowed here, unlike in Logoff, so the
-                // caller sees no failure.
+                // Non-provider exceptions are logged and handed on, as in Logoff.
                 myLog.Error("Logon error ", e);
+                throw;
             }
 
             
@@ -156,6 +160,13 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
                     mywecmProxy.Invoke(new MethodInvoker(mywecmProxy.Logoff));
                 }
 
+            }
+            catch (System.Reflection.TargetInvocationException e) when (e.InnerException is NetworkProviderException)
+            {
+                // Mono's Control.Invoke hands on the call's exception wrapped; .NET's does not.
+                NetworkProviderException inner = (NetworkProviderException)e.InnerException;
+                myLog.Error("Logoff error NE " + inner.Code + " " + inner.ErrorMessage, inner);
+                throw inner;
             }
             catch (NetworkProviderException e)
             {

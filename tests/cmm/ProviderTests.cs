@@ -54,6 +54,8 @@ namespace Backend.Tests.cmm
             Assert.True(wrongPassword.Contains("logon InvalidPasswordException"), string.Join(" / ", wrongPassword));
             Assert.Contains("state after logon Disconnected", wrongPassword);
             Assert.DoesNotContain("jabber Connected", wrongPassword);
+            // The provider refuses the logoff of a session it never logged on.
+            Assert.Contains("logoff False", wrongPassword);
 
             string[] unknownUser = Run("mallory", "radio-pw");
             Assert.True(unknownUser.Contains("logon InvalidUsernameException"), string.Join(" / ", unknownUser));
