@@ -268,11 +268,11 @@ namespace gov.compass.broker.client {
         }
 
         /// <summary>
-        /// Calls SubscribeToNode, which does not add duplicates, so iterating the list it checks
-        /// stays valid.
+        /// Calls SubscribeToNode for a copy of the list, so a node that a caller subscribes to
+        /// meanwhile does not break the iteration.
         /// </summary>
         private void ResubscribeToNodes() {
-            foreach (String s in myNodeSubscriptions) {
+            foreach (String s in myNodeSubscriptions.ToArray()) {
                 SubscribeToNode(s);
             }
         }
