@@ -682,8 +682,8 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
 
         /// <summary>
         /// Sends eLogoff and waits for the logoff reply on myLogonEvent. Errors from the call or
-        /// the reply, and a timeout, throw. With force, every exception is swallowed. Interfaces are closed afterwards only when
-        /// myUseDefaultApi is false.
+        /// the reply, and a timeout, throw. With force, every exception is swallowed. Interfaces are
+        /// closed afterwards only when myUseDefaultApi is false.
         /// </summary>
         public void Logoff(bool force)
         {
