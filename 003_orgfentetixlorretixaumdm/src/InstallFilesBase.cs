@@ -51,8 +51,8 @@ namespace org.fentetix.lorretix.aum.dm
             this.myAddedFiles = new ArrayList();
 
             long availableDiskSpace = 0;
-            long usedDiskSpace = 0;
             long totalDiskSpace = 0;
+            long totalFreeDiskSpace = 0;
 
             notify("Starting update installation");
 
@@ -85,7 +85,7 @@ namespace org.fentetix.lorretix.aum.dm
                                 }
 
                                 #region disk space
-                                FileUtilities.getFreeDiskSpace(this.myDestinationDirectory, out availableDiskSpace, out usedDiskSpace, out totalDiskSpace);
+                                FileUtilities.getFreeDiskSpace(this.myDestinationDirectory, out availableDiskSpace, out totalDiskSpace, out totalFreeDiskSpace);
                                 if (new FileInfo(Path.Combine(this.myDestinationDirectory, fileDestinationName)).Length > availableDiskSpace)
                                 {
                                     string driveName = Path.GetPathRoot(this.myDestinationDirectory);
@@ -151,14 +151,14 @@ namespace org.fentetix.lorretix.aum.dm
                                 // special case for fixed contents zipfile which will not change file name
                                 //   when extracting, instead, contents get extracted to given directory
                                 myLog.Debug("Found zip file " + fChange.Name + " to decompress.");
-                                C1.C1Zip.C1ZipFile zparts = new C1.C1Zip.C1ZipFile();
+                                C1.C1Zip.C1ZipFile zipFile = new C1.C1Zip.C1ZipFile();
 
-                                zparts.Open(fileInstallationPath);
+                                zipFile.Open(fileInstallationPath);
 
-                                foreach (C1.C1Zip.C1ZipEntry ze in zparts.Entries)
+                                foreach (C1.C1Zip.C1ZipEntry ze in zipFile.Entries)
                                 {
                                     #region disk space
-                                    FileUtilities.getFreeDiskSpace(this.myDestinationDirectory, out availableDiskSpace, out usedDiskSpace, out totalDiskSpace);
+                                    FileUtilities.getFreeDiskSpace(this.myDestinationDirectory, out availableDiskSpace, out totalDiskSpace, out totalFreeDiskSpace);
                                     if (ze.SizeUncompressed > availableDiskSpace)
                                     {
                                         string driveName = Path.GetPathRoot(this.myDestinationDirectory);
@@ -183,28 +183,28 @@ namespace org.fentetix.lorretix.aum.dm
                                     if (ze.FileName == Path.GetFileName(fileDestinationName))
                                     {
 
-                                        zparts.Entries.Extract(ze.FileName, Path.Combine(this.myDestinationDirectory, fileDestinationName));
+                                        zipFile.Entries.Extract(ze.FileName, Path.Combine(this.myDestinationDirectory, fileDestinationName));
 
                                     }
                                     else
                                     {
-                                        zparts.Entries.Extract(ze.FileName, Path.Combine(myDestinationDirectory, ze.FileName));
+                                        zipFile.Entries.Extract(ze.FileName, Path.Combine(myDestinationDirectory, ze.FileName));
                                     }
                                     myLog.Debug(" done.");
 
-                                    FileInfo ttt = new FileInfo(ze.FileName == Path.GetFileName(fileDestinationName) ? Path.Combine(this.myDestinationDirectory, fileDestinationName) : Path.Combine(this.myDestinationDirectory, ze.FileName));
-                                    if ((ttt.Attributes & FileAttributes.ReadOnly) != 0)
+                                    FileInfo extractedFile = new FileInfo(ze.FileName == Path.GetFileName(fileDestinationName) ? Path.Combine(this.myDestinationDirectory, fileDestinationName) : Path.Combine(this.myDestinationDirectory, ze.FileName));
+                                    if ((extractedFile.Attributes & FileAttributes.ReadOnly) != 0)
                                     {
                                         myLog.Debug("Removing readonly status from " + ze.FileName);
-                                        ttt.Attributes &= ~FileAttributes.ReadOnly;
+                                        extractedFile.Attributes &= ~FileAttributes.ReadOnly;
                                     }
                                 }
-                                zparts.Close();
+                                zipFile.Close();
                             }
                             else
                             {
                                 #region disk space
-                                FileUtilities.getFreeDiskSpace(this.myDestinationDirectory, out availableDiskSpace, out usedDiskSpace, out totalDiskSpace);
+                                FileUtilities.getFreeDiskSpace(this.myDestinationDirectory, out availableDiskSpace, out totalDiskSpace, out totalFreeDiskSpace);
                                 long sourceSize = new FileInfo(Path.Combine(myPathManager.UpdateDirectory, fChange.Name)).Length;
                                 if (sourceSize > availableDiskSpace)
                                 {

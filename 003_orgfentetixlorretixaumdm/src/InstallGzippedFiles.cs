@@ -71,8 +71,8 @@ namespace org.fentetix.lorretix.aum.dm
 			myChangedFiles = new ArrayList();
 			myAddedFiles = new ArrayList();
 
-			long bytesFree, bytesTotal, clusterSize;
-			bytesFree = bytesTotal = clusterSize = 0;
+			long bytesFree, bytesTotal, totalBytesFree;
+			bytesFree = bytesTotal = totalBytesFree = 0;
 
 			notify("Starting update installation");
 
@@ -109,7 +109,7 @@ namespace org.fentetix.lorretix.aum.dm
 								// Free space is checked against the size of the original file
 								// because the backup copy goes to the same drive as the
 								// application root.
-								FileUtilities.getFreeDiskSpace(myPathManager.ClientApplicationRoot, out bytesFree, out bytesTotal, out clusterSize);
+								FileUtilities.getFreeDiskSpace(myPathManager.ClientApplicationRoot, out bytesFree, out bytesTotal, out totalBytesFree);
 								FileInfo destFileInfo = new FileInfo(destFilename);
 								if(destFileInfo.Length > bytesFree)
 								{
@@ -181,7 +181,7 @@ namespace org.fentetix.lorretix.aum.dm
 								myLog.Debug("Found gzip file "+entry.Name+" to decompress.");
 								zipFile.Open(sourceFilename);
 
-								FileUtilities.getFreeDiskSpace(myPathManager.ClientApplicationRoot, out bytesFree, out bytesTotal, out clusterSize);
+								FileUtilities.getFreeDiskSpace(myPathManager.ClientApplicationRoot, out bytesFree, out bytesTotal, out totalBytesFree);
 								// Space is checked against the uncompressed length, since that is
 								// what lands on disk, not the size of the .gz file.
 								if(zipFile.UncompressedLength > bytesFree)
@@ -205,7 +205,7 @@ namespace org.fentetix.lorretix.aum.dm
 							}
 							else
 							{
-								FileUtilities.getFreeDiskSpace(myPathManager.ClientApplicationRoot, out bytesFree, out bytesTotal, out clusterSize);
+								FileUtilities.getFreeDiskSpace(myPathManager.ClientApplicationRoot, out bytesFree, out bytesTotal, out totalBytesFree);
 								long sizeNeeded = (new FileInfo(sourceFilename)).Length;
 								if(sizeNeeded > bytesFree)
 								{

@@ -92,7 +92,7 @@ namespace org.fentetix.lorretix.aum.dm
 		data = new byte[chunkSize];		
 		// Bar units are pixels rather than bytes. With a bar 200 pixels wide and a 50,000 byte
 		// response, each byte is worth 0.004 pixels, so after 25,000 bytes the value is 100.
-		double pixelsPerChunk = (double)bar.Width/(double)remaining;
+		double pixelsPerByte = (double)bar.Width/(double)remaining;
 		bar.Minimum = 0;
 		bar.Maximum = bar.Width;
 		bar.Value = 0;
@@ -104,7 +104,7 @@ namespace org.fentetix.lorretix.aum.dm
 		{
 			ms.Write(data,0,read);
 			totalBytes += read;
-			bar.Value = (int)Math.Min(bar.Maximum, Math.Max(0, totalBytes * pixelsPerChunk));
+			bar.Value = (int)Math.Min(bar.Maximum, Math.Max(0, totalBytes * pixelsPerByte));
 		}
 
 		// Forces the bar to full in case rounding left it one pixel short.
@@ -168,7 +168,7 @@ namespace org.fentetix.lorretix.aum.dm
 		System.IO.MemoryStream ms = new System.IO.MemoryStream();
 		int chunkSize = 1024;
 		byte[] data;
-		data = new byte[1024];		
+		data = new byte[chunkSize];		
 		long remaining = response.ContentLength;
 		long totalBytes = 0;
 		int read = 0;
@@ -227,7 +227,7 @@ namespace org.fentetix.lorretix.aum.dm
 		long totalBytes = 0;
 		byte[] data;
 		data = new byte[chunkSize];		
-		double pixelsPerChunk = (double)bar.Width/(double)remaining;
+		double pixelsPerByte = (double)bar.Width/(double)remaining;
 		bar.Minimum = 0;
 		bar.Maximum = bar.Width;
 		bar.Value = 0;
@@ -238,7 +238,7 @@ namespace org.fentetix.lorretix.aum.dm
 			read = istream.Read(data,0,chunkSize);
 			ms.Write(data,0,read);
 			totalBytes += read;
-			bar.Value = (int)Math.Min(bar.Maximum, Math.Max(0, totalBytes * pixelsPerChunk));
+			bar.Value = (int)Math.Min(bar.Maximum, Math.Max(0, totalBytes * pixelsPerByte));
 
 		} while(read != 0);
 
@@ -302,7 +302,7 @@ namespace org.fentetix.lorretix.aum.dm
 		long totalBytes = 0;
 		byte[] data;
 		data = new byte[chunkSize];		
-		double pixelsPerChunk = (double)bar.Width/(double)remaining;
+		double pixelsPerByte = (double)bar.Width/(double)remaining;
 		bar.Minimum = 0;
 		bar.Maximum = bar.Width;
 		bar.Value = 0;
@@ -313,7 +313,7 @@ namespace org.fentetix.lorretix.aum.dm
 			read = istream.Read(data,0,chunkSize);
 			ms.Write(data,0,read);
 			totalBytes += read;
-			bar.Value = (int)Math.Min(bar.Maximum, Math.Max(0, totalBytes * pixelsPerChunk));
+			bar.Value = (int)Math.Min(bar.Maximum, Math.Max(0, totalBytes * pixelsPerByte));
 
 
 		} while(read!= 0);
