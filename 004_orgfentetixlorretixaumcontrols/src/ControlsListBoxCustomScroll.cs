@@ -25,7 +25,7 @@ namespace org.fentetix.lorretix.aum.controls
 		/// ScrollValue is its negation.
 		/// </summary>
 		private int myTopCoordinate = 0;
-		private System.Windows.Forms.VScrollBar vScrollBar1;
+		private System.Windows.Forms.VScrollBar myScrollBar;
 	
 
 		#region "Construction and Destruction"
@@ -52,7 +52,7 @@ namespace org.fentetix.lorretix.aum.controls
 		private void InitializeComponent()
 		{
 			this.mypnlContents = new System.Windows.Forms.Panel();
-			this.vScrollBar1 = new System.Windows.Forms.VScrollBar();
+			this.myScrollBar = new System.Windows.Forms.VScrollBar();
 			this.SuspendLayout();
 			// 
 			// mypnlContents
@@ -66,19 +66,19 @@ namespace org.fentetix.lorretix.aum.controls
 			this.mypnlContents.TabIndex = 0;
 			this.mypnlContents.Resize += new System.EventHandler(this.mypnlContents_Resize);
 			// 
-			// vScrollBar1
+			// myScrollBar
 			// 
-			this.vScrollBar1.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+			this.myScrollBar.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
 				| System.Windows.Forms.AnchorStyles.Right)));
-			this.vScrollBar1.Location = new System.Drawing.Point(424, 0);
-			this.vScrollBar1.Name = "vScrollBar1";
-			this.vScrollBar1.Size = new System.Drawing.Size(40, 344);
-			this.vScrollBar1.TabIndex = 1;
-			this.vScrollBar1.Scroll += new System.Windows.Forms.ScrollEventHandler(this.vScrollBar1_Scroll);
+			this.myScrollBar.Location = new System.Drawing.Point(424, 0);
+			this.myScrollBar.Name = "myScrollBar";
+			this.myScrollBar.Size = new System.Drawing.Size(40, 344);
+			this.myScrollBar.TabIndex = 1;
+			this.myScrollBar.Scroll += new System.Windows.Forms.ScrollEventHandler(this.myScrollBar_Scroll);
 			// 
 			// ControlsListBoxCustomScroll
 			// 
-			this.Controls.Add(this.vScrollBar1);
+			this.Controls.Add(this.myScrollBar);
 			this.Controls.Add(this.mypnlContents);
 			this.Name = "ControlsListBoxCustomScroll";
 			this.Size = new System.Drawing.Size(464, 344);
@@ -352,8 +352,8 @@ namespace org.fentetix.lorretix.aum.controls
 
 		private void updateScrollBar()
 		{
-			vScrollBar1.Minimum = ScrollMinimum;
-			vScrollBar1.Maximum = ScrollMaximum;
+			myScrollBar.Minimum = ScrollMinimum;
+			myScrollBar.Maximum = ScrollMaximum;
 			// Pulls the view back when the page would run past the content end, e.g. after a
 			// removal or a taller panel.
 			if (ScrollValue + this.mypnlContents.Height > ScrollMaximum)
@@ -362,14 +362,14 @@ namespace org.fentetix.lorretix.aum.controls
 				// clamps it to zero.
 				ScrollValue = ScrollMaximum - this.mypnlContents.Height;
 			}
-			vScrollBar1.Value = this.ScrollValue;
+			myScrollBar.Value = this.ScrollValue;
 			// ScrollBar.Value can only reach Maximum - LargeChange + 1 through user scrolling, so
 			// setting Value directly relies on the clamping above.
-			vScrollBar1.LargeChange = ScrollLargeChange;
-			vScrollBar1.SmallChange = ScrollSmallChange;
+			myScrollBar.LargeChange = ScrollLargeChange;
+			myScrollBar.SmallChange = ScrollSmallChange;
 		}
 
-		private void vScrollBar1_Scroll(object sender, System.Windows.Forms.ScrollEventArgs e)
+		private void myScrollBar_Scroll(object sender, System.Windows.Forms.ScrollEventArgs e)
 		{
 			// NewValue is applied directly, so the bar and the item offset move together.
 			this.ScrollValue  = e.NewValue;
