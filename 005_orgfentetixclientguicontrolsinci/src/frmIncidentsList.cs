@@ -232,7 +232,7 @@ namespace org.fentetix.client.gui.controls.incident{
         /// which closes this form.
         /// </summary>
         private void c1cboIncidents_SelectedValueChanged(object sender, System.EventArgs e) {
-            string incidentId = ((Object)c1cboIncidents.SelectedValue).ToString();
+            string incidentId = c1cboIncidents.SelectedValue.ToString();
             string incidentText = c1cboIncidents.Text;
 
             c1cboIncidents.CloseCombo();
