@@ -62,16 +62,16 @@ namespace org.fentetix.lorretix.bdtm.manifest
 			{
  				// read everything to memory
 				long fileLen = inStream.Length;
-				Int32 neededLen = 0, bytesRead = 0;
+				Int32 lastReadLen = 0, bytesRead = 0;
 				data = new byte[fileLen];
 				// Read may return fewer bytes than asked for, so the loop keeps reading. It stops
 				// when the buffer is full or when Read returns 0 at end of stream. In that case
 				// the tail of the array stays zero.
 				do
 				{
-					neededLen = inStream.Read(data, bytesRead, (Int32)(fileLen - bytesRead));
-					bytesRead += neededLen;
-				}while((neededLen != 0) && (bytesRead < fileLen));
+					lastReadLen = inStream.Read(data, bytesRead, (Int32)(fileLen - bytesRead));
+					bytesRead += lastReadLen;
+				}while((lastReadLen != 0) && (bytesRead < fileLen));
 			}
 			finally
 			{
