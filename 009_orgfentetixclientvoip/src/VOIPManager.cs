@@ -93,7 +93,7 @@ namespace org.fentetix.client.voip
 			}
 			else
 			{
-				InitializeAIX();
+				InitializeIAX();
 			}
 		}
 
@@ -103,7 +103,7 @@ namespace org.fentetix.client.voip
 			{
 				ProfileWrapper p = (ProfileWrapper)e.Result;
 
-				// If the profile cannot be read, myFullName keeps its old value and InitializeAIX
+				// If the profile cannot be read, myFullName keeps its old value and InitializeIAX
 				// still runs.
 				myFullName = p.Profile.user.lastName + ", " + p.Profile.user.firstName;
 			}
@@ -112,7 +112,7 @@ namespace org.fentetix.client.voip
 				myLog.Error("An exception of some type.", ex);
 			}
 
-			InitializeAIX();
+			InitializeIAX();
 		}
 
 		void getProfile_OnWorkItemFailed(object sender, WorkItemEventArgs e)
@@ -121,7 +121,7 @@ namespace org.fentetix.client.voip
 
 			myFullName = null;
 
-			InitializeAIX();
+			InitializeIAX();
 		}
 
 		public void SetPreferredCodec(IAX_AudioFormats format)
@@ -129,7 +129,7 @@ namespace org.fentetix.client.voip
 			this.myPreferredCodec = format;
 		}
 
-		private void InitializeAIX()
+		private void InitializeIAX()
 		{
 			try
 			{
@@ -223,10 +223,10 @@ namespace org.fentetix.client.voip
 				{
 					// A remote name like "a/b/c" gives nameOnly "b"; with no slash, or a null name
 					// caught below, nameOnly stays empty and discovery is skipped.
-					string[] temp = remote_name.Split(new char[] {'/'});
-					if (temp.Length >= 2)
+					string[] nameParts = remote_name.Split(new char[] {'/'});
+					if (nameParts.Length >= 2)
 					{
-						nameOnly = temp[1];
+						nameOnly = nameParts[1];
 					}
 				}
 				catch (Exception)
@@ -386,9 +386,9 @@ namespace org.fentetix.client.voip
 			get
 			{
 				// Returns a copy so callers cannot change the manager's list.
-				PhoneLine[] a = new PhoneLine[myPhoneLines.Count];
-				myPhoneLines.CopyTo(a);
-				return (a);
+				PhoneLine[] lines = new PhoneLine[myPhoneLines.Count];
+				myPhoneLines.CopyTo(lines);
+				return (lines);
 			}
 		}
 

@@ -33,7 +33,7 @@ namespace org.fentetix.client.voip
         private C1.Win.C1Command.C1DockingTab myDockingTabVOIP;
         private C1.Win.C1Command.C1DockingTabPage myDTPLines;
         private C1.Win.C1Command.C1DockingTabPage myDTPConfig;
-        private Label label1;
+        private Label mylblPreferredCodec;
         private C1.Win.C1List.C1Combo mycboCodecs;
         private GraphicalButton mybtnAccept;
         private GraphicalButton mybtnCancel;
@@ -74,8 +74,8 @@ namespace org.fentetix.client.voip
             {
                 // The display text swaps underscores for dots, while the value keeps the enum
                 // name, so Enum.Parse in mybtnAccept_Click can read it back.
-                text = ((object)codec).ToString().Replace('_', '.');
-                voiceCodec[i++] = new ListItem(text, ((object)codec).ToString());
+                text = codec.ToString().Replace('_', '.');
+                voiceCodec[i++] = new ListItem(text, codec.ToString());
             }
 
             Utils.SetC1CboLook(mycboCodecs);
@@ -178,7 +178,7 @@ namespace org.fentetix.client.voip
             this.mybtnAccept = new org.fentetix.client.gui.GraphicalButton();
             this.mybtnCancel = new org.fentetix.client.gui.GraphicalButton();
             this.mycboCodecs = new C1.Win.C1List.C1Combo();
-            this.label1 = new System.Windows.Forms.Label();
+            this.mylblPreferredCodec = new System.Windows.Forms.Label();
             this.myLogGroupBox.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.myDockingTabVOIP)).BeginInit();
             this.myDockingTabVOIP.SuspendLayout();
@@ -336,7 +336,7 @@ namespace org.fentetix.client.voip
             this.myDTPConfig.Controls.Add(this.mybtnAccept);
             this.myDTPConfig.Controls.Add(this.mybtnCancel);
             this.myDTPConfig.Controls.Add(this.mycboCodecs);
-            this.myDTPConfig.Controls.Add(this.label1);
+            this.myDTPConfig.Controls.Add(this.mylblPreferredCodec);
             this.myDTPConfig.Location = new System.Drawing.Point(1, 32);
             this.myDTPConfig.Name = "myDTPConfig";
             this.myDTPConfig.Size = new System.Drawing.Size(515, 638);
@@ -417,14 +417,14 @@ namespace org.fentetix.client.voip
             this.mycboCodecs.SelectedValueChanged += new System.EventHandler(this.mycboCodecs_SelectedValueChanged);
             this.mycboCodecs.PropBag = resources.GetString("mycboCodecs.PropBag");
             // 
-            // label1
+            // mylblPreferredCodec
             // 
-            this.label1.AutoSize = true;
-            this.label1.Location = new System.Drawing.Point(10, 21);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(154, 24);
-            this.label1.TabIndex = 0;
-            this.label1.Text = "Preferred Codec:";
+            this.mylblPreferredCodec.AutoSize = true;
+            this.mylblPreferredCodec.Location = new System.Drawing.Point(10, 21);
+            this.mylblPreferredCodec.Name = "mylblPreferredCodec";
+            this.mylblPreferredCodec.Size = new System.Drawing.Size(154, 24);
+            this.mylblPreferredCodec.TabIndex = 0;
+            this.mylblPreferredCodec.Text = "Preferred Codec:";
             // 
             // frmVOIP
             // 
@@ -501,7 +501,7 @@ namespace org.fentetix.client.voip
             myLineControls.Clear();
             myLinePanel.Controls.Clear();
 
-            foreach (PhoneLine localScopeRef in VOIPManager.GetInstance().PhoneLines)
+            foreach (PhoneLine phoneLine in VOIPManager.GetInstance().PhoneLines)
             {
                 try
                 {
@@ -517,14 +517,14 @@ namespace org.fentetix.client.voip
                     newLineControl.Anchor = ((System.Windows.Forms.AnchorStyles)(AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right));
 
                     // Attach the actual voip thread's object to this PhoneLineControl
-                    newLineControl.SetPhoneLineObject(localScopeRef);
+                    newLineControl.SetPhoneLineObject(phoneLine);
 
                     // Set events for the pickupbutton and the text display to try to pickup voip calls.
-                    EventHandler myHandlePickUpClick = delegate(object sender, EventArgs args) { this.PickUpButtonClicked(localScopeRef.LineNo, newLineControl); };
+                    EventHandler myHandlePickUpClick = delegate(object sender, EventArgs args) { this.PickUpButtonClicked(phoneLine.LineNo, newLineControl); };
                     newLineControl.PickUpButton.Click += myHandlePickUpClick;
                     newLineControl.TextDisplay.Click += myHandlePickUpClick;
 
-                    EventHandler myHandleHangupClick = delegate(object sender, EventArgs args) { this.HangUpButtonClicked(localScopeRef.LineNo, newLineControl); };
+                    EventHandler myHandleHangupClick = delegate(object sender, EventArgs args) { this.HangUpButtonClicked(phoneLine.LineNo, newLineControl); };
                     newLineControl.HangUpButton.Click += myHandleHangupClick;
 
                     myLineControls.Add(newLineControl);
@@ -535,7 +535,7 @@ namespace org.fentetix.client.voip
                 }
                 catch (Exception e)
                 {
-                    myLog.Error("Failed to initialize VOIP line " + localScopeRef + " control.", e);
+                    myLog.Error("Failed to initialize VOIP line " + phoneLine + " control.", e);
                 }
             }
         }
