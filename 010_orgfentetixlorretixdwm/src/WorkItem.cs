@@ -7,7 +7,6 @@ using log4net;
 
 namespace org.fentetix.lorretix.dwm
 {
-    /// <summary>在 org.fentetix.lorretix.dwm 命名空间下的 WorkItem 抽象类。</summary>
     public abstract class WorkItem
     {
         #region event delegates
@@ -165,7 +164,7 @@ namespace org.fentetix.lorretix.dwm
         }
         #endregion constructors
 
-        #region accessors and muteator
+        #region accessors and mutators
         public uint RetryCount
         {
             get
@@ -311,7 +310,7 @@ namespace org.fentetix.lorretix.dwm
                 myTimeScheduled = value;
             }
         }
-        #endregion accessors and muteator
+        #endregion accessors and mutators
 
         #region member functions
         private void FireStatusChangedEvent(object result, int progress, WorkItemStatus prevStatus, WorkItemStatus currStatus, Exception exception, string errDescr)
@@ -558,20 +557,20 @@ namespace org.fentetix.lorretix.dwm
                 ReportError(exPwdEx, "Password is expired or no longer valid.");
                 return null;
             }
-            catch (NetworkProviderException wiMaxEx)
+            catch (NetworkProviderException providerEx)
             {
-                er += wiMaxEx.Code + " " + wiMaxEx.ErrorMessage;
+                er += providerEx.Code + " " + providerEx.ErrorMessage;
                 myLog.Error(er);
                 // Provider failures go through the retry path; credential and token errors go
                 // straight to Error without a retry.
-                RetryWorkItem(wiMaxEx, er);
+                RetryWorkItem(providerEx, er);
                 return null;
             }
-            catch (InvalidSecurityTokenException invPhoneEx)
+            catch (InvalidSecurityTokenException invTokenEx)
             {
-                er = er + ("Invalid Security Token. " + invPhoneEx.ErrorMessage);
+                er = er + ("Invalid Security Token. " + invTokenEx.ErrorMessage);
                 myLog.Error(er);
-                ReportError(invPhoneEx, invPhoneEx.ErrorMessage);
+                ReportError(invTokenEx, invTokenEx.ErrorMessage);
                 return null;
             }
             catch (Exception ex)

@@ -3,7 +3,6 @@ using System;
 
 namespace org.fentetix.lorretix.dwm
 {
-    /// <summary>在 org.fentetix.lorretix.dwm 命名空间下的 WorkItemException 类。</summary>
     public class WorkItemException : Exception
     {
         #region constructors

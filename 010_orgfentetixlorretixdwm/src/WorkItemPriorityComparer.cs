@@ -4,7 +4,6 @@ using System.Collections;
 
 namespace org.fentetix.lorretix.dwm
 {
-    /// <summary>在 org.fentetix.lorretix.dwm 命名空间下的 WorkItemPriorityComparer 类。</summary>
     public class WorkItemPriorityComparer : IComparer
     {
         #region IComparer Members
