@@ -301,8 +301,8 @@ namespace org.fentetix.lorretix.aum
             // Load current installed version manifest.
 			try
 			{
-				string myInstalledManifestPath = Path.Combine(myPathManager.ClientApplicationRoot, AUMConstants.INSTALLED_MANIFEST_FILENAME);				
-                myInstalledManifestData = SignedManifestManagerBase.loadLocalManifestData(myInstalledManifestPath);
+				string installedManifestPath = Path.Combine(myPathManager.ClientApplicationRoot, AUMConstants.INSTALLED_MANIFEST_FILENAME);				
+                myInstalledManifestData = SignedManifestManagerBase.loadLocalManifestData(installedManifestPath);
                 myInstalledManifest = dm.SignedManifestManager.parseManifest(myInstalledManifestData);
                 myLog.Debug("Loaded installed manifest, version " + myInstalledManifest.Version);
             }
@@ -523,7 +523,7 @@ namespace org.fentetix.lorretix.aum
                 // ResetAbort stops the abort from re-raising at the end of the catch block. It
                 // also lets cancelUpdate's caller join this thread.
                 Thread.ResetAbort(); // This is neccesary to reset the flag we just caught.  Else we can't call Thread.Join.
-                myLog.Info(e.GetType().Name + ": User cancelled update process.", (Exception)e);
+                myLog.Info(e.GetType().Name + ": User cancelled update process.", e);
                 return; // immediately exit, don't do anything not enclosed by if around the abort-catching block.
             }
             catch (Exception e)
@@ -566,7 +566,7 @@ namespace org.fentetix.lorretix.aum
                     catch (System.Threading.ThreadAbortException e)
                     {
                         Thread.ResetAbort(); // This is neccesary to reset the flag we just caught.  Else we can't call Thread.Join.
-                        myLog.Info(e.GetType().Name + ": User cancelled update process.", (Exception)e);
+                        myLog.Info(e.GetType().Name + ": User cancelled update process.", e);
                         return; // immediately exit, don't do anything not enclosed by if around the abort-catching block.
                     }
                     catch (Exception e)
@@ -600,7 +600,7 @@ namespace org.fentetix.lorretix.aum
                     catch (System.Threading.ThreadAbortException e)
                     {
                         Thread.ResetAbort(); // This is neccesary to reset the flag we just caught.  Else we can't call Thread.Join.
-                        myLog.Info(e.GetType().Name + ": User cancelled update process.", (Exception)e);
+                        myLog.Info(e.GetType().Name + ": User cancelled update process.", e);
                         return; // immediately exit, don't do anything not enclosed by if around the abort-catching block.
                     }
                     catch (Exception e)
@@ -632,9 +632,7 @@ namespace org.fentetix.lorretix.aum
             }
             
             myGuiForm = form;
-            // The form must also implement IInteractiveInterface. The cast throws
-            // InvalidCastException otherwise, before any listener has been registered.
-            myDeploymentManager.setGuiForm((gui.interfaces.IInteractiveInterface)myGuiForm);
+            myDeploymentManager.setGuiForm(myGuiForm);
             registerDownloadListener(myGuiForm);
             registerDeploymentListener(myGuiForm);
             registerUpdateListener(myGuiForm);
@@ -1009,7 +1007,7 @@ namespace org.fentetix.lorretix.aum
 				{
 					if (myConfigFile.ManifestURL == String.Empty)
 					{
-						throw new ConfigurationErrorException("ManifestURL field not present in configuration file " + ((ConfigurationFile)myConfigFile).getFileName());
+						throw new ConfigurationErrorException("ManifestURL field not present in configuration file " + myConfigFile.getFileName());
 					}
 
 					myLog.Debug("Polling server for manifest at " + myConfigFile.ManifestURL);
@@ -1750,7 +1748,7 @@ namespace org.fentetix.lorretix.aum
             {
                if (myConfigFile.ManifestURL == String.Empty)
                {
-                  throw new ConfigurationErrorException("ManifestURL field not present in configuration file " + ((ConfigurationFile)myConfigFile).getFileName());
+                  throw new ConfigurationErrorException("ManifestURL field not present in configuration file " + myConfigFile.getFileName());
                }
                manifestData = SignedManifestManager.retrieveManifestData(myConfigFile.ManifestURL);
                return manifestData;
@@ -1797,7 +1795,7 @@ namespace org.fentetix.lorretix.aum
             {
                if (myConfigFile.ManifestURL == String.Empty)
                {
-                  throw new ConfigurationErrorException("ManifestURL field not present in configuration file " + ((ConfigurationFile)myConfigFile).getFileName());
+                  throw new ConfigurationErrorException("ManifestURL field not present in configuration file " + myConfigFile.getFileName());
                }
                manifest = SignedManifestManager.retrieveManifest(myConfigFile.ManifestURL);
                return manifest;
@@ -1831,9 +1829,9 @@ namespace org.fentetix.lorretix.aum
       /// <summary> Inspects whether a local file used by this update manager is present.
       /// </summary>
       /// <param name="file"> Manifest reference to file to locate.</param>
-      /// <param name="fullCSC"> full checksum check done if true, fast check (simple size check) if false. </param>
+      /// <param name="fullHashCheck"> full checksum check done if true, fast check (simple size check) if false. </param>
       /// <returns>File location opaque code above, or FileNotFound if not present.</returns>
-      private AUMFileLocation locateFile(FileEntry file, bool fullCSC)
+      private AUMFileLocation locateFile(FileEntry file, bool fullHashCheck)
       {
          string logMessage = "Looking for file " + (file.Name);
          if (file.Destination != string.Empty)
@@ -1854,7 +1852,7 @@ namespace org.fentetix.lorretix.aum
                     // An installed file marked not to be overwritten counts as installed without
                     // any hash or size check. Its contents are treated as acceptable whatever they
                     // are.
-                    if (((fileHash == string.Empty) || file.Overwrite == false || checkHash(fileName, file.finalSize(), file.LastModificationTime, fileHash, fullCSC)) == true)
+                    if (((fileHash == string.Empty) || file.Overwrite == false || checkHash(fileName, file.finalSize(), file.LastModificationTime, fileHash, fullHashCheck)) == true)
                     {
                         if (file.Overwrite)
                         {
@@ -1888,7 +1886,7 @@ namespace org.fentetix.lorretix.aum
             {
                 try
                 {
-                    if ((fileHash == String.Empty || checkHash(fileName, file.Size, file.LastModificationTime, fileHash, fullCSC)) == true)
+                    if ((fileHash == String.Empty || checkHash(fileName, file.Size, file.LastModificationTime, fileHash, fullHashCheck)) == true)
                     {
                         myLog.Debug("Found " + file.Name + " in update directory.");
                         return AUMFileLocation.FileInUpdates;
@@ -1909,7 +1907,7 @@ namespace org.fentetix.lorretix.aum
             {
                 try
                 {
-                    // Files in the staging directory are always fully hashed, whatever fullCSC is
+                    // Files in the staging directory are always fully hashed, whatever fullHashCheck is
                     // set to. The size and time shortcut applies only to the installed and update
                     // locations.
                     if ((fileHash == String.Empty || FileHasher.compareHash(fileName, fileHash)) == true)
@@ -1952,7 +1950,7 @@ namespace org.fentetix.lorretix.aum
       }
       
       /// <summary> Check if file has the correct hash</summary>
-      protected bool checkHash(string fileLocation, long requiredSize, DateTime fileModifyTime, string fileHash, bool fullCRC)
+      protected bool checkHash(string fileLocation, long requiredSize, DateTime fileModifyTime, string fileHash, bool fullHashCheck)
       {
           // attach a stopwatch / timer / clock
           DateTime start = DateTime.Now;
@@ -1966,7 +1964,7 @@ namespace org.fentetix.lorretix.aum
           // lowest bar to pass.
           bool sizeCheck = (fileInfo.Length == requiredSize) && (System.Math.Abs((fileModifyTimeSeconds - fileInfoSeconds).TotalSeconds) < 5);
 
-          if(fullCRC)
+          if(fullHashCheck)
             {
                 bool hashCheck = FileHasher.compareHash(fileLocation, fileHash);
 
@@ -2647,9 +2645,9 @@ namespace org.fentetix.lorretix.aum
           if(file.Size > 0)
               sizeInQueue = file.Size;
 
-          long freeSpace = 0, totalSize = 0, breakDown = 0;
+          long freeSpace = 0, totalSize = 0, totalFreeSpace = 0;
 
-          FileUtilities.getFreeDiskSpace(myPathManager.UpdateDirectory, out freeSpace, out totalSize, out breakDown);
+          FileUtilities.getFreeDiskSpace(myPathManager.UpdateDirectory, out freeSpace, out totalSize, out totalFreeSpace);
           // Space needed counts what is still outstanding in both queues. For example, 100 MB
           // queued with 40 MB transferred, plus a 30 MB file, needs more than 90 MB free.
           long queuedSizeForDrive = myUpdateDownloadMonitor.TotalBytes - myUpdateDownloadMonitor.TotalTransferredBytes + myStagingDownloadMonitor.TotalBytes - myStagingDownloadMonitor.TotalTransferredBytes;
@@ -2725,9 +2723,9 @@ namespace org.fentetix.lorretix.aum
          if(file.Size > 0)
              sizeInQueue = file.Size;
 
-         long freeSpace = 0, totalSize = 0, breakDown = 0;
+         long freeSpace = 0, totalSize = 0, totalFreeSpace = 0;
 
-         FileUtilities.getFreeDiskSpace(myPathManager.UpdateDirectory, out freeSpace, out totalSize, out breakDown);
+         FileUtilities.getFreeDiskSpace(myPathManager.UpdateDirectory, out freeSpace, out totalSize, out totalFreeSpace);
          long queuedSizeForDrive = myUpdateDownloadMonitor.TotalBytes - myUpdateDownloadMonitor.TotalTransferredBytes + myStagingDownloadMonitor.TotalBytes - myStagingDownloadMonitor.TotalTransferredBytes;
 
          if (freeSpace <= sizeInQueue + queuedSizeForDrive) //Tell the user they are gonna be messed up...
@@ -3025,13 +3023,13 @@ namespace org.fentetix.lorretix.aum
                     message = "Recoverable error while downloading " + download.File.Name + ".";
                 }
 
-                DownloadException e2 = new DownloadException(message, downloadException);
-                myUpdateDownloadMonitor.OnDownloadError(myTargetManifest, download, e2);
+                DownloadException downloadError = new DownloadException(message, downloadException);
+                myUpdateDownloadMonitor.OnDownloadError(myTargetManifest, download, downloadError);
                 if (DownloadError != null)
                 {
                     try
                     {
-                        DownloadError(myTargetManifest, download, e2);
+                        DownloadError(myTargetManifest, download, downloadError);
                     }
                     catch (Exception e)
                     {
@@ -3055,13 +3053,13 @@ namespace org.fentetix.lorretix.aum
             ActiveDownload download = myStagingDownloadMonitor.getDownload(reqID);
             if (download != null)
             {
-               DownloadException e2 = new DownloadException("Error downloading " + download.File.Name, downloadException);
-               myStagingDownloadMonitor.OnDownloadError(myTargetManifest, download, e2);
+               DownloadException downloadError = new DownloadException("Error downloading " + download.File.Name, downloadException);
+               myStagingDownloadMonitor.OnDownloadError(myTargetManifest, download, downloadError);
                if (DownloadError != null)
                {
                   try
                   {
-                     DownloadError(myTargetManifest, download, e2);
+                     DownloadError(myTargetManifest, download, downloadError);
                   }
                   catch (Exception e)
                   {
@@ -3092,8 +3090,8 @@ namespace org.fentetix.lorretix.aum
         {
             try
             {
-                string myInstalledManifestPath = Path.Combine(myPathManager.ClientApplicationRoot, AUMConstants.INSTALLED_MANIFEST_FILENAME);				
-                SignedManifestManagerBase.saveLocalManifestData(myInstalledManifestPath, myInstalledManifestData);
+                string installedManifestPath = Path.Combine(myPathManager.ClientApplicationRoot, AUMConstants.INSTALLED_MANIFEST_FILENAME);				
+                SignedManifestManagerBase.saveLocalManifestData(installedManifestPath, myInstalledManifestData);
             }
             catch (Exception e)
             {
