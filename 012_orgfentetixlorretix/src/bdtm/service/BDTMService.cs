@@ -159,7 +159,7 @@ namespace org.fentetix.lorretix.bdtm.service
             // Publish the service
             string serviceURIpath =
                 string.Format("{0}.rem", typeof(BDTM).Name);
-            ObjRef thisBDTMRef = (ObjRef)RemotingServices.Marshal(
+            ObjRef thisBDTMRef = RemotingServices.Marshal(
                 myBDTMInstance, serviceURIpath);
 
             myBDTMInstance.start();
