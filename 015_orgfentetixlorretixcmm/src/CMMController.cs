@@ -699,7 +699,7 @@ namespace org.fentetix.lorretix.cmm
         /// <summary>
         /// 
         /// </summary>
-        public INetworkConnectionProvider ConnectoinProvider
+        public INetworkConnectionProvider ConnectionProvider
         {
             get
             {
@@ -1366,7 +1366,7 @@ namespace org.fentetix.lorretix.cmm
                 try
                 {
                     contactFullJid = new JID(contactJid);
-                    contactFullJid = (JID)contactFullJid.Bare;
+                    contactFullJid = contactFullJid.Bare;
                 }
                 catch (JIDFormatException e)
                 {
@@ -1437,7 +1437,7 @@ namespace org.fentetix.lorretix.cmm
                     myLog.Debug("Received Roster request from:" + pres.From);
 
                     Presence response = new Presence(new XmlDocument());
-                    response.To = (JID)pres.From;
+                    response.To = pres.From;
                     response.Type = PresenceType.subscribed;
                     myXMPPController.JabberClient.Write(response);
                 }
@@ -2081,14 +2081,14 @@ namespace org.fentetix.lorretix.cmm
 
                 if (historySeconds != -1)
                 {
-                    XmlElement e = (XmlElement)p.OwnerDocument.CreateElement("x", "http://jabber.org/protocol/muc");
+                    XmlElement e = p.OwnerDocument.CreateElement("x", "http://jabber.org/protocol/muc");
                     e.InnerXml = "<history seconds='" + historySeconds + "'/>";
                     p.AddChild(e);
                 }
 
                 if (myJabberConnectionStatus == ConnectionStatus.Connected)
                 {
-                    myXMPPController.JabberClient.Write((XmlElement)p);
+                    myXMPPController.JabberClient.Write(p);
                 }
             }
             catch (Exception e)
@@ -2179,7 +2179,7 @@ namespace org.fentetix.lorretix.cmm
                 }
 
                 contactFullJid = new JID(subscribeToJid);
-                contactFullJid = (JID)contactFullJid.Bare;
+                contactFullJid = contactFullJid.Bare;
 
                 if (contactFullJid.User == myUsername)
                 {
@@ -2276,12 +2276,12 @@ namespace org.fentetix.lorretix.cmm
             else
             {
                 msg.From = new JID(this.Username, myJabberServerIp, null);
-                msg.To = (JID)toEntity.Bare;
+                msg.To = toEntity.Bare;
             }
 
             if (myJabberConnectionStatus == ConnectionStatus.Connected)
             {
-                myXMPPController.JabberClient.Write((XmlElement)msg);
+                myXMPPController.JabberClient.Write(msg);
             }
         }
 
@@ -2296,7 +2296,7 @@ namespace org.fentetix.lorretix.cmm
 
             iq.AddChild(query);
 
-            myXMPPController.JabberClient.Write((XmlElement)iq);
+            myXMPPController.JabberClient.Write(iq);
         }
 
         protected void jabberSendDiscoveryInformation(JID from, JID to, string id)
@@ -2320,7 +2320,7 @@ namespace org.fentetix.lorretix.cmm
 
             iq.AddChild(query);
 
-            myXMPPController.JabberClient.Write((XmlElement)iq);
+            myXMPPController.JabberClient.Write(iq);
         }
 
         public void JabberSendPresence(ContactOnlineStatus onlineStatus, string status, string show, int priority)
@@ -2886,7 +2886,7 @@ namespace org.fentetix.lorretix.cmm
 
                 presence.AppendChild(query);
 
-                myXMPPController.JabberClient.Write((XmlElement)presence);
+                myXMPPController.JabberClient.Write(presence);
             }
         }
 

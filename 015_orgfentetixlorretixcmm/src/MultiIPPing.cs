@@ -69,7 +69,7 @@ namespace org.fentetix.lorretix.cmm
 					myLog.Debug ("Sending ping out to " + addr.ToString ());
 				
 					PingServerDelegate del = this.PingServerAsync;
-					object obj = del.BeginInvoke (addr.ToString (), timeout, packetSize, n, call, null, null);
+					del.BeginInvoke (addr.ToString (), timeout, packetSize, n, call, null, null);
 				}
 				
 				// If DNS returns no addresses, no worker starts and the event starts signalled.

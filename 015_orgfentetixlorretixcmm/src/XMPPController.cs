@@ -14,7 +14,7 @@ using log4net;
 namespace org.fentetix.lorretix.cmm
 {
   /// <summary>
-  /// Handles all xmpp specific communications not provided by JabberClient [MadeGWame XMPP C# Library].
+  /// Handles all xmpp specific communications not provided by JabberClient [jabber-net XMPP C# library].
   /// </summary>
   public class XMPPController
   {
