@@ -63,20 +63,3 @@ namespace gov.compass.broker.client.Messages
         public string PostalCode;
     }
 }
-
-namespace gov.compass.broker.client.Messages.Interfaces
-{
-    /// <summary>Marks the message classes that the broker sends and receives.</summary>
-    public interface IBrokerMessage
-    {
-    }
-}
-
-namespace gov.compass.broker.client.Exceptions
-{
-    /// <summary>A broker message that cannot be read.</summary>
-    public class BrokerMessageException : System.ApplicationException
-    {
-        public BrokerMessageException(string message) : base(message) {}
-    }
-}
