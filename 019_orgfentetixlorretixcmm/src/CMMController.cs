@@ -955,7 +955,7 @@ namespace org.fentetix.lorretix.cmm
                 try
                 {
                     jid = new JID(contactJid);
-                    jid = (JID)jid.Bare;
+                    jid = jid.Bare;
 
                 }
                 catch (JIDFormatException exception1)
@@ -1768,7 +1768,7 @@ namespace org.fentetix.lorretix.cmm
                 }
 
                 JID jid = new JID(subscribeToJid);
-                jid = (JID)jid.Bare;
+                jid = jid.Bare;
                 if (jid.User == this.myUsername)
                 {
                     myLog.Debug("Do not subscribe to yourself!");
@@ -1870,7 +1870,7 @@ namespace org.fentetix.lorretix.cmm
             else
             {
                 msg.From = new JID(Username, this.myJabberServerIp, null);
-                msg.To = (JID)toEntity.Bare;
+                msg.To = toEntity.Bare;
             }
 
             if (myJabberConnectionStatus == ConnectionStatus.Connected)

@@ -17,13 +17,10 @@ namespace org.fentetix.lorretix.cmm
 	}
 
 	/// <summary>
-	/// Pub-Sub-specific action categories.
+	/// Namespaces of the publish-subscribe and ping elements.
 	/// </summary>
 	public struct PubSubConstants
 	{
-		/// <summary>
-		/// PING_URI is not used by the code shown.
-		/// </summary>
 		public const string PUBSUB_URI = "http://jabber.org/protocol/pubsub";
 		public const string PING_URI = "urn:xmpp:ping";
 	}
