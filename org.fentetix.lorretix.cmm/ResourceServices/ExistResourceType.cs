@@ -6,15 +6,3 @@ namespace org.fentetix.lorretix.cmm.ResourceServices
 	{
 	}
 }
-
-namespace org.fentetix.lorretix.cmm
-{
-	/// <summary>Where a membership request stands.</summary>
-	public enum PendingResponseAction
-	{
-		Pending,
-		Accepted,
-		Denied,
-		Cancelled
-	}
-}
