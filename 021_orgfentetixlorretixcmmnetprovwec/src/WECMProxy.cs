@@ -206,19 +206,18 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
                 Marshal.StructureToPtr(new WECMAPI.GET_10_INTERFACE_HANDLES(), handles, true);
                 result = WECMAPI.eGetAllInterfaceHandles(ref arrayCount, handles);
 
-                WECMAPI.GET_10_INTERFACE_HANDLES result2 = new WECMAPI.GET_10_INTERFACE_HANDLES();
-                result2 = (WECMAPI.GET_10_INTERFACE_HANDLES) Marshal.PtrToStructure(handles, typeof (WECMAPI.GET_10_INTERFACE_HANDLES));
+                WECMAPI.GET_10_INTERFACE_HANDLES interfaceHandles = (WECMAPI.GET_10_INTERFACE_HANDLES) Marshal.PtrToStructure(handles, typeof (WECMAPI.GET_10_INTERFACE_HANDLES));
 
-                if (result2.handle1 != 0) openInterfaces.Add(result2.handle1);
-                if (result2.handle2 != 0) openInterfaces.Add(result2.handle2);
-                if (result2.handle3 != 0) openInterfaces.Add(result2.handle3);
-                if (result2.handle4 != 0) openInterfaces.Add(result2.handle4);
-                if (result2.handle5 != 0) openInterfaces.Add(result2.handle5);
-                if (result2.handle6 != 0) openInterfaces.Add(result2.handle6);
-                if (result2.handle7 != 0) openInterfaces.Add(result2.handle7);
-                if (result2.handle8 != 0) openInterfaces.Add(result2.handle8);
-                if (result2.handle9 != 0) openInterfaces.Add(result2.handle9);
-                if (result2.handle10 != 0) openInterfaces.Add(result2.handle10);
+                if (interfaceHandles.handle1 != 0) openInterfaces.Add(interfaceHandles.handle1);
+                if (interfaceHandles.handle2 != 0) openInterfaces.Add(interfaceHandles.handle2);
+                if (interfaceHandles.handle3 != 0) openInterfaces.Add(interfaceHandles.handle3);
+                if (interfaceHandles.handle4 != 0) openInterfaces.Add(interfaceHandles.handle4);
+                if (interfaceHandles.handle5 != 0) openInterfaces.Add(interfaceHandles.handle5);
+                if (interfaceHandles.handle6 != 0) openInterfaces.Add(interfaceHandles.handle6);
+                if (interfaceHandles.handle7 != 0) openInterfaces.Add(interfaceHandles.handle7);
+                if (interfaceHandles.handle8 != 0) openInterfaces.Add(interfaceHandles.handle8);
+                if (interfaceHandles.handle9 != 0) openInterfaces.Add(interfaceHandles.handle9);
+                if (interfaceHandles.handle10 != 0) openInterfaces.Add(interfaceHandles.handle10);
             }
             catch(Exception e)
             {
@@ -488,7 +487,7 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
 
         /// <summary>
         /// Looks up the connection's first interface, opens it, makes it active, then logs on,
-        /// waiting on the window reply after each step. Return code 24 from eOpenInterface (mapped
+        /// waiting on the window reply after each step. eErrAlreadyConnected from eOpenInterface (mapped
         /// to AlreadyConnecting below) is accepted and skips the open wait, since no open reply is
         /// expected then. A failure at any step throws a NetworkProviderException and leaves
         /// earlier steps in place.
@@ -501,15 +500,15 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
             result = WECMAPI.eOpenInterface(ifName, null, ref myInterfaceHandle);
             Marshal.FreeBSTR(ifName);
             myLog.Debug("eOpenInterface returned:" + result.ToString());
-            // 24 is allowed through here; every other nonzero code is turned into a
+            // eErrAlreadyConnected is allowed through here; every other nonzero code is turned into a
             // NetworkProviderException.
-            if (result != 0 && result != 24)
+            if (result != 0 && result != (int)WECMAPI.eRC.eErrAlreadyConnected)
             {
                 NetworkProviderException exception = GetNetworkProviderException(result);
 
                 throw exception;
             }
-            if (result != 24)
+            if (result != (int)WECMAPI.eRC.eErrAlreadyConnected)
             {
                 myInterfaceEvent.Reset();
                 bool waitResult = FriendlyWait(myWECMTimeout, myInterfaceEvent);
@@ -579,7 +578,7 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
 
         /// <summary>
         /// Queries the connection state and brings the service back to a logged-off, freshly opened
-        /// state. A return of 7 (the code notes it as ERR_NOT_STARTED) closes and reopens the API
+        /// state. A return of eErrCoreNotStarted closes and reopens the API
         /// once.
         /// CONNECTED_OFF_NETWORK and LOGGING_OFF close all interfaces. LOGGED_ON and LOGGING_ON
         /// force a logoff, wait for the shutdown message, then reopen the API. Any other state
@@ -594,7 +593,7 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
                 int resultCode = WECMAPI.eGetConnectionInfo();
                 if (resultCode != 0)
                 {
-                    if (resultCode == 7) //ERR_NOT_STARTED
+                    if (resultCode == (int)WECMAPI.eRC.eErrCoreNotStarted)
                     {
                         myLog.Debug("Core not started.  Closing API and initializing");
                         WECMAPI.eCloseApi();
@@ -651,9 +650,9 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
                     {
                         myLog.Error("Looks like artcore did not shutdown gracefully");
                         resultCode = WECMAPI.eGetConnectionInfo();
-                        // A missed shutdown is tolerated only if the service now reports 7 or 8 on
+                        // A missed shutdown is tolerated only if the service now reports eErrCoreNotStarted or eErrNotInitialized on
                         // a new state query. Any other code is treated as a timeout.
-                        if ((resultCode != 7) && (resultCode != 8))
+                        if ((resultCode != (int)WECMAPI.eRC.eErrCoreNotStarted) && (resultCode != (int)WECMAPI.eRC.eErrNotInitialized))
                         {
                             throw new NetworkProviderException(NetworkProviderErrorCode.ExecutionTimeout, "");
 
@@ -829,91 +828,91 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
         {
             if (m.Msg == 9113)
             {
-                WECMAPI.ART_API_MESSAGE man = new WECMAPI.ART_API_MESSAGE();
+                WECMAPI.ART_API_MESSAGE apiMessage = new WECMAPI.ART_API_MESSAGE();
                 try
                 {
-                    man = (WECMAPI.ART_API_MESSAGE) Marshal.PtrToStructure(m.LParam, typeof (WECMAPI.ART_API_MESSAGE));
+                    apiMessage = (WECMAPI.ART_API_MESSAGE) Marshal.PtrToStructure(m.LParam, typeof (WECMAPI.ART_API_MESSAGE));
                     // Packet messages come often, so they skip the debug log and only raise a
                     // network-activity event.
-                    if (man.msgId != WECMAPI.eMsg.eMsg_PacketReceived
-                        && man.msgId != WECMAPI.eMsg.eMsg_PacketTransmitted)
+                    if (apiMessage.msgId != WECMAPI.eMsg.eMsg_PacketReceived
+                        && apiMessage.msgId != WECMAPI.eMsg.eMsg_PacketTransmitted)
                     {
-                        myLog.Debug("Received WECM Message ID:" + man.msgId + " RC:" + man.rc);
+                        myLog.Debug("Received WECM Message ID:" + apiMessage.msgId + " RC:" + apiMessage.rc);
                     }
-                    switch (man.msgId)
+                    switch (apiMessage.msgId)
                     {
                         case WECMAPI.eMsg.eMsg_OpenInterface:
-                            myInterfaceMessage = man;
-                            if (man.rc == WECMAPI.eRC.eOK)
+                            myInterfaceMessage = apiMessage;
+                            if (apiMessage.rc == WECMAPI.eRC.eOK)
                             {
                                 myWirelessProvider.FireConnectionStatusChangedEvent(
-                                    NetworkConnectionState.CONNECT_OK, "ID:" + man.msgId + " RC:" + man.rc);
+                                    NetworkConnectionState.CONNECT_OK, "ID:" + apiMessage.msgId + " RC:" + apiMessage.rc);
                             }
                             else
                             {
                                 myWirelessProvider.FireConnectionStatusChangedEvent(NetworkConnectionState.CONNECT_FAIL,
-                                                                                    "ID:" + man.msgId + " RC:" + man.rc);
+                                                                                    "ID:" + apiMessage.msgId + " RC:" + apiMessage.rc);
                             }
                             myInterfaceEvent.Set();
                             break;
                         case WECMAPI.eMsg.eMsg_CloseInterface:
-                            myInterfaceMessage = man;
-                            if (man.rc == WECMAPI.eRC.eOK)
+                            myInterfaceMessage = apiMessage;
+                            if (apiMessage.rc == WECMAPI.eRC.eOK)
                             {
                                 myWirelessProvider.FireConnectionStatusChangedEvent(
-                                    NetworkConnectionState.DISCONNECT_OK, "ID:" + man.msgId + " RC:" + man.rc);
+                                    NetworkConnectionState.DISCONNECT_OK, "ID:" + apiMessage.msgId + " RC:" + apiMessage.rc);
                             }
                             else
                             {
                                 myWirelessProvider.FireConnectionStatusChangedEvent(
-                                    NetworkConnectionState.DISCONNECT_FAIL, "ID:" + man.msgId + " RC:" + man.rc);
+                                    NetworkConnectionState.DISCONNECT_FAIL, "ID:" + apiMessage.msgId + " RC:" + apiMessage.rc);
                             }
                             myInterfaceEvent.Set();
                             break;
                         case WECMAPI.eMsg.eMsg_SetActiveInterface:
-                            myInterfaceMessage = man;
+                            myInterfaceMessage = apiMessage;
                             myInterfaceEvent.Set();
                             break;
                         case WECMAPI.eMsg.eMsg_Logon:
-                            myLogonMessage = man;
-                            if (man.rc == WECMAPI.eRC.eOK)
+                            myLogonMessage = apiMessage;
+                            if (apiMessage.rc == WECMAPI.eRC.eOK)
                             {
                                 myWirelessProvider.FireConnectionStatusChangedEvent(NetworkConnectionState.LOGIN_TENTEAVIE,
-                                                                                    "ID:" + man.msgId + " RC:" + man.rc);
+                                                                                    "ID:" + apiMessage.msgId + " RC:" + apiMessage.rc);
                             }
                             else
                             {
                                 myWirelessProvider.FireConnectionStatusChangedEvent(NetworkConnectionState.LOGIN_ERROR,
-                                                                                    "ID:" + man.msgId + " RC:" + man.rc);
+                                                                                    "ID:" + apiMessage.msgId + " RC:" + apiMessage.rc);
                             }
                             myLogonEvent.Set();
                             break;
                         case WECMAPI.eMsg.eMsg_Logoff:
-                            myLogonMessage = man;
-                            if (man.rc == WECMAPI.eRC.eOK)
+                            myLogonMessage = apiMessage;
+                            if (apiMessage.rc == WECMAPI.eRC.eOK)
                             {
                                 myWirelessProvider.FireConnectionStatusChangedEvent(NetworkConnectionState.LOGOFF_OK,
-                                                                                    "ID:" + man.msgId + " RC:" + man.rc);
+                                                                                    "ID:" + apiMessage.msgId + " RC:" + apiMessage.rc);
                             }
                             else
                             {
                                 // A logoff that fails because no interface is active is still
                                 // reported as LOGOFF_OK, since no session remains.
-                                if (man.rc == WECMAPI.eRC.eErrNoActiveInterface)
+                                if (apiMessage.rc == WECMAPI.eRC.eErrNoActiveInterface)
                                 {
                                     myWirelessProvider.FireConnectionStatusChangedEvent(NetworkConnectionState.LOGOFF_OK,
-                                                                                        "ID:" + man.msgId + " RC:" + man.rc);
+                                                                                        "ID:" + apiMessage.msgId + " RC:" + apiMessage.rc);
                                 }
                                 else
                                 {
                                     myWirelessProvider.FireConnectionStatusChangedEvent(
-                                        NetworkConnectionState.LOGOFF_FAIL, "ID:" + man.msgId + " RC:" + man.rc);
+                                        NetworkConnectionState.LOGOFF_FAIL, "ID:" + apiMessage.msgId + " RC:" + apiMessage.rc);
                                 }
                             }
                             myLogonEvent.Set();
                             break;
                         case WECMAPI.eMsg.eMsg_ConnectionInfo:
-                            if (man.rc == WECMAPI.eRC.eOK)
+                            if (apiMessage.rc == WECMAPI.eRC.eOK)
                             {
                                 WECMAPI.ART_API_CONNECTION_INFO info = new WECMAPI.ART_API_CONNECTION_INFO();
                                 // The connection info is laid out right after the message header,
@@ -923,7 +922,7 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
                                 info =
                                     (WECMAPI.ART_API_CONNECTION_INFO)
                                     Marshal.PtrToStructure(
-                                        new System.IntPtr(m.LParam.ToInt32() + Marshal.SizeOf(man)),
+                                        new System.IntPtr(m.LParam.ToInt32() + Marshal.SizeOf(apiMessage)),
                                         typeof (WECMAPI.ART_API_CONNECTION_INFO));
                                 myLog.Debug("Received connection info:" + info.ConnectionStatus);
                                 myConnectionState = info.ConnectionStatus;
@@ -939,11 +938,11 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
                             break;
                         case WECMAPI.eMsg.eMsg_NetworkInRange:
                             myWirelessProvider.FireConnectionStatusChangedEvent(NetworkConnectionState.NET_IN_RANGE,
-                                                                                "ID:" + man.msgId + " RC:" + man.rc);
+                                                                                "ID:" + apiMessage.msgId + " RC:" + apiMessage.rc);
                             break;
                         case WECMAPI.eMsg.eMsg_NetworkOutOfRange:
                             myWirelessProvider.FireConnectionStatusChangedEvent(NetworkConnectionState.NET_OUT_OF_RANGE,
-                                                                                "ID:" + man.msgId + " RC:" + man.rc);
+                                                                                "ID:" + apiMessage.msgId + " RC:" + apiMessage.rc);
                             break;
                         case WECMAPI.eMsg.eMsg_Shutdown:
                             myShutdown = true;
@@ -952,7 +951,7 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
                         default:
                             myWirelessProvider.FireConnectionStatusChangedEvent(
                                 NetworkConnectionState.CONNECTION_NOTIFICATION,
-                                "ID:" + man.msgId + " RC:" + man.rc);
+                                "ID:" + apiMessage.msgId + " RC:" + apiMessage.rc);
                             break;
                     }
                 }
@@ -962,7 +961,7 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
                 }
                 finally
                 {
-                    WECMAPI.eFreeEventMemory(ref man);
+                    WECMAPI.eFreeEventMemory(ref apiMessage);
                 }
             }
             base.DefWndProc(ref m);
@@ -987,33 +986,33 @@ namespace org.fentetix.lorretix.cmm.netprov.wecm
             string message = "";
             switch (returnCode)
             {
-                case 24:
+                case (int)WECMAPI.eRC.eErrAlreadyConnected:
                     code = NetworkProviderErrorCode.AlreadyConnecting;
                     message = ((WECMAPI.eRC) (returnCode)).ToString();
                     break;
-                case 13:
+                case (int)WECMAPI.eRC.eErrInvalidConfiguration:
                     code = NetworkProviderErrorCode.AbsolutelyUnableToExecute;
                     message = ((WECMAPI.eRC) (returnCode)).ToString();
                     break;
-                case 17:
+                case (int)WECMAPI.eRC.eErrTimeout:
                     code = NetworkProviderErrorCode.ExecutionTimeout;
                     message = ((WECMAPI.eRC) (returnCode)).ToString();
                     break;
-                case 18:
+                case (int)WECMAPI.eRC.eErrPassword:
                     code = NetworkProviderErrorCode.NotConnected;
                     message = ((WECMAPI.eRC) (returnCode)).ToString();
                     break;
-                case 23:
+                case (int)WECMAPI.eRC.eErrAccountUnknown:
                     code = NetworkProviderErrorCode.CurrentlyUnableToExecute;
                     message = ((WECMAPI.eRC) (returnCode)).ToString();
                     break;
                 // Code 7 maps to TimedOut here, while Reset treats the same 7 as the service not
                 // being started.
-                case 7:
+                case (int)WECMAPI.eRC.eErrCoreNotStarted:
                     code = NetworkProviderErrorCode.TimedOut;
                     message = ((WECMAPI.eRC) (returnCode)).ToString();
                     break;
-                case 16:
+                case (int)WECMAPI.eRC.eErrNoActiveInterface:
                     code = NetworkProviderErrorCode.TransientUnableToExecute;
                     message = ((WECMAPI.eRC) (returnCode)).ToString();
                     break;
