@@ -309,10 +309,10 @@ namespace org.fentetix.lorretix.dwm
 						///////////////////////////////
 
 						myLog.Debug("Main loop: Before main if "+i.ToString()+" "+  workItem.GetType().Name   );									
-						long execTm = workItem.GetExecTimeElapsed(); 
+						long execTime = workItem.GetExecTimeElapsed(); 
 						// The tighter of the item's own timeout and the queue-wide timeout wins.
-						if(workItem.Timeout < execTm  ||
-							myTimeout < execTm)
+						if(workItem.Timeout < execTime  ||
+							myTimeout < execTime)
 						{
 							myLog.Error(workItem.GetType().Name +" WorkItem timed out. Retrying...");
 							workItem.RetryWorkItem(
