@@ -17,35 +17,35 @@ public class VOIPWrapper
     /// <summary>
     /// Starts at float.MinValue so the first real level reading always differs from the stored one.
     /// </summary>
-    private static float myLastInLevel = -3.40282347E+38f;
+    private static float myLastInLevel = float.MinValue;
 
-    private static float myLastOutLevel = -3.40282347E+38f;
+    private static float myLastOutLevel = float.MinValue;
 
     public static event TextEventHandler OnText;
 
     public static event CallStateEventHandler OnCallState;
 
     /// <summary>
-    /// Event type codes start at 1; subtracting 1 maps 1 to EVENT_TEXT and 7 to EVENT_REGISTRATION,
-    /// and 0 or anything above 7 falls through to EVENT_UNKNOWN.
+    /// Event type codes run from 1 (EVENT_TEXT) to 7 (EVENT_REGISTRATION); 0 or anything above 7
+    /// gives EVENT_UNKNOWN.
     /// </summary>
     private static string ParseEventType(int type)
     {
-        switch (type - 1)
+        switch (type)
         {
-            case 0:
-                return "EVENT_TEXT";
             case 1:
-                return "EVENT_LEVELS";
+                return "EVENT_TEXT";
             case 2:
-                return "EVENT_STATE";
+                return "EVENT_LEVELS";
             case 3:
-                return "EVENT_NETSTAT";
+                return "EVENT_STATE";
             case 4:
-                return "EVENT_URL";
+                return "EVENT_NETSTAT";
             case 5:
-                return "EVENT_VIDEO";
+                return "EVENT_URL";
             case 6:
+                return "EVENT_VIDEO";
+            case 7:
                 return "EVENT_REGISTRATION";
         }
         return "EVENT_UNKNOWN (" + type + ")";
@@ -69,23 +69,23 @@ public class VOIPWrapper
         return "TEXT_TYPE_UNKNOWN(" + type + ")";
     }
 
-    protected static void raise_OnText(string value0, string value1, int value2)
+    protected static void raise_OnText(string type, string message, int callNo)
     {
         // Copying the delegate first means a handler removed on another thread between the null
         // check and the call cannot cause a null invocation.
         TextEventHandler textEventHandler = OnText;
         if (textEventHandler != null)
         {
-            textEventHandler(value0, value1, value2);
+            textEventHandler(type, message, callNo);
         }
     }
 
-    protected static void raise_OnCallState(int value0, int value1, string value2, string value3)
+    protected static void raise_OnCallState(int callNo, int callState, string local_context, string remote_name)
     {
         CallStateEventHandler callStateEventHandler = OnCallState;
         if (callStateEventHandler != null)
         {
-            callStateEventHandler(value0, value1, value2, value3);
+            callStateEventHandler(callNo, callState, local_context, remote_name);
         }
     }
 
@@ -157,19 +157,18 @@ public class VOIPWrapper
         try
         {
             text = new string(message);
-            myLog.Debug((object)("Text " + ParseTextType(type) + ": " + text + " callNo " + callNo));
+            myLog.Debug("Text " + ParseTextType(type) + ": " + text + " callNo " + callNo);
             VOIPWrapper.raise_OnText(ParseTextType(type), text, callNo);
         }
         catch (Exception ex)
         {
-            Exception ex2 = ex;
-            myLog.Error((object)ex2.ToString());
+            myLog.Error(ex.ToString());
         }
     }
 
     public unsafe static void LogDebug(sbyte* message)
     {
-        myLog.Debug((object)new string(message));
+        myLog.Debug(new string(message));
     }
 
     /// <summary>
@@ -189,11 +188,11 @@ public class VOIPWrapper
     public static string ParseCallState(int state)
     {
         string text = string.Empty;
-        if (state == 0)
+        if (state == (int)IAX_CallState.CallStateFree)
         {
             text += "CALL_STATE_FREE";
         }
-        if ((state & 2) != 0)
+        if ((state & (int)IAX_CallState.CallStateActive) != 0)
         {
             if (text != string.Empty)
             {
@@ -201,7 +200,7 @@ public class VOIPWrapper
             }
             text += "CALL_STATE_ACTIVE";
         }
-        if ((state & 4) != 0)
+        if ((state & (int)IAX_CallState.CallStateOutGoing) != 0)
         {
             if (text != string.Empty)
             {
@@ -209,7 +208,7 @@ public class VOIPWrapper
             }
             text += "CALL_STATE_OUTGOING";
         }
-        if ((state & 8) != 0)
+        if ((state & (int)IAX_CallState.CallStateRinging) != 0)
         {
             if (text != string.Empty)
             {
@@ -217,7 +216,7 @@ public class VOIPWrapper
             }
             text += "CALL_STATE_RINGING";
         }
-        if ((state & 0x10) != 0)
+        if ((state & (int)IAX_CallState.CallStateComplete) != 0)
         {
             if (text != string.Empty)
             {
@@ -225,7 +224,7 @@ public class VOIPWrapper
             }
             text += "CALL_STATE_COMPLETE";
         }
-        if ((state & 0x20) != 0)
+        if ((state & (int)IAX_CallState.CallStateSelected) != 0)
         {
             if (text != string.Empty)
             {
@@ -233,7 +232,7 @@ public class VOIPWrapper
             }
             text += "CALL_STATE_SELECTED";
         }
-        if ((state & 0x40) != 0)
+        if ((state & (int)IAX_CallState.CallStateBusy) != 0)
         {
             if (text != string.Empty)
             {
@@ -241,7 +240,7 @@ public class VOIPWrapper
             }
             text += "CALL_STATE_BUSY";
         }
-        if ((state & 0x80) != 0)
+        if ((state & (int)IAX_CallState.CallStateTransfer) != 0)
         {
             if (text != string.Empty)
             {
