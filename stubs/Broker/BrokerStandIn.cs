@@ -1,5 +1,5 @@
 // Stand-in for the CoMPASS broker (a server that cannot be had): a small XMPP endpoint on
-// 127.0.0.1 for the broker client (017). It accepts the plain jabber:iq:auth login, keeps the
+// 127.0.0.1 for the broker client. It accepts the plain jabber:iq:auth login, keeps the
 // node subscriptions of its clients, answers subscribe and items requests of the publish-subscribe
 // service broker@broker.compass.gov, and passes each message a client sends to the broker to the
 // subscribers of the node named by the message's root element, as an item event. Messages to a

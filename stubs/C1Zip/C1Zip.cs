@@ -1,5 +1,5 @@
-// Stand-in for ComponentOne C1Zip (a commercial zip library): the members that 003
-// InstallFilesBase calls, handed on to SharpZipLib.
+// Stand-in for ComponentOne C1Zip (a commercial zip library): the members that
+// org.fentetix.lorretix.aum.dm.InstallFilesBase calls, handed on to SharpZipLib.
 using System;
 using System.Collections;
 using System.IO;

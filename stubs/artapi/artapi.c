@@ -1,6 +1,6 @@
 /*
  * Stand-in for artapi.dll, the WECM radio network API (a native Windows library of the radio
- * device): the calls that 021 wecmapi.cs imports, over connections, interfaces and accounts read
+ * device): the calls that the WECM plug-in's WECMAPI.cs imports, over connections, interfaces and accounts read
  * from a text file (ARTAPI_CONFIG, else artapi.conf in the current folder), one per line:
  *     connection|interface[,interface...]|user|password
  * As the real API does, each call answers at once with a code and later with window message 9113,

@@ -1,5 +1,5 @@
 // Stand-in for the native IAX voice engine (iaxclient, a device and network engine) behind
-// 023 VOIPWrapper: call slots with the state bits of IAX_CallState, a selected call, and events
+// org.fentetix.voip.VOIPWrapper: call slots with the state bits of IAX_CallState, a selected call, and events
 // raised on a background thread, as the engine's callbacks are. It makes no network traffic:
 // an outgoing call is answered by the far end on its own after a moment, and RingIn stands for a
 // call coming in. The two-letter members are the ones VOIPWrapper calls.

@@ -1,5 +1,5 @@
 // Replacement for the jabber-net XMPP library (not to be had here), written from the calls of
-// the CMM (015, 019) and the broker client (017): addresses, handler types and the names that
+// the CMM (both versions) and the broker client: addresses, handler types and the names that
 // these parts use. See StanzaStream.cs for the connection.
 using System;
 
