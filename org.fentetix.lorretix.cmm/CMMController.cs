@@ -2494,10 +2494,8 @@ namespace org.fentetix.lorretix.cmm
         /// <returns></returns>
         public int PingJabber(string ip)
         {
-            int rosterResult;
             myXMPPController.JabberClient.GetRoster();
-            rosterResult = 0;
-            return rosterResult;
+            return 0;
         }
 
         #region Event Functions
