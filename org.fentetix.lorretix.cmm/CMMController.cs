@@ -620,21 +620,21 @@ namespace org.fentetix.lorretix.cmm
                 try
                 {                    
                     //Local Variables to Identify "Who is sending a Ping Message
-                    string user, from;
+                    string fullJid, pingMessage;
 
                     //Derive Name
-                    user = myXMPPController.JabberClient.User + "@" +
+                    fullJid = myXMPPController.JabberClient.User + "@" +
                              myXMPPController.JabberClient.Server + "/" +
                              myXMPPController.JabberClient.Resource;
 
                     //Make XML Command to send to Jabber Server
-                    from = "<iq type=\"get\" from=\"" + user + "\" to=\"" + myXMPPController.JabberClient.Server + "\" " + "id=\"" + 
+                    pingMessage = "<iq type=\"get\" from=\"" + fullJid + "\" to=\"" + myXMPPController.JabberClient.Server + "\" " + "id=\"" + 
                             Guid.NewGuid().ToString() + "\">";
                     
-                    from = from + "<ping xmlns=\"urn:xmpp:ping\"/>";
-                    from = from + "</iq>";
+                    pingMessage = pingMessage + "<ping xmlns=\"urn:xmpp:ping\"/>";
+                    pingMessage = pingMessage + "</iq>";
 
-                    myXMPPController.JabberClient.Write(from);
+                    myXMPPController.JabberClient.Write(pingMessage);
                     
                     myLog.Debug("[CMM][myJabberPingTimer_ELAPSED] SENT PING MESSAGE OK");
                     result = true;
@@ -958,14 +958,14 @@ namespace org.fentetix.lorretix.cmm
                     jid = jid.Bare;
 
                 }
-                catch (JIDFormatException exception1)
+                catch (JIDFormatException formatException)
                 {
-                    myLog.Error(exception1);
+                    myLog.Error(formatException);
                     return ContactOnlineStatus.Unknown;
                 }
-                catch (stringprep.steps.ProhibitedCharacterException exception2)
+                catch (stringprep.steps.ProhibitedCharacterException characterException)
                 {
-                    myLog.Error(exception2);
+                    myLog.Error(characterException);
                     return ContactOnlineStatus.Unknown;
                 }
 
@@ -1904,12 +1904,12 @@ namespace org.fentetix.lorretix.cmm
             caps.SetAttribute("category", "client");
             caps.SetAttribute("type", "pc");
             identity.AppendChild(caps);
-            XmlElement caps1 = doc.CreateElement("feature", "http://jabber.org/protocol/disco#info");
-            caps1.SetAttribute("var", "http://www.xmpp.org/extensions/xep-0184.html#ns");
-            identity.AppendChild(caps1);
-            XmlElement caps2 = doc.CreateElement("feature", "http://jabber.org/protocol/disco#info");
-            caps2.SetAttribute("var", "http://jabber.org/protocol/disco#info");
-            identity.AppendChild(caps2);
+            XmlElement receiptsFeature = doc.CreateElement("feature", "http://jabber.org/protocol/disco#info");
+            receiptsFeature.SetAttribute("var", "http://www.xmpp.org/extensions/xep-0184.html#ns");
+            identity.AppendChild(receiptsFeature);
+            XmlElement discoInfoFeature = doc.CreateElement("feature", "http://jabber.org/protocol/disco#info");
+            discoInfoFeature.SetAttribute("var", "http://jabber.org/protocol/disco#info");
+            identity.AppendChild(discoInfoFeature);
             iq.AddChild(identity);
             myXMPPController.JabberClient.Write(iq);
         }
@@ -2578,15 +2578,15 @@ namespace org.fentetix.lorretix.cmm
             {
                 myLog.Debug("%%%%%%%%%%OnAuthError: " + iq.ToString());
                 // The server may add a text element after not-authorized.
-                string expectedpubsub = "<failure xmlns=\"urn:ietf:params:xml:ns:xmpp-sasl\"><not-authorized />";
+                string expectedFailure = "<failure xmlns=\"urn:ietf:params:xml:ns:xmpp-sasl\"><not-authorized />";
 
-                if (iq.ToString().Contains(expectedpubsub))
+                if (iq.ToString().Contains(expectedFailure))
                 {
                     myLog.Debug("AUTHENTICATION ERROR pubsub message");
-                    EventArgs bp = new EventArgs();
+                    EventArgs args = new EventArgs();
                     if (SecurityTokenExpired != null)
                     {
-                        SecurityTokenExpired(this, bp);
+                        SecurityTokenExpired(this, args);
                     }
                 }
             }
